@@ -42,7 +42,7 @@ namespace ValheimWeaponGems
             {
                 // If PoV is not loaded, the indexer throws. The catch below logs that and leaves
                 // the diagnostic inactive.
-                Assembly pov = Chainloader.PluginInfos["prirazo.pathofvalheiman"].Instance.GetType().Assembly;
+                Assembly pov = Chainloader.PluginInfos[Plugin.PovGuid].Instance.GetType().Assembly;
                 if (!(bool)PublicMethod(pov.GetType("Valheiman.Api.Pov", true), "Has", typeof(string)).Invoke(null, new object[] { "affixes.catalog" }))
                     throw new InvalidOperationException("PoV does not advertise affixes.catalog.");
                 Type items = pov.GetType("Valheiman.Api.Items", true);

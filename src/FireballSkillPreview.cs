@@ -89,7 +89,7 @@ internal static class FireballSkillPreview
 		{
 			// The indexer throws if Path of Valheiman is not loaded. The outer catch then turns
 			// the whole feature off.
-			PluginInfo plugin = Chainloader.PluginInfos["prirazo.pathofvalheiman"];
+			PluginInfo plugin = Chainloader.PluginInfos[Plugin.PovGuid];
 			Assembly assembly = plugin.Instance.GetType().Assembly;
 			// throwOnError is true, so a missing PoV type aborts into the catch instead of
 			// yielding null.

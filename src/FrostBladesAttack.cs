@@ -21,7 +21,7 @@ internal static class FrostBladesAttack
   static bool ready;
   static AccessTools.FieldRef<Humanoid, Attack> currentAttack = null!;
 
-  sealed class Cast { public Player Player = null!; public ItemDrop.ItemData Weapon = null!; public int Rank; public ResolvedSupports Supports = null!; public FrostBladesConversion.Context Conversion = null!; public bool Released, InRelease, Volley; }
+  sealed class Cast { public Player Player = null!; public ItemDrop.ItemData Weapon = null!; public int Rank; public ResolvedSupports Supports; public FrostBladesConversion.Context Conversion = null!; public bool Released, InRelease, Volley; }
 
   /// <summary>Allows swords, one-handed axes, daggers and one-handed or paired fists/claws, not ranged or ammo weapons.</summary>
   internal static bool SupportsWeapon(ItemDrop.ItemData weapon)

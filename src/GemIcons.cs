@@ -50,7 +50,7 @@ namespace ValheimWeaponGems
             SocketGemKind kind, WeaponAttributes attribute, GemVisualFamily family)
         {
             // Every kind other than Active uses the support bases.
-            string kindName = kind == SocketGemKind.Active ? "active" : "support";
+            string kindName = kind == SocketGemKind.ActiveSkill ? "active" : "support";
             string colorName = attribute switch
             {
                 WeaponAttributes.Strength => "red",

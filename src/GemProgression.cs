@@ -60,7 +60,7 @@ namespace ValheimWeaponGems
                 throw new InvalidOperationException("Incomplete gem progression table.");
             // Returns a copy, so later edits to the result leave the caller's table intact.
             if (original.Length == EffectiveMax) return (T[])original.Clone();
-            if (kind != SocketGemKind.Active)
+            if (kind != SocketGemKind.ActiveSkill)
                 throw new InvalidOperationException("Support requires an explicit fifteen-rank table.");
             T[] expanded = new T[EffectiveMax];
             Array.Copy(original, expanded, 5);

@@ -333,7 +333,7 @@ internal static class PunctureAttack {
 		/// of the routed bow skills. Rank 0 fails every CanRoute range check.
 		/// </summary>
 		private static int Resolve(ItemDrop.ItemData weapon, string record) {
-			if (record == null || !SocketGemKinds.TryRead(record, out SocketGemKind kind, out string gemId) || kind != SocketGemKind.Active
+			if (record == null || !SocketGemKinds.TryRead(record, out SocketGemKind kind, out string gemId) || kind != SocketGemKind.ActiveSkill
 				|| gemId != PrefabId && gemId != "VWG_GemActiveIceShot" && gemId != "VWG_GemActiveLightningArrow" && gemId != "VWG_GemActiveTornadoShot" && gemId != "VWG_GemActiveToxicRain") {
 				return 0;
 			}

@@ -231,7 +231,7 @@ internal static class SocketGemKinds
 	/// InvalidOperationException, and a level that GemProgression rejects throws
 	/// ArgumentOutOfRangeException.
 	/// </summary>
-	internal static (int, int) ActiveRank(string id, int level) { return (Find(id) as Definition<(int, int)> ?? throw new InvalidOperationException("No active rank definition for " + id + ".")).At(level); }
+	internal static (int Damage, int Cost) ActiveRank(string id, int level) { return (Find(id) as Definition<(int, int)> ?? throw new InvalidOperationException("No active rank definition for " + id + ".")).At(level); }
 	/// <summary>
 	/// A null id returns null instead of reaching TryGetValue, which would throw on a null key.
 	/// </summary>

@@ -232,7 +232,7 @@ internal static class SpellCombatDiagnostics
         // the whole trace off.
         Attacks.Add(attack, t);
         ChainFlightDiagnostics.Compare(attack, message => Write(t, message));
-        Write(t, $"selected Attack#{RuntimeHelpers.GetHashCode(attack)}, supports=[{string.Join(",", supports.Linked?.Select(s => $"{s.Gem.Name}:{s.Rank}") ?? Array.Empty<string>())}], " +
+        Write(t, $"selected Attack#{RuntimeHelpers.GetHashCode(attack)}, supports=[{string.Join(",", supports.Linked?.Select(s => $"{s.Support.Name}:{s.EffectiveRank}") ?? Array.Empty<string>())}], " +
             $"support CH={supports.Chains} PI={supports.Pierces} extra={supports.ExtraProjectiles}; {Stats()}");
     });
 

@@ -234,7 +234,7 @@ namespace ValheimWeaponGems
                     socketIndex < 0 || socketIndex >= records.Length) return;
                 // The five listed prefabs are the bow gems. They need a weapon PunctureAttack
                 // accepts, and a bow refuses every other Active gem.
-                if (actualKind == SocketGemKind.Active && ((gem.m_dropPrefab.name == "VWG_GemActivePuncture" || gem.m_dropPrefab.name == "VWG_GemActiveIceShot" || gem.m_dropPrefab.name == "VWG_GemActiveLightningArrow" || gem.m_dropPrefab.name == "VWG_GemActiveTornadoShot" || gem.m_dropPrefab.name == "VWG_GemActiveToxicRain") &&
+                if (actualKind == SocketGemKind.ActiveSkill && ((gem.m_dropPrefab.name == "VWG_GemActivePuncture" || gem.m_dropPrefab.name == "VWG_GemActiveIceShot" || gem.m_dropPrefab.name == "VWG_GemActiveLightningArrow" || gem.m_dropPrefab.name == "VWG_GemActiveTornadoShot" || gem.m_dropPrefab.name == "VWG_GemActiveToxicRain") &&
                     !PunctureAttack.SupportsWeapon(weapon) || WeaponFamilies.IsBow(weapon) && gem.m_dropPrefab.name != "VWG_GemActivePuncture" && gem.m_dropPrefab.name != "VWG_GemActiveIceShot" && gem.m_dropPrefab.name != "VWG_GemActiveLightningArrow" && gem.m_dropPrefab.name != "VWG_GemActiveTornadoShot" && gem.m_dropPrefab.name != "VWG_GemActiveToxicRain"))
                 { Say("Bow skills require a compatible bow; this bow supports bow Active Skill Gems only."); return; }
                 if (gem.m_dropPrefab.name == "VWG_GemActiveViperStrike" && !ViperStrikeAttack.SupportsWeapon(weapon))
@@ -254,7 +254,7 @@ namespace ValheimWeaponGems
                 if ((gem.m_dropPrefab.name == "VWG_GemActiveGroundSlam" || gem.m_dropPrefab.name == "VWG_GemActiveJumpSlam") &&
                     !MeleeGemWeapons.HeavyBlunt(weapon))
                 { Say("Slams require a compatible two-handed sledge or heavy blunt hammer."); return; }
-                if (actualKind == SocketGemKind.Active)
+                if (actualKind == SocketGemKind.ActiveSkill)
                 {
                     var specificWeapon = weapon.m_dropPrefab?.name;
                     // Weapons GroundSlamAttack marks as socket-capable accept only Cyclone and the
@@ -277,7 +277,7 @@ namespace ValheimWeaponGems
                     SocketGemKind kind; string definition;
                     if (!SocketGemKinds.TryRead(stored, out kind, out definition))
                     { Say("A stored socket gem could not be identified."); return; }
-                    if (actualKind == SocketGemKind.Active && kind == SocketGemKind.Active) { Say("Only one Active Skill Gem can be socketed in a weapon."); return; }
+                    if (actualKind == SocketGemKind.ActiveSkill && kind == SocketGemKind.ActiveSkill) { Say("Only one Active Skill Gem can be socketed in a weapon."); return; }
                     if (actualKind == SocketGemKind.Support && definition == gem.m_dropPrefab.name)
                     { Say("You cannot socket two copies of the same Support Gem in one weapon."); return; }
                 }
@@ -430,7 +430,7 @@ namespace ValheimWeaponGems
                 socket.gameObject.SetActive(present);
                 if (!present) continue;
                 socket.rectTransform.anchoredPosition = SocketPosition(index, count);
-                SocketColor intendedColour = colours == null ? SocketColor.Colourless : colours[index];
+                SocketColor intendedColour = colours == null ? SocketColor.White : colours[index];
                 // Ring sprites are built once per colour and cached, indexed by the colour's
                 // numeric value, so SocketColor values must stay within 0 to 3.
                 socket.sprite = SocketFrames[(int)intendedColour] ??=

@@ -85,8 +85,8 @@ internal static class WeaponSockets
     }
 
     /// <summary>
-    /// This returns null if any record fails to parse or more than one Basic gem is socketed.
-    /// Otherwise it returns the single Basic record, or null if there is none.
+    /// This returns null if any record fails to parse or more than one Active Skill gem is socketed.
+    /// Otherwise it returns the single Active Skill record, or null if there is none.
     /// </summary>
     internal static string ActiveGem(ItemDrop.ItemData item)
     {
@@ -98,7 +98,7 @@ internal static class WeaponSockets
             {
                 if (!SocketGemKinds.TryRead(record, out var kind))
                     return null;
-                if (kind == SocketGemKind.Basic)
+                if (kind == SocketGemKind.ActiveSkill)
                 {
                     if (gem != null)
                         return null;
