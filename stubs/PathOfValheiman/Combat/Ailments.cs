@@ -20,8 +20,8 @@ namespace PassiveTree
     }
 
     /// <summary>
-    /// The ailment payload a hit carries: 5 blocks of Kinds.Length floats. Block 0 increased chance, 1 increased magnitude,
-    /// 2 increased duration, 3 flat chance, 4 more magnitude.
+    /// The ailment payload a hit carries: 5 blocks of Kinds.Length floats. Block 0 increased magnitude, 1 more magnitude
+    /// (as product - 1), 2 increased duration, 3 flat chance, 4 damage-over-time multiplier (as factor - 1).
     /// </summary>
     public static class CrossAilments
     {
@@ -52,13 +52,13 @@ namespace PassiveTree
             Payloads.Remove(hit);
             int n = Kinds.Length;
             var values = new float[n * 5];
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < n && stats != null; i++)
             {
-                values[i] = CombatStats.AilmentInc(stats, scope, Kinds[i], AilmentPart.Chance);
-                values[n + i] = CombatStats.AilmentInc(stats, scope, Kinds[i], AilmentPart.Magnitude);
-                values[2 * n + i] = CombatStats.AilmentInc(stats, scope, Kinds[i], AilmentPart.Duration);
-                values[3 * n + i] = CombatStats.AilmentInc(stats, scope, Kinds[i], AilmentPart.Flat);
-                values[4 * n + i] = CombatStats.AilmentMore(stats, scope, Kinds[i]);
+                Subjects own = (scope ?? Subjects.Of()).And(Kinds[i]);
+                values[i] = stats.Get(Stat.DamagePct, own);
+                values[n + i] = stats.MulOf(Stat.DamagePct, own) - 1f;
+                values[2 * n + i] = stats.Get(Stat.DurationPct, own);
+                values[4 * n + i] = DotMultiplier.Of(stats, own.And(Subject.DamageOverTime)) - 1f;
             }
             Put(hit, values);
         }
@@ -66,7 +66,7 @@ namespace PassiveTree
         internal static float Read(HitData hit, int block, Subject kind)
         {
             int i = Array.IndexOf(Kinds, kind);
-            return i >= 0 && hit != null && Payloads.TryGetValue(hit, out float[] p) ? p[block * Kinds.Length + i] : block == 4 ? 1f : 0f;
+            return i >= 0 && hit != null && Payloads.TryGetValue(hit, out float[] p) ? p[block * Kinds.Length + i] : 0f;
         }
 
         internal static void Copy(HitData src, HitData dst)
@@ -77,9 +77,7 @@ namespace PassiveTree
         }
     }
 
-    internal enum AilmentPart { Chance, Magnitude, Duration, Flat }
-
-    public static class AilmentGauges
+        public static class AilmentGauges
     {
         public static readonly float[] LastChance = new float[CrossAilments.Kinds.Length];
         sealed class Gauge { public float Value, Until; }
@@ -157,10 +155,10 @@ namespace PassiveTree
                 finally { Ailments.Leave(previous); }
             }
 
-            /// <summary>Chance = (base + flat) × (1 + increased); e.g. base 0.15 and flat 0.45 give 0.6.</summary>
+            /// <summary>Chance = base + flat; e.g. base 0.1 and flat 0.5 give 0.6.</summary>
             static bool Rolls(HitData hit, Subject kind, float baseChance, float source)
             {
-                float chance = (baseChance + CrossAilments.ReadFlat(hit, kind)) * (1f + CrossAilments.Read(hit, 0, kind));
+                float chance = baseChance + CrossAilments.ReadFlat(hit, kind);
                 LastChance[Array.IndexOf(CrossAilments.Kinds, kind)] = chance;
                 return source > 0f && chance > 0f && UnityEngine.Random.value < chance;
             }
@@ -237,17 +235,15 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Bleeding deals 70% of its source per second for 5 s, poison 20% for 2 s; the hit's captured magnitude,
-        /// duration and more terms, the player's damage-over-time multiplier and ailment speed then apply.
+        /// Bleeding deals 70% of its source per second for 5 s, poison 20% for 2 s; the hit's captured increases and
+        /// multipliers of magnitude, duration and damage over time, then the player's ailment speed apply.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Prepare(Subject kind, Character target, Player from, float source, HitData hit, ref float dps, ref float seconds)
         {
             bool bleed = kind == Subject.Bleeding;
-            dps = source * (bleed ? 0.7f : 0.2f) * (1f + CrossAilments.Read(hit, 1, kind)) * CrossAilments.Read(hit, 4, kind);
+            dps = source * (bleed ? 0.7f : 0.2f) * (1f + CrossAilments.Read(hit, 0, kind)) * (1f + CrossAilments.Read(hit, 1, kind)) * (1f + CrossAilments.Read(hit, 4, kind));
             seconds = EffectDuration.Factor(from, (bleed ? 5f : 2f) * (1f + CrossAilments.Read(hit, 2, kind)));
-            StatSet stats = CombatStats.StatsOf(from);
-            if (stats != null) dps *= DotMultiplier.Of(stats, Subjects.Of(new[] { kind, Subject.DamageOverTime }));
             Faster(Rate(from, kind), ref dps, ref seconds);
         }
 

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
+using UnityEngine;
 
 namespace PassiveTree
 {
@@ -68,12 +69,9 @@ namespace PassiveTree
         internal static void Build(Character attacker, Character target, ref HitData hit, StatSet stats, Subjects scope)
             => Effects.BuildBlow(attacker, target, ref hit, stats, scope);
 
-        internal static float CritChance(StatSet stats, Subjects scope) => stats.Get(Stat.CritChance, scope);
+        internal static float CritChance(StatSet stats, Subjects scope) => Mathf.Clamp01(Tunables.Of("crit.base-chance") + stats.Get(Stat.CritChance, scope));
         internal static float CritMultiplier(StatSet stats, Subjects scope) => 1.5f + stats.Get(Stat.CritMulti, scope);
 
-        internal static float AilmentInc(StatSet stats, Subjects scope, Subject kind, AilmentPart part) => 0f;
-        internal static float AilmentMore(StatSet stats, Subjects scope, Subject kind) => 1f;
-
-        internal static float ConversionShare(StatSet stats, Subjects scope, Subject from, Subject to) => Get(stats, Stat.Conversion, from, to);
+        internal static float ConversionShare(StatSet stats, Subjects scope, Subject from, Subject to) => stats.Get(Stat.Conversion, scope.And(from).And(to));
     }
 }

@@ -48,7 +48,7 @@ namespace PassiveTree
             Humanoid owner = CombatStats.OwnerOf(attack);
             ItemDrop.ItemData weapon = CombatStats.WeaponOf(attack);
             var hit = new HitData { m_point = point, m_dir = dir, m_ranged = attack.m_attackType == Attack.AttackType.Projectile };
-            if (weapon != null) { hit.m_damage = weapon.GetDamage(); hit.m_skill = weapon.m_shared.m_skillType; }
+            if (weapon != null) hit.m_damage = weapon.GetDamage();
             hit.SetAttacker(owner);
             attack.ModifyDamage(hit, mult);
             Outgoing(owner, target, hit, weapon, tag);
@@ -138,7 +138,7 @@ namespace PassiveTree
             if (!b.Rolled)
             {
                 b.Rolled = true;
-                b.Crit = Random.value < CombatStats.Chance(stats, scope);
+                b.Crit = Random.value < CombatStats.CritChance(stats, scope);
                 b.Multiplier = CombatStats.CritMultiplier(stats, scope);
             }
             if (b.Crit) hit.m_damage.Modify(b.Multiplier);

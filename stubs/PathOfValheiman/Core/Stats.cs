@@ -122,7 +122,8 @@ namespace PassiveTree
             ["area"] = new[] { new Mod(Stat.AreaPct, 0.2f, false) },
             ["volley"] = new[] { new Mod(Stat.ProjectileCount, 1f, false) { Overs = new[] { Subject.Projectile } } },
             ["endurance"] = new[] { new Mod(Stat.StaminaCostPct, -0.15f, false) },
-            ["brute"] = new[] { new Mod(Stat.DamagePct, 0.25f, false) { Overs = new[] { Subject.Melee } } }
+            ["brute"] = new[] { new Mod(Stat.DamagePct, 0.25f, false) { Overs = new[] { Subject.Melee } } },
+            ["blast"] = new[] { new Mod(Stat.BlastPct, 0.3f, false) { Overs = new[] { Subject.Melee } } }
         };
     }
 

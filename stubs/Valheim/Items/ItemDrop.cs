@@ -52,6 +52,7 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
+    [System.Serializable]
     public class ItemData
     {
         public enum ItemType
@@ -62,6 +63,7 @@ public class ItemDrop : MonoBehaviour
 
         public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe, FishingRod, Crossbow, Knives, Staves, Greatsword, MagicItem, DualAxes }
 
+        [System.Serializable]
         public class SharedData
         {
             public string m_name = "";

@@ -51,6 +51,7 @@ public class Piece : MonoBehaviour
 {
     public string m_name = "";
 
+    [System.Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;

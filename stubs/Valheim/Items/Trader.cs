@@ -18,6 +18,7 @@ public interface Hoverable
 
 public class Trader : MonoBehaviour, Interactable, Hoverable
 {
+    [System.Serializable]
     public class TradeItem
     {
         public ItemDrop m_prefab;
@@ -33,6 +34,7 @@ public class Trader : MonoBehaviour, Interactable, Hoverable
         public EffectList m_buyPlayerEffects = new EffectList();
     }
 
+    [System.Serializable]
     public class TraderUseItem
     {
         public ItemDrop m_prefab;
