@@ -85,6 +85,14 @@ public static partial class HostWorld
         }
     }
 
+    // Each area of the game's content adds its prefabs in its own file.
+    static partial void AddPrefabsSockets();
+    static partial void AddPrefabsVendor();
+    static partial void AddPrefabsStaves();
+    static partial void AddPrefabsMelee();
+    static partial void AddPrefabsSlams();
+    static partial void AddPrefabsBows();
+
     private static GameObject Prefab(string name, params Type[] components)
     {
         var go = new GameObject(name, components);
@@ -277,6 +285,16 @@ public static partial class HostWorld
             AddRecipe(drop, "forge", ("FineWood", 10), ("Iron", 4));
         }
 
+        GameObject haldor = Prefab("Haldor", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Trader));
+        haldor.layer = LayerMask.NameToLayer("character");
+
+        AddPrefabsSockets();
+        AddPrefabsVendor();
+        AddPrefabsStaves();
+        AddPrefabsMelee();
+        AddPrefabsSlams();
+        AddPrefabsBows();
+
         GameObject player = Prefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncAnimation), typeof(VisEquipment));
         player.layer = LayerMask.NameToLayer("character");
         player.AddComponent<Player>();
@@ -284,8 +302,5 @@ public static partial class HostWorld
         greyling.layer = LayerMask.NameToLayer("character");
         greyling.AddComponent<Character>().m_health = 400f;
         greyling.AddComponent<BaseAI>();
-
-        GameObject haldor = Prefab("Haldor", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Trader));
-        haldor.layer = LayerMask.NameToLayer("character");
     }
 }

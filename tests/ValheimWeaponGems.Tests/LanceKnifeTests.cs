@@ -1,0 +1,41 @@
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace ValheimWeaponGems.Tests;
+
+[Collection("world")]
+public class LanceKnifeTests
+{
+    [Fact]
+    public void LightningLanceHitsAHostileWithItsAddedLightning()
+    {
+        TestWorld.Ensure();
+        ItemDrop.ItemData spear = Kit.Equip("SpearFlint", Kit.Gem("VWG_GemActiveLightningLance", 1));
+        using var hits = new HitLog();
+        Kit.Press("Attack", 1.5f);
+        foreach (var h in hits.All) System.Console.Error.WriteLine($"HIT {h.Target.name} {HostWorld.Hostiles.IndexOf(h.Target)} p={h.Hit.m_damage.m_pierce} l={h.Hit.m_damage.m_lightning} s={h.Hit.m_damage.m_slash} t={h.Hit.GetTotalDamage()} d={h.Hit.m_damage.m_damage} {System.Environment.StackTrace.Length}");
+        var hit = Assert.Single(hits.On(HostWorld.Hostiles[1]));
+        SpearLanceAttack.Rank rank = SpearLanceAttack.Stats("VWG_GemActiveLightningLance", 1);
+        // The added lightning joins the spear's damage before the rank's effectiveness scales both.
+        Assert.Equal(rank.Added * rank.Effectiveness, hit.m_damage.m_lightning, 0.01f);
+        Assert.Equal(30f * rank.Effectiveness, hit.m_damage.m_pierce, 0.01f);
+        Assert.Contains(spear, HostWorld.LocalPlayer.GetInventory().GetAllItems());
+    }
+
+    [Fact]
+    public void EtherealKnivesLeaveInAFanWhileThePlayerStays()
+    {
+        TestWorld.Ensure();
+        Kit.Equip("KnifeFlint", Kit.Gem("VWG_GemActiveEtherealKnives", 1));
+        HostWorld.Button("Attack", true);
+        HostWorld.Run(0.4f);
+        HostWorld.Button("Attack", false);
+        float[] angles = Object.FindObjectsOfType<Projectile>().Where(p => p.name.StartsWith("VWG_EtherealKnifeProjectile"))
+            .Select(p => Vector3.SignedAngle(Vector3.forward, p.transform.forward, Vector3.up)).OrderBy(a => a).ToArray();
+        Assert.Equal(new[] { -30f, -15f, 0f, 15f, 30f }, angles.Select(a => Mathf.Round(a)));
+        HostWorld.Run(0.6f);
+        Assert.Equal(Vector3.zero, HostWorld.LocalPlayer.transform.position);
+    }
+}
