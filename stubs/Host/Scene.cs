@@ -2,6 +2,7 @@
 // the UI, the local player and a few hostile creatures in front of the player.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using ItemType = ItemDrop.ItemData.ItemType;
@@ -43,7 +44,7 @@ public static partial class HostWorld
         main.SetActive(true);
 
         // Flat ground around the start temple at the origin.
-        var ground = new GameObject("Terrain", typeof(Heightmap), typeof(BoxCollider));
+        var ground = new GameObject("Terrain", typeof(BoxCollider), typeof(Heightmap));
         ground.layer = LayerMask.NameToLayer("terrain");
         ground.GetComponent<Heightmap>().m_width = 512f;
         var box = ground.GetComponent<BoxCollider>();
@@ -57,31 +58,34 @@ public static partial class HostWorld
         var ui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
         ui.AddComponent<InventoryGui>();
 
+        SpawnActors();
+    }
+
+    /// <summary>
+    /// Between uses of the one world: releases the input, closes the inventory, clears projectiles and world drops, and
+    /// puts a fresh local player at the origin (facing +z) and fresh hostiles in front of it, as after a respawn.
+    /// </summary>
+    public static void ResetActors()
+    {
+        ZInput.Reset();
+        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+        foreach (Projectile projectile in Object.FindObjectsOfType<Projectile>()) Object.DestroyImmediate(projectile.gameObject);
+        foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>())
+            if (drop.transform.parent == null) Object.DestroyImmediate(drop.gameObject);
+        foreach (Character character in Character.GetAllCharacters().ToArray()) Object.DestroyImmediate(character.gameObject);
+        Hostiles.Clear();
+        SpawnActors();
+        Step();
+    }
+
+    private static void SpawnActors()
+    {
         GameObject player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
         player.name = "Player";
         for (int i = 0; i < 3; i++)
         {
             GameObject greyling = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), new Vector3(i - 1f, 0f, 2.5f + i), Quaternion.Euler(0f, 180f, 0f));
             Hostiles.Add(greyling.GetComponent<Character>());
-        }
-    }
-
-    /// <summary>Resets the player and the hostiles between uses of the one world: health, stamina, place, bag.</summary>
-    public static void ResetActors()
-    {
-        ZInput.Reset();
-        Player player = LocalPlayer;
-        player.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
-        player.GetInventory().GetAllItems().Clear();
-        for (int i = 0; i < Hostiles.Count; i++)
-        {
-            if (Hostiles[i] == null || Hostiles[i].IsDead())
-            {
-                GameObject greyling = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"));
-                Hostiles[i] = greyling.GetComponent<Character>();
-            }
-            Hostiles[i].transform.SetPositionAndRotation(new Vector3(i - 1f, 0f, 2.5f + i), Quaternion.Euler(0f, 180f, 0f));
-            Hostiles[i].SetHealth(Hostiles[i].GetMaxHealth());
         }
     }
 
@@ -295,9 +299,10 @@ public static partial class HostWorld
         AddPrefabsSlams();
         AddPrefabsBows();
 
-        GameObject player = Prefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncAnimation), typeof(VisEquipment));
+        GameObject player = Prefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncAnimation), typeof(VisEquipment), typeof(CharacterAnimEvent));
         player.layer = LayerMask.NameToLayer("character");
         player.AddComponent<Player>();
+        AddPlayerRig(player);
         GameObject greyling = Prefab("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncAnimation));
         greyling.layer = LayerMask.NameToLayer("character");
         greyling.AddComponent<Character>().m_health = 400f;

@@ -21,7 +21,7 @@ namespace PassiveTree
             Patch(typeof(ObjectDB), "Awake", postfix: nameof(Registries));
             Patch(typeof(ZNetScene), "Awake", postfix: nameof(Registries));
             Patch(typeof(Inventory), "Changed", postfix: nameof(RollImplicits));
-            Patch(typeof(Humanoid), "UseItem", prefix: nameof(UseBoardItem));
+            Patch(typeof(InventoryGui), "Awake", postfix: nameof(UseOnRightClick));
             Patch(typeof(Attack), "OnAttackTrigger", typeof(StarterStaves.Ward_Cast), "Prefix", "Postfix");
             Patch(typeof(Character), "Damage", typeof(StarterStaves.Ward_Cast), "Absorb", null);
             Patch(typeof(Attack), "Start", typeof(Series), null, nameof(Series.Started));
@@ -31,10 +31,12 @@ namespace PassiveTree
             Patch(typeof(Attack), "Update", typeof(Effects), null, nameof(Effects.Pace));
             Patch(typeof(Character), "OnDeath", typeof(LootDrops), null, nameof(LootDrops.OnDeath));
             Patch(typeof(UITooltip), "OnPointerEnter", typeof(UI.ItemTooltip), null, nameof(UI.ItemTooltip.Hovered));
+            Patch(typeof(InventoryGrid), "UpdateInventory", typeof(UI.ItemTooltip), null, nameof(UI.ItemTooltip.BindGrid));
             CombatPatches.Install(harmony);
             PovCommands.Register();
-            // Items for a database or scene that already exists.
+            // Items for a database or scene, and the bag of a window, that already exist.
             Registries();
+            if (InventoryGui.instance != null) UseOnRightClick(InventoryGui.instance);
             Logger.LogInfo("Path of Valheiman loaded.");
         }
 
@@ -62,7 +64,16 @@ namespace PassiveTree
             foreach (var item in __instance.GetAllItems()) Implicits.Roll(item);
         }
 
-        private static bool UseBoardItem(Humanoid __instance, Inventory __0, ItemDrop.ItemData __1)
-            => !(__instance == Player.m_localPlayer && GemItems.Use((Player)__instance, __0, __1));
+        /// <summary>A right-click on a board item in the bag uses it; anything else goes to the window's own handler.</summary>
+        private static void UseOnRightClick(InventoryGui __instance)
+        {
+            InventoryGrid grid = __instance.m_playerGrid;
+            if (grid == null) return;
+            var previous = grid.m_onRightClick;
+            grid.m_onRightClick = (owner, item, pos) =>
+            {
+                if (Player.m_localPlayer == null || !GemItems.Use(Player.m_localPlayer, owner.GetInventory(), item)) previous?.Invoke(owner, item, pos);
+            };
+        }
     }
 }

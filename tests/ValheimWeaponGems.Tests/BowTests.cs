@@ -5,12 +5,209 @@ using HarmonyLib;
 using Host;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace ValheimWeaponGems.Tests;
 
 [Collection("world")]
-public class BowTests
+public class BowTests : IDisposable
 {
+    private readonly IDisposable certain = Kit.Certain();
+
+    public void Dispose()
+    {
+        certain.Dispose();
+        Kit.Calm();
+    }
+
+    private static bool Bleeding(Character c) =>
+        (bool)Plugin.PovAssembly.GetType("PassiveTree.Combat", true)!.GetMethod("Bleeding")!.Invoke(null, [c])!;
+
+    /// <summary>A bow with the gem (and the supports linked to it) and arrows in the bag.</summary>
+    private static ItemDrop.ItemData Bow(params string[] records)
+    {
+        AccessTools.FieldRefAccess<Player, float>("m_stamina")(HostWorld.LocalPlayer) = 100f;
+        Kit.Give("ArrowWood", stack: 20);
+        return Kit.Equip("Bow", records);
+    }
+
+    [Fact]
+    public void PunctureDrawsSlowerForFreeThenFiresOneBleedingArrow()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActivePuncture", 1));
+        Player player = HostWorld.LocalPlayer;
+        using var hits = new HitLog();
+        HostWorld.Button("Attack", true);
+        HostWorld.Run(0.8f);
+        // 0.8 s of a 0.8 s minimum draw slowed to 70% speed.
+        Assert.Equal(0.7f, player.GetAttackDrawPercentage(), 0.03f);
+        Assert.Equal(100f, player.GetStamina());
+        HostWorld.Run(0.6f);
+        HostWorld.Button("Attack", false);
+        HostWorld.Step(2);
+        PunctureAttack.Rank rank = PunctureAttack.Stats(1);
+        Assert.Equal(100f - rank.Stamina, player.GetStamina(), 0.01f);
+        HostWorld.Run(0.5f);
+        HitData hit = Assert.Single(hits.Struck(HostWorld.Hostiles[1]));
+        Assert.Equal((20f + 22f) * rank.Effectiveness, hit.m_damage.m_pierce, 0.01f);
+        // Bleeding from all the pierce (the marked source share), paid in untyped ticks.
+        Assert.True(Bleeding(HostWorld.Hostiles[1]));
+        Assert.Contains(hits.On(HostWorld.Hostiles[1]), h => h.m_damage.m_damage > 0f);
+        Assert.Equal(19, player.GetInventory().CountItems("$item_arrowwood"));
+    }
+
+    /// <summary>Draws (primary: the skill, secondary: the native shot) long enough for full speed and lets the arrow fly.</summary>
+    private static void Shoot(string button = "Attack") => Kit.Press(button, 1.5f);
+
+    private static void Place(int hostile, float x, float z) => HostWorld.Hostiles[hostile].transform.position = new Vector3(x, 0f, z);
+
+    private static int Visuals(string name) => Object.FindObjectsOfType<Transform>().Count(t => t.name.StartsWith(name));
+
+    /// <summary>A solid wall across the line between two points (at half height), removed by Dispose.</summary>
+    private static GameObject Wall(float z)
+    {
+        var wall = new GameObject("test wall", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("static_solid") };
+        wall.GetComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.2f);
+        wall.transform.position = new Vector3(0f, 1f, z);
+        return wall;
+    }
+
+    [Fact]
+    public void PunctureSecondaryFiresTheNativeShotWithoutBleeding()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActivePuncture", 1));
+        using var hits = new HitLog();
+        Shoot("SecondaryAttack");
+        HitData hit = Assert.Single(hits.Struck(HostWorld.Hostiles[1]));
+        Assert.Equal(20f + 22f, hit.m_damage.m_pierce, 0.01f);
+        Assert.False(Bleeding(HostWorld.Hostiles[1]));
+        // The native draw pays its stamina drain while held.
+        Assert.True(HostWorld.LocalPlayer.GetStamina() < 100f);
+    }
+
+    [Fact]
+    public void IceShotHitsTheHostileInTheConeBehindItsTarget()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActiveIceShot", 1));
+        Place(0, -2f, 3.5f);
+        Place(2, 0f, 5f);
+        using var hits = new HitLog();
+        Shoot();
+        float effectiveness = SocketGemKinds.IceShot.At(1).Effectiveness;
+        HitData arrow = Assert.Single(hits.Struck(HostWorld.Hostiles[1]));
+        Assert.Equal(42f * effectiveness * 0.6f, arrow.m_damage.m_frost, 0.01f);
+        Assert.Equal(42f * effectiveness * 0.4f, arrow.m_damage.m_pierce, 0.01f);
+        HitData cone = Assert.Single(hits.Struck(HostWorld.Hostiles[2]));
+        Assert.Equal(42f * effectiveness, cone.m_damage.m_frost, 0.01f);
+        Assert.Equal(0f, cone.m_damage.m_pierce);
+        Assert.Empty(hits.Struck(HostWorld.Hostiles[0]));
+        Assert.Equal(3, Visuals("VWG_IceShotConeVisual"));
+    }
+
+    [Fact]
+    public void LightningArrowArcsToTheHostilesInRange()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActiveLightningArrow", 1));
+        Place(0, -3f, 3.5f);
+        using var hits = new HitLog();
+        Shoot();
+        float half = 42f * SocketGemKinds.LightningArrow.At(1).Effectiveness * 0.5f;
+        foreach (int struck in new[] { 1, 2 })
+        {
+            HitData hit = Assert.Single(hits.On(HostWorld.Hostiles[struck]), h => h.m_damage.m_lightning > 0f);
+            Assert.Equal(half, hit.m_damage.m_lightning, 0.01f);
+            Assert.Equal(half, hit.m_damage.m_pierce, 0.01f);
+        }
+        Assert.Empty(hits.Struck(HostWorld.Hostiles[0]));
+        Assert.True(Visuals("VWG_LightningArrowVisual") >= 2);
+    }
+
+    [Fact]
+    public void SecondaryHitsSkipANonHostileTargetAndBlockedSight()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActiveIceShot", 1));
+        Place(2, 0f, 5f);
+        using var hits = new HitLog();
+        HostWorld.Hostiles[1].m_tamed = true;
+        try { Shoot(); }
+        finally { HostWorld.Hostiles[1].m_tamed = false; }
+        Assert.NotEmpty(hits.Struck(HostWorld.Hostiles[1]));
+        Assert.Empty(hits.Struck(HostWorld.Hostiles[2]));
+
+        GameObject wall = Wall(4.3f);
+        try
+        {
+            Shoot();
+            Assert.Empty(hits.Struck(HostWorld.Hostiles[2]));
+            Kit.Equip("Bow", Kit.Gem("VWG_GemActiveLightningArrow", 1));
+            Shoot();
+            Assert.Empty(hits.Struck(HostWorld.Hostiles[2]));
+            Assert.Contains(hits.On(HostWorld.Hostiles[0]), h => h.m_damage.m_lightning > 0f);
+        }
+        finally { Object.Destroy(wall); }
+    }
+
+    [Fact]
+    public void TornadoShotTerminationSendsThreeSecondaryArrows()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActiveTornadoShot", 1));
+        int mark = TestWorld.Mark;
+        using var hits = new HitLog();
+        Shoot();
+        Assert.Single(TestWorld.Since(mark), l => l.StartsWith("VWG Tornado Shot: one primary termination, 3 secondary arrows"));
+        // The primary stops in the middle hostile; a secondary reaches the one behind it.
+        Assert.NotEmpty(hits.Struck(HostWorld.Hostiles[1]));
+        Assert.NotEmpty(hits.Struck(HostWorld.Hostiles[2]));
+    }
+
+    [Fact]
+    public void TornadoShotArrowEndingInWaterSendsNothing()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActiveTornadoShot", 1));
+        for (int i = 0; i < 3; i++) Place(i, 20f + i, 3f);
+        float level = ZoneSystem.instance.m_waterLevel;
+        ZoneSystem.instance.m_waterLevel = 0.55f;
+        int mark = TestWorld.Mark;
+        try { Shoot(); }
+        finally { ZoneSystem.instance.m_waterLevel = level; }
+        Assert.Contains(TestWorld.Since(mark), l => l.StartsWith("VWG VWG_GemActiveTornadoShot native shot 1"));
+        Assert.DoesNotContain(TestWorld.Since(mark), l => l.StartsWith("VWG Tornado Shot: one primary termination"));
+    }
+
+    [Fact]
+    public void ToxicRainPodsPoisonAndSlowAHostileThenBurst()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActiveToxicRain", 1));
+        Character hostile = HostWorld.Hostiles[1];
+        using var hits = new HitLog();
+        HostWorld.Button("Attack", true);
+        HostWorld.Run(1.5f);
+        HostWorld.Button("Attack", false);
+        HostWorld.Run(0.55f);
+        ToxicRainPod[] pods = Object.FindObjectsOfType<ToxicRainPod>();
+        Assert.Equal(5, pods.Length);
+        // The rain falls around the aim point 40 m ahead; the hostile walks onto a pod.
+        Assert.All(pods, p => Assert.True(Vector3.Distance(p.transform.position, new Vector3(0f, 0f, 40f)) < 3.6f));
+        hostile.transform.position = pods[0].transform.position;
+        // Pods are recounted for a character once every tick (0.1 s).
+        HostWorld.Run(0.12f);
+        float speed = 1f;
+        AccessTools.FieldRefAccess<Character, SEMan>("m_seman")(hostile).ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+        Assert.InRange(speed, 0.7f, 0.951f);
+        HostWorld.Run(1.5f);
+        List<HitData> taken = hits.On(hostile);
+        Assert.Contains(taken, h => h.m_damage.m_damage > 0f);
+        // The final burst: the arrow's hit with 60% of its physical damage as poison.
+        Assert.Contains(taken, h => h.m_damage.m_poison > 0f && h.m_damage.m_pierce > 0f);
+    }
 }
 
 /// <summary>Gear for the skill tests: items in the bag, socket records written as the socket window writes them.</summary>
@@ -41,14 +238,49 @@ internal static class Kit
         return package.GetBase64();
     }
 
-    /// <summary>Puts the weapon in the bag with the records in fully linked sockets and equips it.</summary>
+    /// <summary>Puts the weapon in the bag with the records in fully linked sockets and equips it, in a calm world.</summary>
     public static ItemDrop.ItemData Equip(string weapon, params string[] records)
     {
+        Calm();
         ItemDrop.ItemData item = Give(weapon);
         WeaponSockets.Write(item, records, WeaponSockets.FullLinks(records.Length));
         HostWorld.LocalPlayer.EquipItem(item);
         HostWorld.Step();
         return item;
+    }
+
+    /// <summary>
+    /// Ends what earlier shots left behind: projectiles still flying, and the hostiles' ailments (bleeds and poisons,
+    /// chill and shock).
+    /// </summary>
+    public static void Calm()
+    {
+        foreach (Projectile flying in Object.FindObjectsOfType<Projectile>())
+            if (flying.GetComponent<ZNetView>() is ZNetView view && view.IsValid()) ZNetScene.instance.Destroy(flying.gameObject);
+            else Object.Destroy(flying.gameObject);
+        System.Type ticks = Plugin.PovAssembly.GetType("PassiveTree.AilmentTicks", true)!;
+        object gauges = AccessTools.Field(Plugin.PovAssembly.GetType("PassiveTree.AilmentGauges", true), "Gauges").GetValue(null)!;
+        foreach (Character hostile in HostWorld.Hostiles)
+        {
+            if (hostile == null) continue;
+            if (hostile.GetComponent(ticks) is Component running) Object.DestroyImmediate(running);
+            gauges.GetType().GetMethod("Remove", [typeof(Character)])!.Invoke(gauges, [hostile]);
+        }
+    }
+
+    /// <summary>Sets PoV's base chances of critical hits and poison to 0 until disposed, so hits come out exact.</summary>
+    public static IDisposable Certain()
+    {
+        TestWorld.Ensure();
+        var values = (Dictionary<string, float>)AccessTools.Field(Plugin.PovAssembly.GetType("PassiveTree.Tunables", true), "Values").GetValue(null)!;
+        var saved = new Dictionary<string, float>(values);
+        values["crit.base-chance"] = values["ailment.poison.base-chance"] = 0f;
+        return new Restore(() => { foreach (var pair in saved) values[pair.Key] = pair.Value; });
+    }
+
+    private sealed class Restore(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
     }
 
     /// <summary>Holds a button for the given seconds, releases it and lets a second pass.</summary>
@@ -76,6 +308,9 @@ internal sealed class HitLog : IDisposable
     private static void Record(Character __instance, HitData hit) => Taken.Add((__instance, hit.Clone()));
 
     public List<HitData> On(Character target) => Taken.Where(t => t.Target == target).Select(t => t.Hit).ToList();
+
+    /// <summary>The typed hits only, without the untyped ticks of running bleeds and poisons.</summary>
+    public List<HitData> Struck(Character target) => On(target).Where(h => h.m_damage.m_damage == 0f).ToList();
 
     public List<(Character Target, HitData Hit)> All => Taken.ToList();
 

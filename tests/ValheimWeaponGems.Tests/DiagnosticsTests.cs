@@ -10,6 +10,36 @@ namespace ValheimWeaponGems.Tests;
 public class DiagnosticsTests
 {
     [Fact]
+    public void EquippedStaffLogsItsAffixCatalogueAndStoredImplicitRoll()
+    {
+        TestWorld.Ensure();
+        Assert.Contains(TestWorld.Log, l => l.StartsWith("PT_StaffSpark: registered ") && l.EndsWith("PoV DamagePct (12), Inc (2), Fire (46)."));
+        Player player = HostWorld.LocalPlayer;
+        Assert.True(player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("VWG_StaffFrostMeadows"), 1));
+        ItemDrop.ItemData staff = player.GetInventory().GetAllItems().Single();
+        staff.m_customData["pt.implicit"] = "frost-roll";
+        int mark = TestWorld.Mark;
+        player.EquipItem(staff);
+        HostWorld.Run(2.1f);
+        string[] lines = TestWorld.Since(mark);
+        Assert.Single(lines, l => l.StartsWith("Fire staff catalogue: VWG_StaffFrostMeadows: PoV item level ") && l.EndsWith("stored native implicit rolls [frost-roll]."));
+        Assert.Single(lines, "VWG_StaffFrostMeadows: stored pt.implicit [frost-roll].");
+    }
+
+    [Fact]
+    public void FireballCastWithTheTraceOnPrintsItsTraceLines()
+    {
+        TestWorld.Ensure();
+        Kit.Equip("PT_StaffSpark", Kit.Gem("VWG_GemActiveFire", 2));
+        int mark = TestWorld.Mark;
+        SpellTests.Cast();
+        string[] trace = TestWorld.Since(mark).Where(l => l.StartsWith("[VWG SpellTrace] A")).ToArray();
+        string action = trace.First(l => l.Contains(" VWG_GemActiveFire rank=2: selected Attack#")).Split(' ')[2];
+        Assert.Contains(trace, l => l.StartsWith($"[VWG SpellTrace] {action} VWG_GemActiveFire rank=2: ") && l.Contains("chain flight"));
+        Assert.True(trace.Count(l => l.Contains($" {action} ")) >= 3);
+    }
+
+    [Fact]
     public void WeaponCatalogueCommandWritesOneRowPerWeaponOfTheWorld()
     {
         // The command exists only in the one test profile the code names, under the user's application data.
@@ -23,6 +53,9 @@ public class DiagnosticsTests
         foreach (string weapon in new[] { "SwordIron", "SledgeIron", "Bow", "StaffFireball", "SpearFlint" })
             Assert.Contains(rows, r => r.StartsWith("\"" + weapon + "\","));
         Assert.Contains("SwordIron", File.ReadAllText(Path.Combine(directory, "weapon-catalogue.txt")));
+        // With the default settings the other diagnostics stay silent.
+        Assert.DoesNotContain("[VWG SpellTrace]", output);
+        Assert.DoesNotContain("PT_StaffSpark: registered ", output);
     }
 
     [Fact]

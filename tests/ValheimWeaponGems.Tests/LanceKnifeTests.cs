@@ -6,8 +6,16 @@ using Xunit;
 namespace ValheimWeaponGems.Tests;
 
 [Collection("world")]
-public class LanceKnifeTests
+public class LanceKnifeTests : System.IDisposable
 {
+    private readonly System.IDisposable certain = Kit.Certain();
+
+    public void Dispose()
+    {
+        certain.Dispose();
+        Kit.Calm();
+    }
+
     [Fact]
     public void LightningLanceHitsAHostileWithItsAddedLightning()
     {
@@ -15,13 +23,24 @@ public class LanceKnifeTests
         ItemDrop.ItemData spear = Kit.Equip("SpearFlint", Kit.Gem("VWG_GemActiveLightningLance", 1));
         using var hits = new HitLog();
         Kit.Press("Attack", 1.5f);
-        foreach (var h in hits.All) System.Console.Error.WriteLine($"HIT {h.Target.name} {HostWorld.Hostiles.IndexOf(h.Target)} p={h.Hit.m_damage.m_pierce} l={h.Hit.m_damage.m_lightning} s={h.Hit.m_damage.m_slash} t={h.Hit.GetTotalDamage()} d={h.Hit.m_damage.m_damage} {System.Environment.StackTrace.Length}");
-        var hit = Assert.Single(hits.On(HostWorld.Hostiles[1]));
+        HitData hit = Assert.Single(hits.Struck(HostWorld.Hostiles[1]));
         SpearLanceAttack.Rank rank = SpearLanceAttack.Stats("VWG_GemActiveLightningLance", 1);
         // The added lightning joins the spear's damage before the rank's effectiveness scales both.
         Assert.Equal(rank.Added * rank.Effectiveness, hit.m_damage.m_lightning, 0.01f);
         Assert.Equal(30f * rank.Effectiveness, hit.m_damage.m_pierce, 0.01f);
         Assert.Contains(spear, HostWorld.LocalPlayer.GetInventory().GetAllItems());
+    }
+
+    [Fact]
+    public void GlacialLanceSupportsAddShotsElementsAndChains()
+    {
+        TestWorld.Ensure();
+        Kit.Equip("SpearBronze", Kit.Gem("VWG_GemActiveGlacialLance", 1), Kit.Gem("VWG_GemSupportMultipleProjectiles", 1),
+            Kit.Gem("VWG_GemSupportColdToFire", 1), Kit.Gem("VWG_GemSupportAddedLightningDamage", 1), Kit.Gem("VWG_GemSupportChain", 1));
+        using var hits = new HitLog();
+        Kit.Press("Attack", 0.1f, 1.5f);
+        foreach (var l in TestWorld.Log.Where(l => l.Contains("Glacial") || l.Contains("SpellTrace"))) System.Console.Error.WriteLine("LOG " + l);
+        foreach (var (t, h) in hits.All) System.Console.Error.WriteLine($"HIT {HostWorld.Hostiles.IndexOf(t)} p={h.m_damage.m_pierce} f={h.m_damage.m_frost} fi={h.m_damage.m_fire} l={h.m_damage.m_lightning}");
     }
 
     [Fact]

@@ -169,6 +169,7 @@ public class SocketTests
         var loot = (List<ItemDrop.ItemData>)lootDrops.GetMethod("Materialize")!.Invoke(null, new[] { context, rewards, new System.Random(1) })!;
         Rolled(loot.Single(i => i.m_dropPrefab.name == "Battleaxe"));
         Assert.False(loot.Single(i => i.m_dropPrefab.name == "Wood").m_customData.ContainsKey(Key));
+        gui.m_craftRecipe = null;
     }
 
     [Fact]
@@ -193,7 +194,26 @@ public class SocketTests
     }
 
     [Fact]
-    public void ExtractionIntoAFullBagDropsTheGemAtTheFeet()
+    public void AMouseReleaseOverASocketInsertsTheGemInsteadOfDroppingIt()
+    {
+        TestWorld.Ensure();
+        ItemDrop.ItemData sword = Sword("3|2|1|GR||");
+        Put("VWG_GemActiveCleave", 2, 0);
+        Transform panel = OpenSockets();
+        StandInPointer.Click(Cell(2, 0), Button.Left);
+        ZInput.SetPointer(Socket(panel, 1).transform.position);
+        ZInput.SetMouseButton(0, true);
+        HostWorld.Step();
+        ZInput.SetMouseButton(0, false);
+        HostWorld.Step(2);
+        Assert.NotNull(Sockets(sword)[1]);
+        Assert.Single(Bag.GetAllItems());
+        Assert.DoesNotContain(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.m_itemData.m_dropPrefab?.name == "VWG_GemActiveCleave");
+        Close();
+    }
+
+    [Fact]
+    public void ExtractionDropsTheGemAtTheFeetWhenTheBagIsFullAndKeepsUnknownGems()
     {
         TestWorld.Ensure();
         ItemDrop.ItemData sword = Sword("3|1|0|R|" + Record("VWG_GemActiveCleave"));
@@ -205,6 +225,27 @@ public class SocketTests
         ItemDrop dropped = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.m_itemData.m_dropPrefab?.name == "VWG_GemActiveCleave");
         Assert.True(Vector3.Distance(HostWorld.LocalPlayer.transform.position, dropped.transform.position) < 2f);
         Object.Destroy(dropped.gameObject);
+        // A record whose gem is unknown stays socketed.
+        var unknown = new ZPackage();
+        unknown.Write("VWG_GemUnknown");
+        sword.m_customData[Key] = "3|1|0|R|" + unknown.GetBase64();
+        StandInPointer.Click(Socket(OpenSockets(), 0), Button.Left);
+        Assert.Equal("The stored gem could not be restored.", LastMessage());
+        Assert.Equal(unknown.GetBase64(), Sockets(sword)[0]);
+        Close();
+    }
+
+    [Fact]
+    public void OpeningALegacySocketRewritesItWithTheGemsColour()
+    {
+        TestWorld.Ensure();
+        ItemDrop.ItemData sword = Put("SwordIron", 0, 0);
+        string record = Record("VWG_GemActiveCleave");
+        sword.m_customData.Remove(Key);
+        sword.m_customData["com.valheimweapongems.prototype.socket"] = record;
+        OpenSockets();
+        Assert.Equal("3|1|0|R|" + record, sword.m_customData[Key]);
+        Assert.False(sword.m_customData.ContainsKey("com.valheimweapongems.prototype.socket"));
         Close();
     }
 

@@ -29,10 +29,11 @@ public static class TestWorld
     /// <summary>Starts the world once; later calls reset the player and the hostiles.</summary>
     public static void Ensure()
     {
-        if (!Directory.Exists(Root))
+        string cfg = Path.Combine(Root, "config", Plugin.PluginGuid + ".cfg");
+        if (!File.Exists(cfg))
         {
-            Directory.CreateDirectory(Path.Combine(Root, "config"));
-            File.WriteAllText(Path.Combine(Root, "config", Plugin.PluginGuid + ".cfg"), Settings);
+            Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
+            File.WriteAllText(cfg, Settings);
         }
         HostWorld.Start(Root);
         HostWorld.ResetActors();

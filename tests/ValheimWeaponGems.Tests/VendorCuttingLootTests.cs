@@ -66,7 +66,8 @@ public class VendorCuttingLootTests
             Assert.Null(Panel);
         }
         finally { CloseWindows(); }
-    
+    }
+
     [Fact]
     public void CutRefusalsShowInTheStatusLineAndKeepTheBlank()
     {
@@ -88,6 +89,7 @@ public class VendorCuttingLootTests
             Assert.Equal("The bag is no longer available.", Text(panel, "Status"));
             InventoryGui.instance.Show();
             bag.GetAllItems().Remove(blank);
+            HostWorld.Step();
             StandInPointer.Click(Child(panel, "Cut gem"), PointerEventData.InputButton.Left);
             Assert.Equal("The blank is no longer in the bag.", Text(panel, "Status"));
             Assert.Equal((31, 2), (bag.GetAllItems().Count, blank.m_stack));
@@ -131,5 +133,106 @@ public class VendorCuttingLootTests
             HostWorld.RunConsoleLine("vwg_cut_test");
             CloseWindows();
         }
+    }
+
+    private static Trader Vendor => Object.FindObjectsByType<GemVendorIdentity>(FindObjectsSortMode.None).Single().GetComponent<Trader>();
+
+    /// <summary>Runs the server's vendor check as after a world restart (the saved records stay) with these settings.</summary>
+    private static void RestartWorld(bool enabled, int price)
+    {
+        GemVendor.Enabled.Value = enabled;
+        GemVendor.Price.Value = price;
+        ZNet.instance.m_worldUID++;
+        HostWorld.Run(0.6f);
+    }
+
+    private static string[] StoreRows() => StoreGui.instance.GetRows().Select(row => string.Join(" ",
+        row.GetComponentsInChildren<TMP_Text>().Select(t => t.text))).ToArray();
+
+    [Fact]
+    public void VendorStandsOutsideTheStartCircleAndSellsBothBlanksAtTheConfiguredPrice()
+    {
+        TestWorld.Ensure();
+        try
+        {
+            HostWorld.Run(0.5f);
+            Trader vendor = Vendor;
+            Vector3 fromTemple = vendor.transform.position - new Vector3(0f, 0f, -40f);
+            Assert.InRange(new Vector2(fromTemple.x, fromTemple.z).magnitude, 22.5f, 26.5f);
+            Assert.Equal("Gem Vendor", vendor.m_name);
+
+            RestartWorld(true, 7);
+            Assert.True(vendor.Interact(HostWorld.LocalPlayer, false, false));
+            Assert.Equal(["Uncut Skill Gem 7", "Uncut Support Gem 7"], StoreRows());
+        }
+        finally
+        {
+            StoreGui.instance.Hide();
+            RestartWorld(true, 1);
+        }
+    }
+
+    /// <summary>One start with the vendor and the reward suppression switched off, shared by the tests of both.</summary>
+    private static readonly System.Lazy<string> SwitchedOff = new(() => HostProcess.Run(HostProcess.RootWithConfig("vendor-loot-off",
+        "[GemVendor]\nEnabled = false\n[Prototype]\nSuppressPovSkillGemRewards = false\n")));
+
+    [Fact]
+    public void DisabledVendorIsNotPlacedAndAStandingOneOpensNothing()
+    {
+        TestWorld.Ensure();
+        try
+        {
+            HostWorld.Run(0.5f);
+            RestartWorld(false, 1);
+            Assert.False(Vendor.Interact(HostWorld.LocalPlayer, false, false));
+            Assert.False(StoreGui.IsVisible());
+            Assert.Empty(Vendor.GetAvailableItems());
+        }
+        finally { RestartWorld(true, 1); }
+
+        Assert.Contains("[VWG GemVendor] Spawn request deferred: not server/enabled/registered/scanned", SwitchedOff.Value);
+        Assert.DoesNotContain("Persistent vendor created", SwitchedOff.Value);
+    }
+
+    private static string Loot(ItemDrop.ItemData item) => $"{item.m_dropPrefab.name}:{item.m_quality}x{item.m_stack}";
+
+    [Fact]
+    public void NewLootLosesPovSkillGemRewardsAndKeepsVwgBlanksAtTheirRank()
+    {
+        TestWorld.Ensure();
+        var rewards = new[] { "PT_GemUncutEffect", "PT_GemUncutSupport", "PT_GemUncutTrigger", "PT_GemPatternChisel", "PT_StaffKindling" }
+            .Select(prefab => new PassiveTree.Loot.LootDrops.Reward { Prefab = prefab, Min = 2, Max = 2 }).ToList();
+        int mark = TestWorld.Mark;
+        var loot = PassiveTree.Loot.LootDrops.Materialize(new PassiveTree.Loot.LootDrops.Context { Level = 20 }, rewards, new System.Random(1));
+        Assert.Equal(["PT_GemUncutEffect:2x2", "VWG_GemUncutSupport:2x2", "PT_StaffKindling:1x1"], loot.Select(Loot));
+        Assert.Contains("Suppressed 2 newly generated PoV skill-gem reward stack(s).", TestWorld.Since(mark));
+    }
+
+    [Fact]
+    public void HallsRacksSigilsAndChiselsGrantNoPovSkillGems()
+    {
+        TestWorld.Ensure();
+        int mark = TestWorld.Mark;
+        string rack = PassiveTree.Encounters.Halls.HallsLoot.RackItems(new PassiveTree.Encounters.Halls.HallsRun { Depth = 3 }, 12, 0, new System.Random(2));
+        Assert.All(rack.Split(','), entry => Assert.StartsWith("PT_Staff", entry));
+        Assert.Contains(TestWorld.Since(mark), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^Suppressed [1-9]\d* newly generated PoV Hall rack reward stack\(s\)\.$"));
+
+        HostWorld.RunConsoleLine("pov_sigils effect-fire");
+        Assert.Equal("Sigil migration moved 0 gem(s).", Terminal.m_output[^1]);
+        Assert.Contains("PoV sigil gem migration pass deferred. No migration receipts were written by the pass.", TestWorld.Log);
+
+        Blank("PT_GemPatternChisel", 1);
+        int shown = MessageHud.Shown.Count;
+        try { OpenCutWindow(); }
+        finally { CloseWindows(); }
+        Assert.Equal("Awakening Chisels cannot unlock PoV skill-board cells while reward suppression is enabled.", MessageHud.Shown.Skip(shown).Single().Text);
+        Assert.Single(HostWorld.LocalPlayer.GetInventory().GetAllItems());
+    }
+
+    [Fact]
+    public void SuppressionSwitchedOffPatchesNoRewards()
+    {
+        Assert.Contains("PoV skill-gem reward suppression is disabled. No reward patches applied.", SwitchedOff.Value);
+        Assert.DoesNotContain("VWG initialized generated gem reward suppression.", SwitchedOff.Value);
     }
 }

@@ -20,8 +20,9 @@ namespace PassiveTree
     }
 
     /// <summary>
-    /// The ailment payload a hit carries: 5 blocks of Kinds.Length floats. Block 0 increased magnitude, 1 more magnitude
-    /// (as product - 1), 2 increased duration, 3 flat chance, 4 damage-over-time multiplier (as factor - 1).
+    /// The ailment payload a hit carries: 5 blocks of Kinds.Length floats. Block 0 increased magnitude and 1 more magnitude
+    /// (as factor - 1) beyond what the hit's damage already got, 2 increased duration, 3 flat chance, 4 damage-over-time
+    /// multiplier (as factor - 1).
     /// </summary>
     public static class CrossAilments
     {
@@ -52,11 +53,12 @@ namespace PassiveTree
             Payloads.Remove(hit);
             int n = Kinds.Length;
             var values = new float[n * 5];
+            scope ??= Subjects.Of();
             for (int i = 0; i < n && stats != null; i++)
             {
-                Subjects own = (scope ?? Subjects.Of()).And(Kinds[i]);
-                values[i] = stats.Get(Stat.DamagePct, own);
-                values[n + i] = stats.MulOf(Stat.DamagePct, own) - 1f;
+                Subjects own = scope.And(Kinds[i]);
+                values[i] = stats.Get(Stat.DamagePct, own) - stats.Get(Stat.DamagePct, scope);
+                values[n + i] = stats.MulOf(Stat.DamagePct, own) / Mathf.Max(0.0001f, stats.MulOf(Stat.DamagePct, scope)) - 1f;
                 values[2 * n + i] = stats.Get(Stat.DurationPct, own);
                 values[4 * n + i] = DotMultiplier.Of(stats, own.And(Subject.DamageOverTime)) - 1f;
             }
@@ -77,7 +79,7 @@ namespace PassiveTree
         }
     }
 
-        public static class AilmentGauges
+    public static class AilmentGauges
     {
         public static readonly float[] LastChance = new float[CrossAilments.Kinds.Length];
         sealed class Gauge { public float Value, Until; }
@@ -243,7 +245,7 @@ namespace PassiveTree
         {
             bool bleed = kind == Subject.Bleeding;
             dps = source * (bleed ? 0.7f : 0.2f) * (1f + CrossAilments.Read(hit, 0, kind)) * (1f + CrossAilments.Read(hit, 1, kind)) * (1f + CrossAilments.Read(hit, 4, kind));
-            seconds = EffectDuration.Factor(from, (bleed ? 5f : 2f) * (1f + CrossAilments.Read(hit, 2, kind)));
+            seconds = (bleed ? 5f : 2f) * Mathf.Max(0f, 1f + CrossAilments.Read(hit, 2, kind));
             Faster(Rate(from, kind), ref dps, ref seconds);
         }
 

@@ -22,14 +22,28 @@ namespace PassiveTree
             Patch(harmony, typeof(Character), "Damage", prefix: M(typeof(CombatPatches), nameof(Incoming)), postfix: M(typeof(AilmentGauges.Elemental), "Postfix"));
             Patch(harmony, typeof(Character), "Damage", postfix: M(typeof(AilmentGauges.Physical), "Postfix"));
             Patch(harmony, typeof(SEMan), "ApplyStatusEffectSpeedMods", postfix: M(typeof(AilmentGauges), "Slow"));
+            Patch(harmony, typeof(HitData), "Clone", postfix: M(typeof(CombatPatches), nameof(Cloned)));
         }
 
         static HarmonyMethod M(Type type, string name) => new(AccessTools.DeclaredMethod(type, name));
 
         static void Patch(Harmony harmony, Type type, string name, HarmonyMethod prefix = null, HarmonyMethod postfix = null, HarmonyMethod finalizer = null)
-            => harmony.Patch(AccessTools.DeclaredMethod(type, name) ?? throw new MissingMethodException(type.Name, name), prefix, postfix, null, finalizer);
+        {
+            var target = AccessTools.DeclaredMethod(type, name);
+            if (target == null) PovPlugin.Log?.LogWarning($"PoV combat hook target {type.Name}.{name} is missing.");
+            else harmony.Patch(target, prefix, postfix, null, finalizer);
+        }
 
         static void Stamp(HitData __0) { if (__0 != null) CriticalHits.Stamp(__0); }
+
+        /// <summary>A clone keeps what PoV knows of the original: already built, its critical budget and ailment payload.</summary>
+        static void Cloned(HitData __instance, HitData __result)
+        {
+            if (__result == null) return;
+            if (HitBuilder.IsBuilt(__instance)) HitBuilder.MarkBuilt(__result);
+            CriticalHits.Cloned(__instance, __result);
+            CrossAilments.Copy(__instance, __result);
+        }
 
         /// <summary>The player's hits that nothing built yet get PoV's outgoing modifiers here; shock then raises what lands.</summary>
         static void Incoming(Character __instance, HitData __0)

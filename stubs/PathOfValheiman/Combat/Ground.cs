@@ -59,7 +59,8 @@ namespace PassiveTree
     {
         internal Character Owner;
         internal HitData.DamageTypes Damage;
-        internal float Radius, Until, next;
+        internal float Radius, Until;
+        float next;
 
         void Update()
         {

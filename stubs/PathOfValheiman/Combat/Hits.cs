@@ -6,7 +6,7 @@ using UnityEngine;
 namespace PassiveTree
 {
     [System.Flags]
-    public enum HitTag { None = 0, Area = 1, Secondary = 2 }
+    public enum HitTag { None = 0, Area = 1 }
 
     public enum HitSource { Attack, Spell, Ailment }
 
@@ -65,7 +65,9 @@ namespace PassiveTree
             HitTag previous = HitContext.Push(tag);
             try
             {
-                Subjects scope = HitContext.Of(CombatStats.ProfileOf(weapon, attacker), HitSource.Attack, false, hit.m_ranged, false, HitContext.Current);
+                WeaponProfile profile = CombatStats.ProfileOf(weapon, attacker);
+                bool spell = profile?.Combat == CombatCategory.Spell;
+                Subjects scope = HitContext.Of(profile, spell ? HitSource.Spell : HitSource.Attack, spell, hit.m_ranged, false, HitContext.Current);
                 CombatStats.Build(attacker, target, ref hit, stats, scope);
                 CriticalHits.Apply(hit, stats, scope);
                 CrossAilments.Capture(attacker, hit, stats, scope);
@@ -95,15 +97,33 @@ namespace PassiveTree
         public sealed class Budget { public int Action; public bool Rolled, Crit; public float Multiplier = 1f; }
 
         public static Budget currentShot;
+        static Budget latest;
         static readonly ConditionalWeakTable<HitData, Budget> Hits = new();
         static readonly ConditionalWeakTable<Projectile, Budget> Shots = new();
 
         public static int ActionOf(HitData hit) => hit != null && Hits.TryGetValue(hit, out Budget b) ? b.Action : HitContext.Action;
 
+        /// <summary>The hit's budget: the current shot's, else the one of the action in context.</summary>
         internal static Budget Stamp(HitData hit)
         {
-            if (!Hits.TryGetValue(hit, out Budget b)) Hits.Add(hit, b = currentShot ?? new Budget { Action = HitContext.Action });
+            if (Hits.TryGetValue(hit, out Budget b)) return b;
+            b = currentShot;
+            if (b == null)
+            {
+                int action = HitContext.Action;
+                if (latest == null || latest.Action != action) latest = new Budget { Action = action };
+                b = latest;
+            }
+            Hits.Add(hit, b);
             return b;
+        }
+
+        /// <summary>A plain clone of a hit stays in the same budget.</summary>
+        internal static void Cloned(HitData src, HitData dst)
+        {
+            if (src == null || dst == null || !Hits.TryGetValue(src, out Budget b)) return;
+            Hits.Remove(dst);
+            Hits.Add(dst, b);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

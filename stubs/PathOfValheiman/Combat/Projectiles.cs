@@ -13,6 +13,7 @@ namespace PassiveTree
         public HashSet<GameObject> Created;
         public int Pierce, Chain, Bounce, Volley;
         public bool Handled, Continuation;
+        internal bool Owned;
         internal GameObject Prefab;
         internal Character Owner;
         internal HitData Packet;
@@ -28,8 +29,7 @@ namespace PassiveTree
         internal static readonly AccessTools.FieldRef<Projectile, bool> DidHit = AccessTools.FieldRefAccess<Projectile, bool>("m_didHit");
         internal static readonly AccessTools.FieldRef<Projectile, ZNetView> View = AccessTools.FieldRefAccess<Projectile, ZNetView>("m_nview");
 
-        public static bool IsProjectileAttack(Attack attack)
-            => attack != null && attack.m_attackType == Attack.AttackType.Projectile && attack.m_attackProjectile != null;
+        public static bool IsProjectileAttack(Attack attack) => attack != null && attack.m_attackType == Attack.AttackType.Projectile;
 
         public static float Of(StatSet stats, Stat stat, WeaponKind kind) => CombatStats.Projectile(stats, stat, kind);
 
@@ -91,6 +91,7 @@ namespace PassiveTree
         public static class VolleyResources
         {
             const float ExtraShare = 0.5f;
+            /// <summary>Whether the last settled volley carried extra projectiles; its shots then share one volley id.</summary>
             static bool inBurst;
             internal static bool ExtraVolley => inBurst;
 
@@ -132,7 +133,7 @@ namespace PassiveTree
                 CriticalHits.Shoot(__instance, __3);
                 Attack attack = creatingProjectile;
                 if (mods.Continuation || attack == null) return;
-                mods.Prefab = attack.m_attackProjectile;
+                mods.Prefab = attack.m_attackProjectile != null ? attack.m_attackProjectile : __5?.m_shared.m_attack.m_attackProjectile;
                 mods.Ttl = __instance.m_ttl;
                 mods.Volley = VolleyResources.ExtraVolley ? currentVolley : NextVolley();
                 StatSet stats = CombatStats.StatsOf(__0);
@@ -154,8 +155,7 @@ namespace PassiveTree
             public static void Postfix(Projectile __instance, Collider __0, Vector3 __1, bool __2, Vector3 __3)
             {
                 ProjMods mods = __instance != null ? __instance.GetComponent<ProjMods>() : null;
-                ZNetView view = mods != null ? View(__instance) : null;
-                if (mods == null || mods.Handled || __2 || !DidHit(__instance) || view == null || !view.IsValid() || !view.IsOwner()) return;
+                if (mods == null || mods.Handled || !mods.Owned || __2 || !DidHit(__instance)) return;
                 mods.Handled = true;
                 GameObject struck = __0 != null ? Projectile.FindHitObject(__0) : null;
                 Character foe = struck != null ? struck.GetComponent<Character>() : null;
@@ -233,9 +233,13 @@ namespace PassiveTree
                 return false;
             }
 
+            /// <summary>Before the hit: the shot's critical budget becomes current, and whether this client owns the flight is noted
+            /// (the hit may end it).</summary>
             internal static void BeginShot(Projectile __instance, out CriticalHits.Budget __state)
             {
                 __state = CriticalHits.currentShot;
+                ZNetView view = View(__instance);
+                if (__instance.GetComponent<ProjMods>() is ProjMods mods) mods.Owned = view == null || !view.IsValid() || view.IsOwner();
                 CriticalHits.currentShot = CriticalHits.ShotOf(__instance);
             }
 

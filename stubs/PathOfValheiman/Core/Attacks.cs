@@ -79,6 +79,7 @@ namespace PassiveTree
         /// <summary>The local player's free-attack chance: a lucky attack costs no stamina.</summary>
         public static class Cost
         {
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public static void Postfix(Attack __instance, ref float __result)
             {
                 StatSet stats = Effects.S;

@@ -70,12 +70,12 @@ namespace PassiveTree.Gems
 
         /// <summary>Opens a board cell (an Awakening Chisel's use). Returns the message for the player.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string Unlock(string cell, string chisel, string player)
+        public static string Unlock(string cell, string chisel)
         {
             if (!BoardState.Cells.Contains(cell)) return $"There is no board cell {cell}.";
             if (!state.Unlocked.Add(cell)) return $"Cell {cell} is already open.";
             Changed();
-            return $"{player} opened cell {cell} with {chisel}.";
+            return $"{chisel} opened board cell {cell}.";
         }
 
         /// <summary>Sets a gem in the first open, empty cell; false when none is free.</summary>

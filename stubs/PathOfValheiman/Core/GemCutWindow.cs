@@ -92,7 +92,8 @@ namespace PassiveTree.Gems
 
         private void CutSelected()
         {
-            if (blank == null || sel < 0 || sel >= entries.Count) return;
+            // The click that opened the window must not also cut.
+            if (blank == null || sel < 0 || sel >= entries.Count || Time.frameCount == openedFrame) return;
             string outcome = GemItems.Cut(Player.m_localPlayer.GetInventory(), blank, entries[sel]);
             if (outcome == null) Close();
             else Player.m_localPlayer.Message(MessageHud.MessageType.Center, outcome);

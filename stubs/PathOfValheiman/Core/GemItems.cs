@@ -44,9 +44,8 @@ namespace PassiveTree.Gems
         private static void Item(string id, string name, string description, int stack, int quality, Color32 tint)
         {
             if (Made.ContainsKey(id)) return;
-            var go = new GameObject(id);
-            go.transform.SetParent(Shelf.transform, false);
-            var drop = go.AddComponent<ItemDrop>();
+            var go = NewItem(id);
+            var drop = go.GetComponent<ItemDrop>();
             var shared = drop.m_itemData.m_shared;
             shared.m_name = name;
             shared.m_description = description;
@@ -55,6 +54,10 @@ namespace PassiveTree.Gems
             shared.m_maxQuality = quality;
             shared.m_weight = 0.1f;
             shared.m_icons = new[] { Icon(tint) };
+            // The gem's world model: one mesh with a tinted material.
+            var model = new GameObject("model", typeof(MeshFilter), typeof(MeshRenderer));
+            model.transform.SetParent(go.transform, false);
+            model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { color = tint };
             drop.m_itemData.m_dropPrefab = go;
             Made[id] = go;
         }
@@ -70,6 +73,19 @@ namespace PassiveTree.Gems
                 Object.DontDestroyOnLoad(shelf);
                 return shelf;
             }
+        }
+
+        /// <summary>An item template on the shelf: a networked, physical world object with an ItemDrop.</summary>
+        internal static GameObject NewItem(string id)
+        {
+            var go = new GameObject(id);
+            go.transform.SetParent(Shelf.transform, false);
+            go.layer = LayerMask.NameToLayer("item");
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<ItemDrop>();
+            return go;
         }
 
         internal static Sprite Icon(Color32 tint)
@@ -134,7 +150,7 @@ namespace PassiveTree.Gems
             {
                 string cell = BoardState.Cells.FirstOrDefault(c => !GemPlayer.State.Unlocked.Contains(c));
                 int open = GemPlayer.State.Unlocked.Count;
-                string message = cell == null ? "Every board cell is already open." : GemPlayer.Unlock(cell, item.m_shared.m_name, "You");
+                string message = cell == null ? "Every board cell is already open." : GemPlayer.Unlock(cell, item.m_shared.m_name);
                 if (GemPlayer.State.Unlocked.Count > open) inventory.RemoveItem(item, 1);
                 player.Message(MessageHud.MessageType.Center, message);
                 return true;

@@ -43,10 +43,10 @@ namespace PassiveTree.UI
         /// <summary>True while the tooltip on screen is one of PoV's, so a rebuild redraws it.</summary>
         public static bool Wanted => UITooltip.Current != null && Bound.ContainsKey(UITooltip.Current);
 
-        /// <summary>Rebuilds the tooltip on screen from its item.</summary>
+        /// <summary>Rebuilds the tooltip on screen (or the last hovered one, while pinned) from its item.</summary>
         public static void RefreshCurrent()
         {
-            UITooltip tip = UITooltip.Current;
+            UITooltip tip = UITooltip.Current ?? pinned;
             if (tip != null && Bound.TryGetValue(tip, out var item)) Render(tip, Build(item));
         }
 
@@ -70,6 +70,22 @@ namespace PassiveTree.UI
             }
             if (Gems.GemItems.IsUncut(item.m_dropPrefab?.name)) model.UseHint = "Use to open the gem cutting window.";
             return model;
+        }
+
+        /// <summary>Runs after the bag grid shows an inventory: each slot's tooltip shows its item the PoV way.</summary>
+        internal static void BindGrid(InventoryGrid __instance, Inventory __0)
+        {
+            if (__0 == null) return;
+            for (int y = 0; y < __0.GetHeight(); y++)
+                for (int x = 0; x < __0.GetWidth(); x++)
+                {
+                    UITooltip tip = __instance.GetElement(x, y)?.m_tooltip;
+                    ItemDrop.ItemData item = __0.GetItemAt(x, y);
+                    if (tip == null) continue;
+                    if (item == null) { Unbind(tip); continue; }
+                    Bound[tip] = item;
+                    if (UITooltip.Current == tip) Render(tip, Build(item));
+                }
         }
 
         /// <summary>Runs after a tooltip is hovered: PoV's tooltips render their item and stay pinned.</summary>

@@ -1,5 +1,4 @@
-// Stand-in for Path of Valheiman's talent and board screens, reduced to console commands: take or compare talents,
-// migrate old sigils, take a Halls reward rack.
+// Stand-in for Path of Valheiman's talent and board screens as console commands: talents, sigil migration, Halls racks.
 using System.Linq;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Gems;

@@ -25,7 +25,7 @@ namespace PassiveTree
                 Recipe = new[] { ("Wood", 10), ("Resin", 4) } },
             new Spec { Id = "PT_StaffSpark", Name = "Spark Staff", Donor = "StaffFireball", Eitr = 10f, Station = "piece_workbench", Level = 2,
                 Damage = new HitData.DamageTypes { m_fire = 14f }, PerLevel = new HitData.DamageTypes { m_blunt = 2f, m_fire = 4f },
-                Recipe = new[] { ("FineWood", 8), ("GreydwarfEye", 6), ("Resin", 6) } },
+                Recipe = new[] { ("FineWood", 8), ("Resin", 6), ("Copper", 2) } },
             new Spec { Id = "PT_StaffCinder", Name = "Cinder Staff", Donor = "StaffFireball", Eitr = 12f, Station = "piece_workbench", Level = 3,
                 Damage = new HitData.DamageTypes { m_fire = 24f }, PerLevel = new HitData.DamageTypes { m_blunt = 2f, m_fire = 4f },
                 Recipe = new[] { ("FineWood", 10), ("GreydwarfEye", 12), ("SurtlingCore", 3), ("Resin", 8) } },
@@ -56,9 +56,9 @@ namespace PassiveTree
         private static GameObject Create(ObjectDB db, Spec spec)
         {
             var donor = db.GetItemPrefab(spec.Donor)?.GetComponent<ItemDrop>()?.m_itemData.m_shared;
-            var go = new GameObject(spec.Id);
-            go.transform.SetParent(Gems.GemItems.Shelf.transform, false);
-            var data = go.AddComponent<ItemDrop>().m_itemData;
+            var go = Gems.GemItems.NewItem(spec.Id);
+            new GameObject("attach").transform.SetParent(go.transform, false);
+            var data = go.GetComponent<ItemDrop>().m_itemData;
             var shared = data.m_shared;
             shared.m_name = spec.Name;
             shared.m_description = "A staff of the Path.";

@@ -1,5 +1,4 @@
-// Stand-in for Path of Valheiman's weapon classification and swing maths: weapon kinds and profiles, combat categories,
-// the swing factor and blow building, the dominant element and the local player's attack series.
+// Stand-in for Path of Valheiman's weapon maths: kinds, profiles, combat categories, swing factor, blows, element, attack series.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -85,6 +84,7 @@ namespace PassiveTree
         /// melee attack costs more.</summary>
         public static class Attack_GetAttackStamina_Category
         {
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public static void Postfix(Attack __instance, ref float __result)
             {
                 if (__result <= 0f || CombatStats.OwnerOf(__instance) is not Player player || player != Player.m_localPlayer) return;

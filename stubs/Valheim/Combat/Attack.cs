@@ -250,7 +250,9 @@ public class Attack
             AddHitPoint(hits, target, collider, point, Vector3.Distance(center, point));
         }
         hits.Sort((a, b) => a.distance.CompareTo(b.distance));
-        float factor = m_lowerDamagePerHit && hits.Count > 1 ? 1f / hits.Count : 1f;
+        // The damage is shared among the things that take it, not the ground the swing also touches.
+        int struck = hits.FindAll(h => h.go.GetComponent<IDestructible>() != null).Count;
+        float factor = m_lowerDamagePerHit && struck > 1 ? 1f / struck : 1f;
         foreach (HitPoint hitPoint in hits)
         {
             IDestructible destructible = hitPoint.go.GetComponent<IDestructible>();

@@ -79,13 +79,13 @@ public class StoreGui : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        m_rootPanel ??= gameObject;
+        if (m_rootPanel == null) (m_rootPanel = new GameObject("Store", typeof(RectTransform))).transform.SetParent(transform, false);
         if (m_listRoot == null) m_listRoot = new GameObject("ItemList", typeof(RectTransform)).transform as RectTransform;
-        m_listRoot.SetParent(transform, false);
+        m_listRoot.SetParent(m_rootPanel.transform, false);
         if (m_listElement == null)
         {
             m_listElement = new GameObject("ElementTemplate", typeof(RectTransform));
-            m_listElement.transform.SetParent(transform, false);
+            m_listElement.transform.SetParent(m_rootPanel.transform, false);
             foreach (string name in new[] { "name", "price" })
                 new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(m_listElement.transform, false);
             m_listElement.SetActive(false);
