@@ -30,26 +30,28 @@ public static partial class HostWorld
             var mesh = new GameObject("mesh", typeof(MeshFilter), typeof(MeshRenderer));
             mesh.transform.SetParent(go.transform, false);
             mesh.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = projectile + "_mat" };
-            Sound(impact).transform.SetParent(fx.transform, false);
-            go.GetComponent<Projectile>().m_hitEffects = Effects(fx);
+            StaffSound(impact, fx.transform);
+            go.GetComponent<Projectile>().m_hitEffects = StaffEffects(fx);
             GameObject fire = Prefab(staff + "_sfx_fire", typeof(TimedDestruction));
             fire.GetComponent<TimedDestruction>().m_timeout = 2f;
             fire.GetComponent<TimedDestruction>().m_triggerOnAwake = true;
-            Sound(cast).transform.SetParent(fire.transform, false);
-            FindPrefab(staff).GetComponent<ItemDrop>().m_itemData.m_shared.m_triggerEffect = Effects(fire);
+            StaffSound(cast, fire.transform);
+            FindPrefab(staff).GetComponent<ItemDrop>().m_itemData.m_shared.m_triggerEffect = StaffEffects(fire);
         }
         foreach (string solid in new[] { "Crystal", "Silver", "Stone" })
             FindPrefab(solid).AddComponent<MeshRenderer>().sharedMaterial =
                 new Material(Shader.Find("Standard")) { name = solid + "_mat" };
     }
 
-    private static GameObject Sound(string clip)
+    // A one-shot emitter child of an (inactive) prefab, so it never wakes here.
+    private static void StaffSound(string clip, Transform parent)
     {
-        var go = new GameObject("sfx", typeof(AudioSource));
+        var go = new GameObject("sfx");
+        go.transform.SetParent(parent, false);
+        go.AddComponent<AudioSource>();
         go.AddComponent<ZSFX>().m_audioClips = [AudioClip.Create(clip, 4410, 1, 44100, false)];
-        return go;
     }
 
-    private static EffectList Effects(params GameObject[] prefabs) =>
+    private static EffectList StaffEffects(params GameObject[] prefabs) =>
         new() { m_effectPrefabs = System.Array.ConvertAll(prefabs, p => new EffectList.EffectData { m_prefab = p }) };
 }

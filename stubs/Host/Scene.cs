@@ -305,6 +305,7 @@ public static partial class HostWorld
         AddPlayerRig(player);
         GameObject greyling = Prefab("Greyling", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncAnimation));
         greyling.layer = LayerMask.NameToLayer("character");
+        greyling.GetComponent<CapsuleCollider>().center = new Vector3(0f, 0.5f, 0f); // the centre above the ground
         greyling.AddComponent<Character>().m_health = 400f;
         greyling.AddComponent<BaseAI>();
     }

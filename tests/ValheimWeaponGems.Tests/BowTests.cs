@@ -105,6 +105,11 @@ public class BowTests : IDisposable
         Assert.Equal(0f, cone.m_damage.m_pierce);
         Assert.Empty(hits.Struck(HostWorld.Hostiles[0]));
         Assert.Equal(3, Visuals("VWG_IceShotConeVisual"));
+        // The marked arrow chills as if its cold were the rank's chill factor (2) times larger.
+        System.Type gauges = Plugin.PovAssembly.GetType("PassiveTree.AilmentGauges", true)!;
+        object chill = System.Enum.Parse(Plugin.PovAssembly.GetType("PassiveTree.Subject", true)!, "Chill");
+        float expected = (float)gauges.GetMethod("Whole")!.Invoke(null, [HostWorld.Hostiles[1], chill, arrow.m_damage.m_frost * 2f])!;
+        Assert.Equal(expected, (float)gauges.GetMethod("Of")!.Invoke(null, [HostWorld.Hostiles[1], chill])!, 0.001f);
     }
 
     [Fact]
@@ -124,6 +129,43 @@ public class BowTests : IDisposable
         }
         Assert.Empty(hits.Struck(HostWorld.Hostiles[0]));
         Assert.True(Visuals("VWG_LightningArrowVisual") >= 2);
+    }
+
+    [Fact]
+    public void PeersShowTheConeAndArcParticlesOfOtherPlayersOnly()
+    {
+        TestWorld.Ensure();
+        Kit.Calm();
+        long self = HostWorld.LocalPlayer.GetPlayerID();
+        int Cone(long owner, Vector3 forward, float radius)
+        {
+            int before = Visuals("VWG_IceShotConeVisual");
+            var package = new ZPackage();
+            package.Write(owner);
+            package.Write(new Vector3(0f, 1f, 5f));
+            package.Write(forward);
+            package.Write(radius);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "com.valheimweapongems.IceShotCone.v1", package);
+            return Visuals("VWG_IceShotConeVisual") - before;
+        }
+        Assert.Equal(3, Cone(self + 1, Vector3.forward, 2.4f));
+        Assert.Equal(0, Cone(self, Vector3.forward, 2.4f));
+        Assert.Equal(0, Cone(self + 1, Vector3.zero, 2.4f));
+        Assert.Equal(0, Cone(self + 1, Vector3.forward, 100f));
+
+        int Arc(long owner, int count)
+        {
+            int before = Visuals("VWG_LightningArrowVisual");
+            var package = new ZPackage();
+            package.Write(owner);
+            package.Write(count);
+            for (int i = 0; i < count; i++) package.Write(new Vector3(i, 1f, 5f));
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "com.valheimweapongems.LightningArrow.v1", package);
+            return Visuals("VWG_LightningArrowVisual") - before;
+        }
+        Assert.Equal(2, Arc(self + 1, 2));
+        Assert.Equal(0, Arc(self, 2));
+        Assert.Equal(0, Arc(self + 1, 5));
     }
 
     [Fact]
@@ -188,10 +230,18 @@ public class BowTests : IDisposable
         Bow(Kit.Gem("VWG_GemActiveToxicRain", 1));
         Character hostile = HostWorld.Hostiles[1];
         using var hits = new HitLog();
-        HostWorld.Button("Attack", true);
-        HostWorld.Run(1.5f);
-        HostWorld.Button("Attack", false);
-        HostWorld.Run(0.55f);
+        int mark = TestWorld.Mark;
+        ToxicRainAttack.DotScale.Value = 1f;
+        try
+        {
+            HostWorld.Button("Attack", true);
+            HostWorld.Run(1.5f);
+            HostWorld.Button("Attack", false);
+            HostWorld.Run(0.55f);
+        }
+        finally { ToxicRainAttack.DotScale.Value = 0.1f; }
+        // [ToxicRain] BasePodDotScale 1 gives the rank's whole 8 poison a second.
+        Assert.Contains(TestWorld.Since(mark), l => l.StartsWith("VWG Toxic Rain rank 1:") && l.Contains("pod DPS=8,"));
         ToxicRainPod[] pods = Object.FindObjectsOfType<ToxicRainPod>();
         Assert.Equal(5, pods.Length);
         // The rain falls around the aim point 40 m ahead; the hostile walks onto a pod.
@@ -204,7 +254,7 @@ public class BowTests : IDisposable
         Assert.InRange(speed, 0.7f, 0.951f);
         HostWorld.Run(1.5f);
         List<HitData> taken = hits.On(hostile);
-        Assert.Contains(taken, h => h.m_damage.m_damage > 0f);
+        Assert.True(taken.Sum(h => h.m_damage.m_damage) > 1f);
         // The final burst: the arrow's hit with 60% of its physical damage as poison.
         Assert.Contains(taken, h => h.m_damage.m_poison > 0f && h.m_damage.m_pierce > 0f);
     }

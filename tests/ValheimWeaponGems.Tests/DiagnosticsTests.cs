@@ -27,6 +27,24 @@ public class DiagnosticsTests
     }
 
     [Fact]
+    public void AffixLogIsUnavailableWhenPovDoesNotAdvertiseItsCatalogue()
+    {
+        TestWorld.Ensure();
+        var features = (System.Collections.Generic.HashSet<string>)Plugin.PovAssembly.GetType("Valheiman.Api.Pov", true)!
+            .GetField("Features", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        string path = Path.Combine(TestWorld.Root, "affix-on.cfg");
+        File.WriteAllText(path, "[Diagnostics]\nLogFireStaffAffixCatalogue = true\n");
+        features.Remove("affixes.catalog");
+        try
+        {
+            int mark = TestWorld.Mark;
+            AffixCatalogueDiagnostics.Initialize(new BepInEx.Configuration.ConfigFile(path, false), BepInEx.Logging.Logger.CreateLogSource("test"));
+            Assert.Contains("Fire staff catalogue diagnostic unavailable: PoV does not advertise affixes.catalog.", TestWorld.Since(mark));
+        }
+        finally { features.Add("affixes.catalog"); }
+    }
+
+    [Fact]
     public void FireballCastWithTheTraceOnPrintsItsTraceLines()
     {
         TestWorld.Ensure();
@@ -37,6 +55,19 @@ public class DiagnosticsTests
         string action = trace.First(l => l.Contains(" VWG_GemActiveFire rank=2: selected Attack#")).Split(' ')[2];
         Assert.Contains(trace, l => l.StartsWith($"[VWG SpellTrace] {action} VWG_GemActiveFire rank=2: ") && l.Contains("chain flight"));
         Assert.True(trace.Count(l => l.Contains($" {action} ")) >= 3);
+    }
+
+    [Fact]
+    public void LacerateWithItsDiagnosticsOnLogsTheWaveAndBleedLines()
+    {
+        MeleeTests.Armed("SwordIron", "VWG_GemActiveLacerate", 3);
+        using var fight = new MeleeTests.Fight();
+        int mark = TestWorld.Mark;
+        MeleeTests.Press();
+        HostWorld.Run(1.5f);
+        string[] lines = TestWorld.Since(mark);
+        Assert.Equal(2, lines.Count(l => l.StartsWith("VWG Lacerate wave ") && l.Contains(" launched: travel=")));
+        Assert.Contains(lines, l => l.StartsWith("VWG bleed contribution accepted on prepared hit: "));
     }
 
     [Fact]

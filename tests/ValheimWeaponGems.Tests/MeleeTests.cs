@@ -15,7 +15,7 @@ public class MeleeTests
     /// The hits characters take while it lives: target, damage before resistances, PoV's hit tag (1 = Area), ranged.
     /// Meanwhile PoV rolls no critical strikes and charges no rested attack extra stamina, so the numbers are exact.
     /// </summary>
-    private sealed class Fight : IDisposable
+    internal sealed class Fight : IDisposable
     {
         internal static readonly List<(Character Target, HitData.DamageTypes Damage, int Tag, bool Ranged)> Hits = new();
         private static readonly Dictionary<string, float> Tunables = (Dictionary<string, float>)Plugin.PovAssembly
@@ -47,7 +47,7 @@ public class MeleeTests
     }
 
     /// <summary>Equips a fresh weapon whose first socket holds the gem at rank, the supports linked after it.</summary>
-    private static ItemDrop.ItemData Armed(string weapon, string gem, int rank, params string[] supports)
+    internal static ItemDrop.ItemData Armed(string weapon, string gem, int rank, params string[] supports)
     {
         TestWorld.Ensure();
         Player player = HostWorld.LocalPlayer;
@@ -91,7 +91,7 @@ public class MeleeTests
         foreach (var (index, x, z) in places) HostWorld.Hostiles[index].transform.position = new Vector3(x, 0f, z);
     }
 
-    private static void Press(string button = "Attack")
+    internal static void Press(string button = "Attack")
     {
         HostWorld.Button(button, true);
         HostWorld.Step(1);

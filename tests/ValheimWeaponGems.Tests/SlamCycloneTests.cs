@@ -71,6 +71,8 @@ public class SlamCycloneTests : IDisposable
         HostWorld.Button("Attack", false);
     }
 
+    private static void Kill(Character character) => character.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 10000f } });
+
     private static float[] Health() => HostWorld.Hostiles.Select(h => h.GetHealth()).ToArray();
 
     private static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string section, string key, T value)
@@ -133,7 +135,7 @@ public class SlamCycloneTests : IDisposable
     }
 
     [Fact]
-    public void JumpSlamRejectsOffGroundOrSwimmingAndCancelsWithoutAHitOnStaggerDodgeOrWeaponChange()
+    public void JumpSlamRejectsOffGroundOrSwimmingAndCancelsWithoutAHitOnStaggerDodgeWeaponChangeOrDeath()
     {
         ItemDrop.ItemData sledge = Armed("SledgeIron", "VWG_GemActiveJumpSlam", 3);
         Player player = HostWorld.LocalPlayer;
@@ -152,7 +154,7 @@ public class SlamCycloneTests : IDisposable
         Assert.Contains("swimming=True", rejected[1]);
 
         ItemDrop.ItemData other = HostWorld.LocalPlayer.GetInventory().AddItem("SledgeIron", 1, 1, 0, 0L, "", new Vector2i(1, 0), false, true, false);
-        foreach (Action cancel in new Action[] { () => player.Stagger(), () => player.Dodge(), () => player.EquipItem(other) })
+        foreach (Action cancel in new Action[] { () => player.Stagger(), () => player.Dodge(), () => player.EquipItem(other), () => Kill(player) })
         {
             HostWorld.Run(1f);
             player.EquipItem(sledge);
@@ -202,6 +204,7 @@ public class SlamCycloneTests : IDisposable
             ("blocking", p => HostWorld.Button("Block", true)),
             ("sprint or crouch", p => { HostWorld.Button("Run", true); HostWorld.Button("Forward", true); }),
             ("left grounded movement", p => p.ForceJump(Vector3.up * 3f)),
+            ("death or teleport", Kill),
             ("equipped weapon changed", p => p.EquipItem(p.GetInventory().AddItem("SwordIron", 1, 1, 0, 0L, "", new Vector2i(1, 0), false, true, false))),
         };
         foreach ((string reason, Action<Player> act) in cases)

@@ -148,7 +148,8 @@ public class SpellTests
         var plain = Run("VWG_GemActiveFire", null);
         Assert.Equal([HostWorld.Hostiles[1]], plain.Hits.Select(h => h.Target));
         Assert.Equal(2, Run("VWG_GemActiveFire", "VWG_GemSupportChain").Hits.Select(h => h.Target).Distinct().Count());
-        Assert.Equal([HostWorld.Hostiles[1], HostWorld.Hostiles[2]], Run("VWG_GemActiveFire", "VWG_GemSupportPierce").Hits.Select(h => h.Target));
+        var pierced = Run("VWG_GemActiveFire", "VWG_GemSupportPierce");
+        Assert.Equal([HostWorld.Hostiles[1], HostWorld.Hostiles[2]], pierced.Hits.Select(h => h.Target));
 
         Assert.True(Run("VWG_GemActiveFire", "VWG_GemSupportFasterCasting").Frames < plain.Frames, "Faster Casting shortens the cast");
     }
@@ -184,7 +185,7 @@ public class SpellTests
             ZInput.SetKey(KeyCode.LeftAlt, true);
             HostWorld.Step();
             string advanced = socket.GetComponent<UITooltip>().m_text;
-            foreach (string row in new[] { "Base Eitr Cost: 8", "Cast Speed: ×1", "Projectiles: 1 guaranteed", "Critical Chance: 5.0%" })
+            foreach (string row in new[] { "Base Eitr Cost: 8", "Cast Speed: ×1", "Projectiles: 1 guaranteed", $"Critical Chance: {0.05f:P1}" })
                 Assert.Contains(row, advanced.Split('\n'));
             Assert.DoesNotContain("Hold ALT for advanced skill details.", advanced);
             ZInput.SetKey(KeyCode.LeftAlt, false);

@@ -112,23 +112,29 @@ public class StaffTests
     public void BlazeStaffAttackFiresOneNeutralBoltThatHitsTheHostileInFront()
     {
         TestWorld.Ensure();
-        ItemDrop.ItemData staff = Kit.Give("VWG_StaffMountain");
-        HostWorld.LocalPlayer.EquipItem(staff);
+        HostWorld.LocalPlayer.EquipItem(Kit.Give("VWG_StaffMountain"));
         HostWorld.Step();
-        float eitr = HostWorld.LocalPlayer.GetEitr();
         using var hits = new HitLog();
         using var shots = new ShotLog();
-        HostWorld.Button("Attack", true);
-        for (int i = 0; i < 10 && !HostWorld.LocalPlayer.InAttack(); i++) HostWorld.Step();
         // The Cinder-born tier keeps its own primary cost (12 Eitr), not Spark's.
-        Assert.Equal(eitr - 12f, HostWorld.LocalPlayer.GetEitr(), 0.2f);
-        HostWorld.Button("Attack", false);
-        HostWorld.Run(1f);
-        var all = hits.All;
-        var (target, hit) = Assert.Single(all);
-        Assert.Same(HostWorld.Hostiles[1], target);
-        Assert.Equal(30f, hit.m_damage.m_blunt, 0.01f);
-        Assert.Equal(30f, hit.m_damage.GetTotalDamage(), 0.01f);
+        Assert.Equal(12f, SpellTests.Cast(), 0.2f);
         Assert.Equal("NeutralMagicProjectile(Clone)", Assert.Single(shots.Names));
+        var (target, hit) = Assert.Single(hits.All);
+        Assert.Same(HostWorld.Hostiles[1], target);
+        Assert.Equal((30f, 30f), (hit.m_damage.m_blunt, hit.m_damage.GetTotalDamage()));
+    }
+
+    [Fact]
+    public void BloodSealJoinsTheBoltWithSparksCostsAndItsOwnBluntDamage()
+    {
+        TestWorld.Ensure();
+        HostWorld.LocalPlayer.EquipItem(Kit.Give("PT_StaffBloodSeal"));
+        HostWorld.Step();
+        using var hits = new HitLog();
+        using var shots = new ShotLog();
+        float spark = ObjectDB.instance.GetItemPrefab("PT_StaffSpark").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackEitr;
+        Assert.Equal(spark, SpellTests.Cast(), 0.2f);
+        Assert.Equal("NeutralMagicProjectile(Clone)", Assert.Single(shots.Names));
+        Assert.Equal(6f, Assert.Single(hits.On(HostWorld.Hostiles[1])).m_damage.m_blunt, 0.01f);
     }
 }

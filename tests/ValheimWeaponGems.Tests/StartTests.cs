@@ -19,7 +19,7 @@ public class StartTests
         Assert.Contains(log, l => l.StartsWith("VWG detected PoV "));
         Assert.Contains(log, l => System.Text.RegularExpressions.Regex.IsMatch(l, "^PoV DLL SHA-256 [0-9A-F]{64}\\.$"));
         Assert.Contains("PoV skill-gem board neutralization patch installed.", log);
-        Assert.DoesNotContain(log, l => l.StartsWith("VWG ") && l.Contains(" unavailable: ") && !l.EndsWith("registration will retry."));
+        Assert.DoesNotContain(log, l => l.StartsWith("VWG ") && l.Contains(" unavailable: "));
 
         var harmony = new Harmony("tests.update-counter");
         harmony.Patch(AccessTools.DeclaredMethod(typeof(Plugin), "Update"), postfix: new HarmonyMethod(typeof(StartTests), nameof(Counted)));

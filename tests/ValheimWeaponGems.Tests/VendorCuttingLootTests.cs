@@ -107,12 +107,14 @@ public class VendorCuttingLootTests
     public void CutWithoutABlankIsUnavailableAndTestRowsCannotBeCut()
     {
         TestWorld.Ensure();
-        if (!Terminal.m_cheat) HostWorld.RunConsoleLine("devcommands");
+        bool cheats = Terminal.m_cheat;
+        if (!cheats) HostWorld.RunConsoleLine("devcommands");
         try
         {
             ItemDrop.ItemData blank = Blank("PT_GemUncutEffect", 1);
+            int mark = TestWorld.Mark;
             HostWorld.RunConsoleLine("vwg_cut_test");
-            Assert.Contains("VWG cutting stress test on. Close and reopen a VWG blank to apply.", TestWorld.Log);
+            Assert.Contains("VWG cutting stress test on. Close and reopen a VWG blank to apply.", TestWorld.Since(mark));
             GameObject panel = OpenCutWindow();
             Press(KeyCode.End);
             int rows = SocketGemKinds.Definitions.Count(d => d.Kind == SocketGemKind.ActiveSkill) + 200;
@@ -131,6 +133,7 @@ public class VendorCuttingLootTests
         finally
         {
             HostWorld.RunConsoleLine("vwg_cut_test");
+            if (!cheats) HostWorld.RunConsoleLine("devcommands");
             CloseWindows();
         }
     }

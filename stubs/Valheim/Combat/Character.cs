@@ -137,6 +137,7 @@ public class Character : MonoBehaviour, IDestructible
         if (m_currentHealth <= 0f) OnDeath();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDeath()
     {
         m_currentHealth = 0f;
