@@ -64,7 +64,7 @@ public class BowTests : IDisposable
 
     private static int Visuals(string name) => Object.FindObjectsOfType<Transform>().Count(t => t.name.StartsWith(name));
 
-    /// <summary>A solid wall across the line between two points (at half height), removed by Dispose.</summary>
+    /// <summary>A solid wall (4 m wide and high) across the shooting line at z.</summary>
     private static GameObject Wall(float z)
     {
         var wall = new GameObject("test wall", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("static_solid") };
@@ -106,10 +106,42 @@ public class BowTests : IDisposable
         Assert.Empty(hits.Struck(HostWorld.Hostiles[0]));
         Assert.Equal(3, Visuals("VWG_IceShotConeVisual"));
         // The marked arrow chills as if its cold were the rank's chill factor (2) times larger.
+        Assert.Equal(Chill(HostWorld.Hostiles[1], arrow.m_damage.m_frost * 2f), Chill(HostWorld.Hostiles[1]), 0.001f);
+    }
+
+    /// <summary>PoV's chill on c, or (with cold) the chill that much cold gives c.</summary>
+    private static float Chill(Character c, float? cold = null)
+    {
         System.Type gauges = Plugin.PovAssembly.GetType("PassiveTree.AilmentGauges", true)!;
         object chill = System.Enum.Parse(Plugin.PovAssembly.GetType("PassiveTree.Subject", true)!, "Chill");
-        float expected = (float)gauges.GetMethod("Whole")!.Invoke(null, [HostWorld.Hostiles[1], chill, arrow.m_damage.m_frost * 2f])!;
-        Assert.Equal(expected, (float)gauges.GetMethod("Of")!.Invoke(null, [HostWorld.Hostiles[1], chill])!, 0.001f);
+        return (float)(cold is float amount ? gauges.GetMethod("Whole")!.Invoke(null, [c, chill, amount]) : gauges.GetMethod("Of")!.Invoke(null, [c, chill]))!;
+    }
+
+    [Fact]
+    public void IceShotMarkTravelsWithTheSerializedHit()
+    {
+        TestWorld.Ensure();
+        Bow(Kit.Gem("VWG_GemActiveIceShot", 1));
+        Character peer = HostWorld.Hostiles[0];
+        peer.transform.position = new Vector3(-6f, 0f, 0f);
+        using var hits = new HitLog();
+        Shoot();
+        foreach (bool marked in new[] { true, false })
+        {
+            HitData sent = marked ? hits.Struck(HostWorld.Hostiles[1])[0] : new HitData { m_damage = { m_frost = 30f } };
+            var package = new ZPackage();
+            sent.Serialize(ref package);
+            package.Write("after");
+            package.SetPos(0);
+            var received = new HitData();
+            received.Deserialize(ref package);
+            Assert.Equal("after", package.ReadString());
+            received.SetAttacker(HostWorld.LocalPlayer);
+            Kit.Calm();
+            peer.Damage(received);
+            float cold = hits.Struck(peer).Last().m_damage.m_frost;
+            Assert.Equal(Chill(peer, marked ? cold * 2f : cold), Chill(peer), 0.001f);
+        }
     }
 
     [Fact]
@@ -199,13 +231,15 @@ public class BowTests : IDisposable
     {
         TestWorld.Ensure();
         Bow(Kit.Gem("VWG_GemActiveTornadoShot", 1));
+        Place(0, -2.5f, 6.5f);
+        Place(2, 2.5f, 6.5f);
         int mark = TestWorld.Mark;
         using var hits = new HitLog();
         Shoot();
         Assert.Single(TestWorld.Since(mark), l => l.StartsWith("VWG Tornado Shot: one primary termination, 3 secondary arrows"));
-        // The primary stops in the middle hostile; a secondary reaches the one behind it.
+        // The primary stops in the middle hostile; the fan's right arrow turns to the hostile standing right behind it.
         Assert.NotEmpty(hits.Struck(HostWorld.Hostiles[1]));
-        Assert.NotEmpty(hits.Struck(HostWorld.Hostiles[2]));
+        Assert.Single(hits.Struck(HostWorld.Hostiles[2]));
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public class LanceKnifeTests : System.IDisposable
     }
 
     [Fact]
-    public void LinkedSupportsConvertAddChainAndMultiplyLances()
+    public void LinkedSupportsApplyToLances()
     {
         TestWorld.Ensure();
         Kit.Equip("SpearBronze", Kit.Gem("VWG_GemActiveGlacialLance", 1), Kit.Gem("VWG_GemSupportColdToFire", 1),
@@ -56,12 +56,13 @@ public class LanceKnifeTests : System.IDisposable
         {
             int mark = TestWorld.Mark;
             Kit.Press("Attack", 0.1f, 1.5f);
-            foreach (var l in TestWorld.Since(mark)) System.Console.Error.WriteLine("LOG " + l);
-            foreach (var (t, h) in hits.All) System.Console.Error.WriteLine($"HIT {HostWorld.Hostiles.IndexOf(t)} p={h.m_damage.m_pierce}");
             // 1 + 1 lances, each with the support's 30% less damage.
             var lances = hits.Struck(HostWorld.Hostiles[1]);
             Assert.Equal(2, lances.Count);
             Assert.Equal(30f * 0.85f * 0.7f, lances[0].m_damage.m_pierce, 0.01f);
+            // Both pierce on to the hostile behind, 10% faster than the spear's throw.
+            Assert.Equal(2, hits.Struck(HostWorld.Hostiles[2]).Count);
+            Assert.Equal(2, TestWorld.Since(mark).Count(l => l.Contains("LightningLance native shot") && l.Contains("velocity=33,")));
         }
     }
 

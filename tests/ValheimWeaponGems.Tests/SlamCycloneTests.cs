@@ -18,19 +18,19 @@ public class SlamCycloneTests : IDisposable
 
     private static readonly AccessTools.FieldRef<Player, float> stamina = AccessTools.FieldRefAccess<Player, float>("m_stamina");
     private static readonly AccessTools.FieldRef<Humanoid, Attack> current = AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
-    private static readonly System.Collections.Generic.Dictionary<string, float> Tunables = (System.Collections.Generic.Dictionary<string, float>)
+    private static readonly System.Collections.Generic.Dictionary<string, float> Rules = (System.Collections.Generic.Dictionary<string, float>)
         typeof(Tunables).GetField("Values", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
     private static readonly string[] Chances = { "crit.base-chance", "charged.stamina-more", "ailment.poison.base-chance" };
-    private readonly float[] saved = Chances.Select(key => Tunables[key]).ToArray();
+    private readonly float[] saved = Chances.Select(key => Rules[key]).ToArray();
 
     public SlamCycloneTests()
     {
-        foreach (string key in Chances) Tunables[key] = 0f;
+        foreach (string key in Chances) Rules[key] = 0f;
     }
 
     public void Dispose()
     {
-        for (int i = 0; i < Chances.Length; i++) Tunables[Chances[i]] = saved[i];
+        for (int i = 0; i < Chances.Length; i++) Rules[Chances[i]] = saved[i];
     }
 
     /// <summary>Equips a fresh rested weapon whose first socket holds the gem at rank; supports (rank 1) go in the linked sockets after it.</summary>
@@ -143,8 +143,8 @@ public class SlamCycloneTests : IDisposable
         player.ForceJump(Vector3.up * 3f);
         HostWorld.Step(3);
         Press();
-        float water = ZoneSystem.instance.m_waterLevel;
         HostWorld.Run(1f);
+        float water = ZoneSystem.instance.m_waterLevel;
         ZoneSystem.instance.m_waterLevel = 10f;
         try { Press(); }
         finally { ZoneSystem.instance.m_waterLevel = water; }
