@@ -88,6 +88,34 @@ public class BowTests : IDisposable
     }
 
     [Fact]
+    public void PunctureDrawNeedsAFreshPressAndEndsWhenTheInventoryOpens()
+    {
+        TestWorld.Ensure();
+        using var hits = new HitLog();
+        // A press held from before the skill was socketed draws nothing.
+        HostWorld.Button("Attack", true);
+        HostWorld.Step(2);
+        Bow(Kit.Gem("VWG_GemActivePuncture", 1));
+        Kit.Press("Attack", 1.5f);
+        Assert.Empty(hits.Struck(HostWorld.Hostiles[1]));
+
+        // Opening the inventory mid-draw ends the draw; releasing afterwards fires nothing.
+        HostWorld.Button("Attack", true);
+        HostWorld.Run(1.5f);
+        InventoryGui.instance.Show();
+        HostWorld.Step(2);
+        InventoryGui.instance.Hide();
+        HostWorld.Button("Attack", false);
+        HostWorld.Run(1f);
+        Assert.Empty(hits.Struck(HostWorld.Hostiles[1]));
+        Assert.Equal(20, HostWorld.LocalPlayer.GetInventory().CountItems("$item_arrowwood"));
+
+        // The next fresh press draws and fires.
+        Shoot();
+        Assert.Single(hits.Struck(HostWorld.Hostiles[1]));
+    }
+
+    [Fact]
     public void IceShotHitsTheHostileInTheConeBehindItsTarget()
     {
         TestWorld.Ensure();
