@@ -54,7 +54,7 @@ public class MeleeTests
         // An attack an earlier test left running ends first.
         for (int i = 0; i < 300 && player.InAttack(); i++) HostWorld.Step(1);
         ItemDrop.ItemData item = Weapon(weapon);
-        string[] sockets = new[] { Record(gem, rank) }.Concat(supports.Select(s => Record(s, 1))).ToArray();
+        string[] sockets = new[] { Kit.Gem(gem, rank) }.Concat(supports.Select(s => Kit.Gem(s, 1))).ToArray();
         WeaponSockets.Write(item, sockets, WeaponSockets.FullLinks(sockets.Length));
         player.EquipItem(item);
         AccessTools.FieldRefAccess<Player, float>("m_stamina")(player) = player.m_maxStamina;
@@ -69,20 +69,6 @@ public class MeleeTests
         item.m_customData.Clear();
         item.m_customData["pt.implicit"] = "";
         return item;
-    }
-
-    private static string Record(string gem, int rank)
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(gem);
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_quality = rank;
-        item.m_stack = 1;
-        var package = new ZPackage();
-        package.Write(gem);
-        package.Write((byte)Version.Item.Level);
-        item.Save(package);
-        return package.GetBase64();
     }
 
     /// <summary>Places hostiles; the others stay where the reset put them.</summary>

@@ -42,26 +42,12 @@ public class SlamCycloneTests : IDisposable
         // No rolled PoV implicit: the weapon's own damage only.
         item.m_customData.Clear();
         item.m_customData["pt.implicit"] = "";
-        string[] sockets = new[] { gem }.Concat(supports).Select(g => Record(g, g == gem ? rank : 1)).ToArray();
+        string[] sockets = new[] { gem }.Concat(supports).Select(g => Kit.Gem(g, g == gem ? rank : 1)).ToArray();
         WeaponSockets.Write(item, sockets, WeaponSockets.FullLinks(sockets.Length));
         player.EquipItem(item);
         HostWorld.Step(30);
         stamina(player) = player.m_maxStamina;
         return item;
-    }
-
-    /// <summary>A socket record as the socket window writes it: prefab name, item version, then the gem's data.</summary>
-    private static string Record(string gem, int rank)
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(gem);
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_quality = rank;
-        var package = new ZPackage();
-        package.Write(gem);
-        package.Write((byte)Version.Item.Level);
-        item.Save(package);
-        return package.GetBase64();
     }
 
     private static void Press()

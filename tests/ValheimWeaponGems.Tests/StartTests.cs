@@ -9,7 +9,7 @@ namespace ValheimWeaponGems.Tests;
 [Collection("world")]
 public class StartTests
 {
-    private static int updates;
+    private static int updates, lateUpdates;
 
     [Fact]
     public void StartRunsAwakeToTheEndThenUpdateEachFrame()
@@ -23,15 +23,17 @@ public class StartTests
 
         var harmony = new Harmony("tests.update-counter");
         harmony.Patch(AccessTools.DeclaredMethod(typeof(Plugin), "Update"), postfix: new HarmonyMethod(typeof(StartTests), nameof(Counted)));
+        harmony.Patch(AccessTools.DeclaredMethod(typeof(Plugin), "LateUpdate"), postfix: new HarmonyMethod(typeof(StartTests), nameof(CountedLate)));
         try
         {
             HostWorld.Step(3);
-            Assert.Equal(3, updates);
+            Assert.Equal((3, 3), (updates, lateUpdates));
         }
         finally { harmony.UnpatchAll(harmony.Id); }
     }
 
     private static void Counted() => updates++;
+    private static void CountedLate() => lateUpdates++;
 
     [Fact]
     public void BoardResolvesFromAFreshBoardAndLogsTheFirstResolutionOnce()
