@@ -54,6 +54,16 @@ public static partial class HostWorld
         zones.m_locations.Add(start);
         var temple = new Vector3(0f, 0f, -40f);
         zones.m_locationInstances[ZoneSystem.GetZone(temple)] = new ZoneSystem.LocationInstance { m_location = start, m_position = temple, m_placed = true };
+        // The start temple itself: its location object and the ring of boss stones around it.
+        var templeObject = new GameObject(start.m_prefabName, typeof(Location));
+        templeObject.transform.position = temple;
+        templeObject.GetComponent<Location>().m_exteriorRadius = start.m_exteriorRadius;
+        for (int i = 0; i < 5; i++)
+        {
+            var stone = new GameObject("BossStone", typeof(BossStone));
+            stone.transform.SetParent(templeObject.transform, false);
+            stone.transform.localPosition = Quaternion.Euler(0f, i * 72f, 0f) * new Vector3(0f, 0f, 20f);
+        }
 
         var ui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
         ui.AddComponent<InventoryGui>();
