@@ -349,7 +349,7 @@ namespace ValheimWeaponGems
                 // The record is cleared only after the drop succeeds. If dropping fails, the gem
                 // stays socketed and nothing is lost.
                 if (ItemDrop.DropItem(gem, 1, spawn, Quaternion.identity) == null)
-                { Say("The Fireball gem could not be dropped. It remains socketed."); return; }
+                { Say("The gem could not be dropped. It remains socketed."); return; }
                 records[socketIndex] = null;
                 WeaponSockets.Write(weapon, records, revision);
                 NotifyChanged(); RefreshSocket();
