@@ -67,7 +67,13 @@ public class SocketTests
         HostWorld.Step();
     }
 
-    private static string LastMessage() => MessageHud.Shown.Count == 0 ? null : MessageHud.Shown[^1].Text;
+    /// <summary>The last centre message since the previous call, so every check needs a message of its own.</summary>
+    private static string LastMessage()
+    {
+        string text = MessageHud.Shown.Count == 0 ? null : MessageHud.Shown[^1].Text;
+        MessageHud.Shown.Clear();
+        return text;
+    }
 
     private static void Close()
     {
@@ -111,7 +117,9 @@ public class SocketTests
             return ItemDrop.ItemData.GetTooltip(item, quality, false, 0f, -1, false);
         }
         Assert.Equal("Uncut Support Gem\nRank: 3\n\nCut into a gem of the same rank.", Tip("VWG_GemUncutSupport", 3));
-        Assert.Equal(CleaveAttack.Describe(2), Tip("VWG_GemActiveCleave", 2));
+        string cleave = Tip("VWG_GemActiveCleave", 2);
+        Assert.Equal(CleaveAttack.Describe(2), cleave);
+        Assert.StartsWith("Active Skill Gem · Attack · Melee · Area\n\nSkill Level: 2\n", cleave);
         Assert.StartsWith("Support Gem · ", Tip("VWG_GemSupportColdToFire", 4));
         Assert.Contains("Skill Level: 4", Tip("VWG_GemSupportColdToFire", 4));
         string fireball = Tip("VWG_GemActiveFire", 2);

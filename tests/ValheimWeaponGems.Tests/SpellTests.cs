@@ -33,6 +33,7 @@ public class SpellTests
         float stamina = HostWorld.LocalPlayer.GetStamina();
         using var hits = new HitLog();
         using var shots = new ShotLog();
+        int mark = TestWorld.Mark;
         Assert.Equal(eitr, Cast(), 0.2f);
         Assert.Equal(stamina, HostWorld.LocalPlayer.GetStamina());
         var shot = Assert.Single(shots.All);
@@ -42,7 +43,7 @@ public class SpellTests
         // The hit carries the rank's fire, raised by the staff's own rolled fire implicit.
         int implicitRoll = int.Parse(staff.m_customData["pt.implicit"].Split('=')[1]);
         Assert.Equal(damage * (1f + implicitRoll / 100f), hit.m_damage.m_fire, 0.01f);
-        Assert.Contains($"VWG VWG_GemActiveFire level 1 cast accepted. Base Cold 0, Fire {damage}, Lightning 0, Eitr {eitr}. Extra projectiles 0, chains 0.", TestWorld.Log);
+        Assert.Contains($"VWG VWG_GemActiveFire level 1 cast accepted. Base Cold 0, Fire {damage}, Lightning 0, Eitr {eitr}. Extra projectiles 0, chains 0.", TestWorld.Since(mark));
     }
 
     [Fact]
@@ -110,6 +111,7 @@ public class SpellTests
         (int extra, float less) = SocketGemKinds.Multiple.At(1);
         (int damage, int eitr) = SocketGemKinds.ActiveRank("VWG_GemActiveFire", 1);
         using var shots = new ShotLog();
+        int mark = TestWorld.Mark;
         Assert.Equal(eitr, Cast(), 0.2f);
         Assert.Equal(1 + extra, shots.All.Count);
         Assert.All(shots.All, shot => Assert.Equal(damage * (1f - less), shot.Hit.m_damage.m_fire, 0.01f));

@@ -96,18 +96,5 @@ namespace PassiveTree.Encounters.Halls
             }
             return string.Join(",", entries);
         }
-
-        /// <summary>Puts a rack's items into the player's bag; returns how many stacks arrived.</summary>
-        internal static int Take(Player player, string rack)
-        {
-            int taken = 0;
-            foreach (string entry in rack.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string[] parts = entry.Split(':');
-                if (parts.Length == 2 && int.TryParse(parts[1], out int count) && player.GetInventory().AddItem(parts[0], count, 1, 0, 0L, "",
-                    new Vector2i(-1, -1), true, false, true) != null) taken++;
-            }
-            return taken;
-        }
     }
 }

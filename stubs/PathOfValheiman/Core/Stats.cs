@@ -172,12 +172,5 @@ namespace PassiveTree
             foreach (Mod mod in GemPlayer.Scheme.Mods) yield return mod;
             foreach (Mod mod in Implicits.ModsOf(weapon)) yield return mod;
         }
-
-        internal bool Take(string talent)
-        {
-            if (!Talents.Nodes.ContainsKey(talent) || !Taken.Add(talent)) return false;
-            dirty = true;
-            return true;
-        }
     }
 }
