@@ -67,14 +67,19 @@ internal static class Kit
         }
     }
 
-    /// <summary>Sets PoV's base chances of critical hits and poison to 0 until disposed, so hits come out exact.</summary>
-    public static IDisposable Certain()
+    private static readonly Dictionary<string, float> Tunables =
+        (Dictionary<string, float>)AccessTools.Field(typeof(PassiveTree.Tunables), "Values").GetValue(null)!;
+
+    /// <summary>
+    /// Sets the named PoV tunables (by default the base chances of critical hits and poison) to 0 until disposed, so
+    /// hits come out exact.
+    /// </summary>
+    public static IDisposable Certain(params string[] tunables)
     {
-        TestWorld.Ensure();
-        var values = (Dictionary<string, float>)AccessTools.Field(Plugin.PovAssembly.GetType("PassiveTree.Tunables", true), "Values").GetValue(null)!;
-        var saved = new Dictionary<string, float>(values);
-        values["crit.base-chance"] = values["ailment.poison.base-chance"] = 0f;
-        return new Restore(() => { foreach (var pair in saved) values[pair.Key] = pair.Value; });
+        if (tunables.Length == 0) tunables = ["crit.base-chance", "ailment.poison.base-chance"];
+        var saved = tunables.ToDictionary(key => key, key => Tunables[key]);
+        foreach (string key in tunables) Tunables[key] = 0f;
+        return new Restore(() => { foreach (var pair in saved) Tunables[pair.Key] = pair.Value; });
     }
 
     private sealed class Restore(Action undo) : IDisposable

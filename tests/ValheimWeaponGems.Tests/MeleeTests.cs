@@ -18,15 +18,12 @@ public class MeleeTests
     internal sealed class Fight : IDisposable
     {
         internal static readonly List<(Character Target, HitData.DamageTypes Damage, int Tag, bool Ranged)> Hits = new();
-        private static readonly Dictionary<string, float> Tunables = (Dictionary<string, float>)Plugin.PovAssembly
-            .GetType("PassiveTree.Tunables")!.GetField("Values", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
         private readonly Harmony harmony = new("tests.melee-hits");
-        private readonly (float Crit, float Charge) saved = (Tunables["crit.base-chance"], Tunables["charged.stamina-more"]);
+        private readonly IDisposable certain = Kit.Certain("crit.base-chance", "charged.stamina-more");
 
         internal Fight()
         {
             Hits.Clear();
-            (Tunables["crit.base-chance"], Tunables["charged.stamina-more"]) = (0f, 0f);
             harmony.Patch(AccessTools.DeclaredMethod(typeof(Character), "RPC_Damage"), prefix: new HarmonyMethod(typeof(Fight), nameof(Record)));
         }
 
@@ -36,13 +33,10 @@ public class MeleeTests
         internal static HitData.DamageTypes[] On(int hostile) =>
             Hits.Where(h => h.Target == HostWorld.Hostiles[hostile] && h.Damage.GetTotalDamage() > h.Damage.m_damage).Select(h => h.Damage).ToArray();
 
-        /// <summary>Also removes the hostiles, with the ailments the fight left on them; the next reset brings fresh ones.</summary>
         public void Dispose()
         {
-            foreach (Character hostile in HostWorld.Hostiles)
-                if (hostile) UnityEngine.Object.DestroyImmediate(hostile.gameObject);
             harmony.UnpatchAll(harmony.Id);
-            (Tunables["crit.base-chance"], Tunables["charged.stamina-more"]) = saved;
+            certain.Dispose();
         }
     }
 

@@ -18,20 +18,9 @@ public class SlamCycloneTests : IDisposable
 
     private static readonly AccessTools.FieldRef<Player, float> stamina = AccessTools.FieldRefAccess<Player, float>("m_stamina");
     private static readonly AccessTools.FieldRef<Humanoid, Attack> current = AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
-    private static readonly System.Collections.Generic.Dictionary<string, float> Rules = (System.Collections.Generic.Dictionary<string, float>)
-        typeof(Tunables).GetField("Values", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
-    private static readonly string[] Chances = { "crit.base-chance", "charged.stamina-more", "ailment.poison.base-chance" };
-    private readonly float[] saved = Chances.Select(key => Rules[key]).ToArray();
+    private readonly IDisposable certain = Kit.Certain("crit.base-chance", "charged.stamina-more", "ailment.poison.base-chance");
 
-    public SlamCycloneTests()
-    {
-        foreach (string key in Chances) Rules[key] = 0f;
-    }
-
-    public void Dispose()
-    {
-        for (int i = 0; i < Chances.Length; i++) Rules[Chances[i]] = saved[i];
-    }
+    public void Dispose() => certain.Dispose();
 
     /// <summary>Equips a fresh rested weapon whose first socket holds the gem at rank; supports (rank 1) go in the linked sockets after it.</summary>
     private static ItemDrop.ItemData Armed(string weapon, string gem, int rank, params string[] supports)
