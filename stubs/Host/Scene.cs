@@ -40,7 +40,7 @@ public static partial class HostWorld
         scene.m_prefabs.AddRange(prefabs);
         main.AddComponent<Console>();
         main.AddComponent<MessageHud>();
-        main.AddComponent<StoreGui>();
+        main.AddComponent<StoreGui>().m_coinPrefab = FindPrefab("Coins").GetComponent<ItemDrop>();
         main.SetActive(true);
 
         // Flat ground around the start temple at the origin.

@@ -38,6 +38,7 @@ namespace Warfare
             ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
             drop.m_itemData.m_dropPrefab = go;
             shared.m_name = "$item_" + name.ToLowerInvariant();
+            shared.m_icons = [Sprite.Create(new Texture2D(64, 64) { name = name }, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f))];
             shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
             shared.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedClub;
             shared.m_skillType = Skills.SkillType.Clubs;

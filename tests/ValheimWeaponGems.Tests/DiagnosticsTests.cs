@@ -19,7 +19,7 @@ public class DiagnosticsTests
         ItemDrop.ItemData staff = player.GetInventory().GetAllItems().Single();
         staff.m_customData["pt.implicit"] = "frost-roll";
         int mark = TestWorld.Mark;
-        player.EquipItem(staff);
+        Kit.RightClick(staff);
         HostWorld.Run(2.1f);
         string[] lines = TestWorld.Since(mark);
         Assert.Single(lines, l => l.StartsWith("Fire staff catalogue: VWG_StaffFrostMeadows: PoV item level ") && l.EndsWith("stored native implicit rolls [frost-roll]."));

@@ -4,6 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using Host;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -43,9 +44,18 @@ internal static class Kit
         Calm();
         ItemDrop.ItemData item = Give(weapon);
         WeaponSockets.Write(item, records, WeaponSockets.FullLinks(records.Length));
-        HostWorld.LocalPlayer.EquipItem(item);
+        RightClick(item);
         HostWorld.Step();
         return item;
+    }
+
+    /// <summary>Opens the bag, right-clicks the item's cell (equipping or unequipping it) and closes the bag.</summary>
+    public static void RightClick(ItemDrop.ItemData item)
+    {
+        InventoryGui gui = InventoryGui.instance;
+        gui.Show();
+        StandInPointer.Click(gui.m_playerGrid.GetElement(item.m_gridPos.x, item.m_gridPos.y).m_go, PointerEventData.InputButton.Right);
+        gui.Hide();
     }
 
     /// <summary>

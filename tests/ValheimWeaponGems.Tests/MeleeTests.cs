@@ -50,7 +50,7 @@ public class MeleeTests
         ItemDrop.ItemData item = Weapon(weapon);
         string[] sockets = new[] { Kit.Gem(gem, rank) }.Concat(supports.Select(s => Kit.Gem(s, 1))).ToArray();
         WeaponSockets.Write(item, sockets, WeaponSockets.FullLinks(sockets.Length));
-        player.EquipItem(item);
+        Kit.RightClick(item);
         AccessTools.FieldRefAccess<Player, float>("m_stamina")(player) = player.m_maxStamina;
         HostWorld.Step(2);
         return item;
@@ -147,7 +147,8 @@ public class MeleeTests
         using var fight = new Fight();
         Press();
         HostWorld.Run(2f);
-        var melee = Assert.Single(Fight.Hits, h => h.Target == HostWorld.Hostiles[0]);
+        // The typed hit: a poison the hit may roll ticks untyped.
+        var melee = Assert.Single(Fight.Hits, h => h.Target == HostWorld.Hostiles[0] && h.Damage.GetTotalDamage() > h.Damage.m_damage);
         Assert.False(melee.Ranged);
         Near((55f * 0.4f, melee.Damage.m_slash), (55f * 0.6f, melee.Damage.m_frost));
         // The blades fly from the struck foe at the others, for 60% of the weapon's damage, 60% of it Cold.

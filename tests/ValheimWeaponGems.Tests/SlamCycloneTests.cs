@@ -33,7 +33,7 @@ public class SlamCycloneTests : IDisposable
         item.m_customData["pt.implicit"] = "";
         string[] sockets = new[] { gem }.Concat(supports).Select(g => Kit.Gem(g, g == gem ? rank : 1)).ToArray();
         WeaponSockets.Write(item, sockets, WeaponSockets.FullLinks(sockets.Length));
-        player.EquipItem(item);
+        Kit.RightClick(item);
         HostWorld.Step(30);
         stamina(player) = player.m_maxStamina;
         return item;
@@ -68,6 +68,23 @@ public class SlamCycloneTests : IDisposable
         float hit = (70f + 3f + 3f) * SocketGemKinds.GroundSlam.At(3);
         Assert.Equal(new[] { 400f - hit, 400f - hit, 400f }, Health(), new FloatTolerance(0.01f));
         Assert.True(slam.IsDone());
+
+        // The weapons mod's sledge, from where the slam began and with the shock ended: a grant rolls its sockets, and
+        // Ground Slam in the first one slams with the sledge's own 2.5 m blow.
+        Kit.Calm();
+        HostWorld.LocalPlayer.transform.position = Vector3.zero;
+        Inventory bag = HostWorld.LocalPlayer.GetInventory();
+        Assert.True(bag.AddItem(ObjectDB.instance.GetItemPrefab("SledgeIron_TW"), 1));
+        ItemDrop.ItemData sledge = bag.GetAllItems().Single(i => i.m_dropPrefab.name == "SledgeIron_TW");
+        Assert.True(WeaponSockets.TryRead(sledge, out string[] rolled, out int links, out _));
+        rolled[0] = Kit.Gem("VWG_GemActiveGroundSlam", 3);
+        WeaponSockets.Write(sledge, rolled, links);
+        sledge.m_customData["pt.implicit"] = "";
+        Kit.RightClick(sledge);
+        HostWorld.Step(30);
+        Press();
+        HostWorld.Run(1f);
+        Assert.Equal(new[] { 400f - hit - 65f * SocketGemKinds.GroundSlam.At(3), 400f - hit, 400f }, Health(), new FloatTolerance(0.01f));
     }
 
     [Fact]
@@ -180,7 +197,7 @@ public class SlamCycloneTests : IDisposable
             ("sprint or crouch", p => { HostWorld.Button("Run", true); HostWorld.Button("Forward", true); }),
             ("left grounded movement", p => p.ForceJump(Vector3.up * 3f)),
             ("death or teleport", Kill),
-            ("equipped weapon changed", p => p.EquipItem(p.GetInventory().AddItem("SwordIron", 1, 1, 0, 0L, "", new Vector2i(1, 0), false, true, false))),
+            ("equipped weapon changed", p => Kit.RightClick(p.GetCurrentWeapon())),
         };
         foreach ((string reason, Action<Player> act) in cases)
         {
@@ -265,6 +282,12 @@ public class SlamCycloneTests : IDisposable
         Assert.Equal(18f, cost.Now, 3);
         Assert.Equal(9f, cost.Next, 3);
         Assert.Equal("Slam radius (circular)", line.Rows[0].Label);
+        // From the console: a talent that leaves the radius alone still prints the slam's changed cost, and a carried
+        // sword's own line prints each changed number once.
+        Kit.Give("SwordIron");
+        int from = Terminal.m_output.Count;
+        HostWorld.RunConsoleLine("pov_talent endurance");
+        Assert.Equal([line.Name, "  Stamina cost: 18 -> 15.3", "$item_swordiron", "  Stamina cost: 10 -> 8.5"], Terminal.m_output.Skip(from));
     }
 
     private sealed class FloatTolerance(float tolerance) : System.Collections.Generic.IEqualityComparer<float>

@@ -207,10 +207,14 @@ public class SpellTests
     {
         TestWorld.Ensure();
         Kit.Equip("PT_StaffSpark", Kit.Gem("VWG_GemActiveFire", 3));
+        int from = Terminal.m_output.Count;
         HostWorld.RunConsoleLine("pov_talent fire");
         var lines = (System.Collections.IList)Plugin.PovAssembly.GetType("PassiveTree.Preview", true)!.GetField("Lines")!.GetValue(null)!;
-        string[] names = lines.Cast<object>().Select(l => (string)l.GetType().GetField("Name")!.GetValue(l)!).ToArray();
-        Assert.Contains("Fireball +3 · Spark Staff", names);
+        object line = lines.Cast<object>().Single(l => (string)l.GetType().GetField("Name")!.GetValue(l)! == "Fireball +3 · Spark Staff");
+        string Numbers(string label, string field) => $"  {label}: {line.GetType().GetField(field + "Now")!.GetValue(line):0.##} -> {line.GetType().GetField(field + "Next")!.GetValue(line):0.##}";
+        // The spell's line prints the numbers PoV's Preview.Fill wrote into it that the talent changes.
+        Assert.Equal(["Fireball +3 · Spark Staff", Numbers("Damage", "Hit"), Numbers("Average hit", "AverageHit"), Numbers("DPS", "Dps")],
+            Terminal.m_output.Skip(from));
     }
 }
 

@@ -112,7 +112,7 @@ public class StaffTests
     public void BlazeStaffAttackFiresOneNeutralBoltThatHitsTheHostileInFront()
     {
         TestWorld.Ensure();
-        HostWorld.LocalPlayer.EquipItem(Kit.Give("VWG_StaffMountain"));
+        Kit.RightClick(Kit.Give("VWG_StaffMountain"));
         HostWorld.Step();
         using var hits = new HitLog();
         using var shots = new ShotLog();
@@ -128,7 +128,7 @@ public class StaffTests
     public void BloodSealJoinsTheBoltWithSparksCostsAndItsOwnBluntDamage()
     {
         TestWorld.Ensure();
-        HostWorld.LocalPlayer.EquipItem(Kit.Give("PT_StaffBloodSeal"));
+        Kit.RightClick(Kit.Give("PT_StaffBloodSeal"));
         HostWorld.Step();
         using var hits = new HitLog();
         using var shots = new ShotLog();

@@ -165,8 +165,26 @@ public class VendorCuttingLootTests
             Assert.Equal("Gem Vendor", vendor.m_name);
 
             RestartWorld(true, 7);
-            Assert.True(vendor.Interact(HostWorld.LocalPlayer, false, false));
+            // "Use" facing the vendor from 2 m opens its store.
+            Player player = HostWorld.LocalPlayer;
+            player.transform.position = vendor.transform.position - new Vector3(0f, 0f, 2f);
+            player.transform.rotation = Quaternion.identity;
+            HostWorld.Button("Use", true);
+            HostWorld.Step();
+            HostWorld.Button("Use", false);
+            Assert.True(StoreGui.IsVisible());
             Assert.Equal(["Uncut Skill Gem 7", "Uncut Support Gem 7"], StoreRows());
+
+            // 20 coins buy one of each blank; the 6 left buy nothing.
+            Inventory bag = player.GetInventory();
+            Kit.Give("Coins", stack: 20);
+            Assert.True(StoreGui.instance.BuySelectedItem());
+            StoreGui.instance.SelectItem(1);
+            Assert.True(StoreGui.instance.BuySelectedItem());
+            Assert.False(StoreGui.instance.BuySelectedItem());
+            Assert.Equal(6, bag.CountItems("$item_coins"));
+            Assert.Equal(vendor.GetAvailableItems().Select(t => t.m_prefab.name),
+                bag.GetAllItems().Where(i => i.m_dropPrefab.name != "Coins").Select(i => i.m_dropPrefab.name));
         }
         finally
         {

@@ -18,6 +18,10 @@ namespace PassiveTree
                 {
                     Terminal.AddString(line.Name);
                     foreach (var row in line.Rows) Terminal.AddString($"  {row.Label}: {row.Now.ToString(row.Fmt)}{row.Suffix} -> {row.Next.ToString(row.Fmt)}{row.Suffix}");
+                    // The changed numbers the rows don't already show.
+                    foreach (var pair in line.Pairs)
+                        if (System.Math.Abs(pair.Now - pair.Next) >= pair.Eps && !line.Rows.Any(row => row.Label == pair.Label))
+                            Terminal.AddString($"  {pair.Label}: {pair.Now:0.##} -> {pair.Next:0.##}");
                 }
             });
             _ = new Terminal.ConsoleCommand("pov_sigils", "pov_sigils <gem>…: move gems of old sigils onto the skill-gem board.", args =>

@@ -48,6 +48,15 @@ public class Humanoid : Character
         if (m_visEquipment != null) m_visEquipment.SetRightItem(m_rightItem);
     }
 
+    public void UnequipItem(ItemDrop.ItemData item)
+    {
+        if (item == null) return;
+        if (item == m_ammoItem) Swap(ref m_ammoItem, null);
+        if (item == m_leftItem) Swap(ref m_leftItem, null);
+        if (item == m_rightItem) Swap(ref m_rightItem, null);
+        if (m_visEquipment != null) m_visEquipment.SetRightItem(m_rightItem);
+    }
+
     private static void Swap(ref ItemDrop.ItemData slot, ItemDrop.ItemData item)
     {
         if (slot != null) slot.m_equipped = false;

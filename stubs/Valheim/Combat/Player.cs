@@ -11,6 +11,7 @@ public class Player : Humanoid
     public float m_staminaRegen = 6f;
     public float m_staminaRegenDelay = 1f;
     public float m_eitrRegen = 2f;
+    public float m_maxInteractDistance = 5f;
     private float m_stamina, m_eitr, m_staminaRegenTimer;
     // A press stays queued this long, so a press during an attack starts the next one.
     private float m_queuedAttackTimer, m_queuedSecondAttackTimer;
@@ -51,7 +52,16 @@ public class Player : Humanoid
         if (input && ZInput.GetButton("Right")) move += transform.right;
         if (input && ZInput.GetButton("Left")) move -= transform.right;
         m_moveDir = move;
+        if (input && ZInput.GetButtonDown("Use")) Interact();
         PlayerAttackInput(dt);
+    }
+
+    // "Use": the first thing straight ahead within reach, when it is an Interactable.
+    private void Interact()
+    {
+        if (Physics.Raycast(GetCenterPoint(), transform.forward, out RaycastHit hit, m_maxInteractDistance) &&
+            hit.collider.GetComponentInParent<Interactable>() is Interactable interactable)
+            interactable.Interact(this, false, false);
     }
 
     private void UpdateStats(float dt)

@@ -29,6 +29,7 @@ public class InventoryGui : MonoBehaviour
         if (m_splitDialog == null) (m_splitDialog = Child<SplitDialog>("SplitDialog", m_inventoryRoot)).gameObject.SetActive(false);
         if (m_variantDialog == null) (m_variantDialog = Child<VariantDialog>("VariantDialog", m_inventoryRoot)).gameObject.SetActive(false);
         m_playerGrid.m_onSelected = OnSelectedItem;
+        m_playerGrid.m_onRightClick = OnRightClickItem;
         m_inventoryRoot.gameObject.SetActive(false);
     }
 
@@ -82,6 +83,15 @@ public class InventoryGui : MonoBehaviour
             inventory.Changed(false, false);
         }
         SetupDragItem(null, null, 1);
+    }
+
+    // A weapon or ammo: equips it, or unequips it when it is equipped.
+    private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        Player player = Player.m_localPlayer;
+        if (item == null || player == null || !item.IsWeapon() && item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Ammo) return;
+        if (player.IsItemEquiped(item)) player.UnequipItem(item);
+        else player.EquipItem(item);
     }
 
     // Drops the dragged amount in front of the local player.
