@@ -97,6 +97,8 @@ public class SocketTests
         ItemDrop.ItemData cleave = ObjectDB.instance.GetItemPrefab("VWG_GemActiveCleave").GetComponent<ItemDrop>().m_itemData;
         Assert.Equal("Cleave Skill Gem", cleave.m_shared.m_name);
         Assert.Equal(192, cleave.GetIcon().texture.width);
+        Assert.Equal("VWG active_red area", cleave.GetIcon().texture.name);
+        Assert.Equal("VWG support_red conversion", ObjectDB.instance.GetItemPrefab("VWG_GemSupportColdToFire").GetComponent<ItemDrop>().m_itemData.GetIcon().texture.name);
         Assert.Equal((Color)SocketColours.Tint(SocketColor.Red),
             ObjectDB.instance.GetItemPrefab("VWG_GemActiveCleave").GetComponentInChildren<Renderer>(true).sharedMaterial.color);
 
