@@ -1,286 +1,619 @@
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Logging;
-using HarmonyLib;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Reflection;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using UnityEngine;
-using UnityEngine.UI;
+namespace ValheimWeaponGems {
+    [BepInEx.BepInPlugin("com.valheimweapongems.prototype", "Valheim Weapon Gems", "0.1.3")]
+    [BepInEx.BepInDependency("treextr.pathofvalheiman", BepInEx.BepInDependency.DependencyFlags.HardDependency)]
+    public sealed class Plugin : BepInEx.BaseUnityPlugin {
+        public const string PluginGuid = "com.valheimweapongems.prototype";
+        internal const string PovGuid = "treextr.pathofvalheiman";
+        private static BepInEx.Logging.ManualLogSource log;
+        private static bool loggedFirstResolution;
+
+        public Plugin() {}
+
+        /// <summary>
+        /// This indexer throws when PoV is absent. The hard dependency keeps BepInEx from loading
+        /// this plugin in that case.
+        /// </summary>
+        internal static System.Reflection.Assembly PovAssembly {
+            get {
+                return BepInEx.Bootstrap.Chainloader.PluginInfos[PovGuid].Instance.GetType().Assembly;
+            }
+        }
+
+        private void Awake() {
+            log = Logger;
+            ReportPov();
+            FireStaffImplicits.Configure(Config, Logger);
+            AttackSupportDamage.Initialize(Logger);
+            AttackBleedingChance.Initialize(Logger);
+            AttackBleedingChance.Diagnostics = Config.Bind<bool>("Diagnostics", "LacerateCombat", false, "Temporary Lacerate wave/native bleeding diagnostics. Disabled by default.");
+            StaffBasicAttack.Initialize(Logger);
+            FireStaffFamily.InstallRegistration(Logger);
+            WeaponSocketWindow.Initialize(Logger);
+            WeaponSockets.Initialize(Logger);
+            FireballGem.InstallRegistration(Logger);
+            FireballGem.Initialize(Logger);
+            FireballSkillPreview.Initialize(Logger);
+            FireballSpell.Initialize(PovAssembly, Logger);
+            CleaveAttack.Initialize(Logger);
+            LacerateAttack.Initialize(Logger);
+            RapidAssaultAttack.Initialize(Logger);
+            SpearLanceAttack.Initialize(Logger);
+            FrostBladesAttack.Initialize(Logger);
+            ViperStrikeAttack.Initialize(Logger);
+            PunctureAttack.Initialize(Logger);
+            IceShotAttack.Initialize(Logger);
+            LightningArrowAttack.Initialize(Logger);
+            TornadoShotAttack.Initialize(Logger);
+            ToxicRainAttack.Initialize(Config, Logger);
+            GemVendor.Initialize(Config, Logger);
+            GroundSlamAttack.Initialize(Logger);
+            JumpSlamAttack.Initialize(Config, Logger);
+            GroundSlamPreview.Initialize(Logger);
+            CyclonePose.Initialize(Logger);
+            CycloneChannel.Initialize(Config, Logger);
+            FireStaffCombatInput.Initialize(Logger);
+            LootSuppression.Initialize(Config, Logger);
+            AffixCatalogueDiagnostics.Initialize(Config, Logger);
+            WeaponCatalogueDiagnostics.Initialize(Logger);
+            SpellCombatDiagnostics.Initialize(Config, Logger);
+            // The patch applies only at startup, so changing the setting needs a restart.
+            if (!Config.Bind<bool>("Prototype", "NeutralizePovSkillGemBoard", true, "Resolve PoV's skill-gem board from a temporary empty board. Restart Valheim after changing this setting.").Value) {
+                Logger.LogInfo("PoV skill-gem board neutralization is disabled. No patch applied.");
+                return;
+            }
+            HarmonyLib.Harmony harmony = new HarmonyLib.Harmony(PluginGuid);
+            System.Reflection.MethodInfo getter = null;
+            try {
+                System.Type gemPlayer = PovAssembly.GetType("PassiveTree.Gems.GemPlayer", true);
+                getter = HarmonyLib.AccessTools.DeclaredMethod(gemPlayer, "get_Scheme", System.Type.EmptyTypes) ?? throw new System.MissingMethodException(gemPlayer.FullName, "get_Scheme");
+                System.Reflection.MethodInfo transpiler = HarmonyLib.AccessTools.DeclaredMethod(typeof(Plugin), "UseEmptyBoard");
+                harmony.Patch(getter, transpiler: new HarmonyLib.HarmonyMethod(transpiler));
+                Logger.LogInfo("PoV skill-gem board neutralization patch installed.");
+            } catch (System.Exception e) {
+                Logger.LogError(string.Format("PoV skill-gem patch initialization failed: {0}", e));
+                // If the transpiler threw during Patch, this removes any transpiler registered
+                // under this id from the getter.
+                if (getter != null) {
+                    try {
+                        harmony.Unpatch(getter, HarmonyLib.HarmonyPatchType.Transpiler, PluginGuid);
+                    } catch (System.Exception cleanupError) {
+                        Logger.LogError(string.Format("Patch cleanup failed. Exit this test session: {0}", cleanupError));
+                    }
+                }
+            }
+        }
+
+        private void Update() {
+            GemVendor.Update();
+            CycloneChannel.Update();
+            RapidAssaultAttack.Update();
+            LacerateAttack.Update();
+            AffixCatalogueDiagnostics.CheckEquippedStaff();
+            FireStaffImplicits.CheckStoredRoll();
+            FireballSkillPreview.RefreshSocketTooltip();
+        }
+
+        private void LateUpdate() {
+            ToxicRainPods.FlushPayments();
+        }
+
+        private void OnDestroy() {
+            CycloneChannel.Shutdown();
+            // Pending channels and draws are stopped on teardown.
+            RapidAssaultAttack.Cancel("plugin teardown");
+            LacerateAttack.Cancel("plugin teardown");
+        }
+
+        /// <summary>
+        /// Each feature gets its own Harmony id, so a failure rolls back only that feature's
+        /// patches.
+        /// </summary>
+        internal static bool Install(BepInEx.Logging.ManualLogSource logger, string id, string feature, System.Action<HarmonyLib.Harmony> bind) {
+            HarmonyLib.Harmony harmony = new HarmonyLib.Harmony(PluginGuid + "." + id);
+            try {
+                bind(harmony);
+                logger.LogInfo("VWG initialized " + feature + ".");
+                return true;
+            } catch (System.Exception e) {
+                logger.LogWarning("VWG " + feature + " unavailable: " + e.GetBaseException().Message);
+                CombatPatchSafety.Rollback(harmony, logger);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Logs PoV's version and the SHA-256 of its DLL as 64 uppercase hex digits. A read failure
+        /// only logs a warning.
+        /// </summary>
+        private void ReportPov() {
+            BepInEx.PluginInfo pov = BepInEx.Bootstrap.Chainloader.PluginInfos[PovGuid];
+            Logger.LogInfo(string.Format("VWG detected PoV {0}.", pov.Metadata.Version));
+            try {
+                using (System.IO.FileStream stream = System.IO.File.OpenRead(pov.Location)) {
+                    using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create()) {
+                        Logger.LogInfo("PoV DLL SHA-256 " + System.BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "") + ".");
+                    }
+                }
+            } catch (System.Exception e) {
+                Logger.LogWarning("PoV fingerprint unavailable: " + e.GetBaseException().Message);
+            }
+        }
+
+        /// <summary>
+        /// Transpiler for PoV's board getter. It swaps the load of the stored board state for a
+        /// call to BoardState.Fresh(), so ResolveNow builds the scheme from an empty board and the
+        /// stored state is never read. Any mismatch throws, Harmony then fails the patch, and Awake
+        /// removes it.
+        /// </summary>
+        private static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> UseEmptyBoard(System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> instructions, System.Reflection.MethodBase original) {
+            System.Type owner = original.DeclaringType;
+            System.Type boardState = owner.Assembly.GetType("PassiveTree.Gems.BoardState", true);
+            System.Type scheme = owner.Assembly.GetType("PassiveTree.Gems.Scheme", true);
+            System.Reflection.FieldInfo stateField = HarmonyLib.AccessTools.DeclaredField(owner, "state");
+            System.Reflection.FieldInfo schemeField = HarmonyLib.AccessTools.DeclaredField(owner, "scheme");
+            System.Reflection.MethodInfo fresh = HarmonyLib.AccessTools.DeclaredMethod(boardState, "Fresh", System.Type.EmptyTypes);
+            System.Reflection.MethodInfo resolveNow = HarmonyLib.AccessTools.DeclaredMethod(owner, "ResolveNow", new System.Type[] { boardState });
+            System.Reflection.MethodInfo getter = original as System.Reflection.MethodInfo;
+            // The rewrite is only valid if every member is static and has the expected type. A
+            // changed PoV signature must fail here rather than emit IL that mismatches the stack.
+            if (getter == null || !getter.IsStatic || getter.ReturnType != scheme
+                || stateField == null || !stateField.IsStatic || stateField.FieldType != boardState
+                || schemeField == null || !schemeField.IsStatic || schemeField.FieldType != scheme
+                || fresh == null || !fresh.IsStatic || fresh.ReturnType != boardState
+                || resolveNow == null || !resolveNow.IsStatic || resolveNow.ReturnType != scheme) {
+                throw new System.InvalidOperationException("Unexpected PoV board resolver signatures.");
+            }
+            System.Collections.Generic.List<HarmonyLib.CodeInstruction> codes = System.Linq.Enumerable.ToList(instructions);
+            int found = -1;
+            for (int i = 0; i + 2 < codes.Count; i++) {
+                if (codes[i].opcode == System.Reflection.Emit.OpCodes.Ldsfld && object.Equals(codes[i].operand, stateField)
+                    && codes[i + 1].opcode == System.Reflection.Emit.OpCodes.Call && object.Equals(codes[i + 1].operand, resolveNow)
+                    && codes[i + 2].opcode == System.Reflection.Emit.OpCodes.Stsfld && object.Equals(codes[i + 2].operand, schemeField)) {
+                    // Exactly one match is required. If several sequences matched, it would be
+                    // unclear which resolution to redirect.
+                    if (found >= 0) {
+                        throw new System.InvalidOperationException("Found multiple PoV board resolution sequences.");
+                    }
+                    found = i;
+                }
+            }
+            if (found < 0) {
+                throw new System.InvalidOperationException("PoV board resolution sequence was not found.");
+            }
+            codes[found].opcode = System.Reflection.Emit.OpCodes.Call;
+            codes[found].operand = fresh;
+            System.Reflection.MethodInfo logFirst = HarmonyLib.AccessTools.DeclaredMethod(typeof(Plugin), "LogFirstResolution");
+            // This is inserted between the ResolveNow call and the store into the scheme field.
+            // LogFirstResolution takes no arguments and returns nothing, so the resolved scheme
+            // stays on the stack for the stsfld.
+            codes.Insert(found + 2, new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Call, logFirst));
+            return codes;
+        }
+
+        /// <summary>
+        /// Logs only the first resolution, because the getter can run many times.
+        /// </summary>
+        private static void LogFirstResolution() {
+            if (loggedFirstResolution) {
+                return;
+            }
+            loggedFirstResolution = true;
+            log.LogInfo("PoV skill-gem board resolved from a temporary empty board.");
+        }
+    }
+}
 
 namespace ValheimWeaponGems {
-    internal static class CleaveAttack {
-        internal const string PrefabId = "VWG_GemActiveCleave";
-        const float Stamina = 14f;
-        const float SweepAngle = 180f;
-        static ManualLogSource log;
-        static bool ready;
-        static Cast request;
-        static readonly ConditionalWeakTable<Attack, Cast> Live = new ConditionalWeakTable<Attack, Cast>();
-        static Func<int> enterArea;
-        static Action<int> leaveArea;
-        sealed class Cast { internal Player Player; internal ItemDrop.ItemData Weapon; internal int Rank; internal ResolvedSupports Supports; internal bool Triggered, SweepShown; }
-        struct ReleaseScope { internal bool Entered; internal int Previous; }
-        internal static void Initialize(ManualLogSource logger) {
-            log = logger;
-            ready = Plugin.Install(log, "cleave", "Cleave native melee attack", harmony => {
-                var start = AccessTools.DeclaredMethod(typeof(Attack), "Start");
-                var trigger = AccessTools.DeclaredMethod(typeof(Attack), "OnAttackTrigger", Type.EmptyTypes);
-                // Signatures are checked before any patch is applied, so a mismatch throws with no
-                // hooks in place.
-                if (start?.ReturnType != typeof(bool) || trigger?.ReturnType != typeof(void)) throw new MissingMethodException("Attack.Start or Attack.OnAttackTrigger");
-                var contextType = Plugin.PovAssembly.GetType("PassiveTree.HitContext", true);
-                var tagType = Plugin.PovAssembly.GetType("PassiveTree.HitTag", true);
-                var push = AccessTools.DeclaredMethod(contextType, "Push", new[] { tagType }) ?? throw new MissingMethodException(contextType.FullName, "Push");
-                var pop = AccessTools.DeclaredMethod(contextType, "Pop", new[] { tagType });
-                if (pop == null) throw new MissingMethodException(contextType.FullName, "Pop");
-                var tag = Expression.Parameter(typeof(int));
-                // Push returns the previous context as the tag enum. It is carried as int so these
-                // delegates need no compile-time reference to the tag type.
-                enterArea = Expression.Lambda<Func<int>>(Expression.Convert(Expression.Call(push, Expression.Constant(Enum.Parse(tagType, "Area"), tagType)), typeof(int))).Compile();
-                leaveArea = Expression.Lambda<Action<int>>(Expression.Call(pop, Expression.Convert(tag, tagType)), tag).Compile();
-                harmony.Patch(start, prefix: new HarmonyMethod(typeof(CleaveAttack), nameof(OnlyRequestedAttack)));
-                harmony.Patch(trigger, prefix: new HarmonyMethod(typeof(CleaveAttack), nameof(FirstRelease)), finalizer: new HarmonyMethod(typeof(CleaveAttack), nameof(RestoreReleaseContext)));
-            });
-            if (ready) CleaveSweep.Initialize(log); }
-        internal static bool SupportsWeapon(ItemDrop.ItemData item) {
-            var shared = item?.m_shared; var attack = shared?.m_attack;
-            return shared != null && (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon)
-                && (shared.m_skillType == Skills.SkillType.Swords || shared.m_skillType == Skills.SkillType.Axes) && attack != null
-                && attack.m_attackType == Attack.AttackType.Horizontal && attack.m_attackRange > 0f && !string.IsNullOrEmpty(attack.m_attackAnimation); }
-        /// <summary>
-        /// request == null also stops a nested start while one is in progress.
-        /// </summary>
-        internal static bool CanStart(ItemDrop.ItemData weapon) { return ready && StaffBasicAttack.AttackSelectionReady && request == null && SupportsWeapon(weapon); }
-        internal static bool IsCast(Attack attack) { return attack != null && Live.TryGetValue(attack, out _); }
-        internal static bool BeginSweepVisual(Attack attack, out Player player) {
-            player = null;
-            // The visual appears only after the cast's trigger, and at most once per cast.
-            if (!Live.TryGetValue(attack, out var cast) || !cast.Triggered || cast.SweepShown) return false;
-            cast.SweepShown = true;
-            player = cast.Player;
-            return player != null; }
-        internal static string Describe(int rank) { return $"Active Skill Gem · Attack · Melee · Area\n\nSkill Level: {rank}\n"
-            + $"Weapon Damage: {SocketGemKinds.Cleave.At(rank):P0}\nBase Stamina Cost: {Stamina:0}\n"
-            + "Sweeps a frontal area with a compatible sword or axe."; }
-        internal static void TryStart(Player player, ItemDrop.ItemData weapon, int rank) {
-            if (!CanStart(weapon)) return;
-            try {
-                var supports = ResolvedSupports.Resolve(weapon, PrefabId, support =>
-                    (object)support == SocketGemKinds.AddedCold || (object)support == SocketGemKinds.AddedLightning || (object)support == SocketGemKinds.IncreasedArea);
-                request = new Cast { Player = player, Weapon = weapon, Rank = rank, Supports = supports };
-                // request must stay set across StartAttack so the Start prefix and
-                // GetRequestedAttack can see it. The finally clears it even on failure; otherwise
-                // CanStart would refuse every later cleave.
-                if (player.StartAttack(null, false)) log.LogInfo($@"VWG Cleave rank {rank} started with {weapon.m_dropPrefab.name} Q{weapon.m_quality}, {SocketGemKinds.Cleave.At(rank):P0} weapon damage and {Stamina:0} base stamina. Linked Supports: {supports.FlatCold:0.##} Frost, {supports.FlatLightning:0.##} Lightning, {supports.IncreasedArea:P0} increased area.");
-            } catch (Exception e) { log.LogWarning($"VWG Cleave could not start: {e.GetBaseException().Message}"); } finally { request = null; } }
-        internal static Attack GetRequestedAttack(Humanoid caster, ItemDrop.ItemData weapon) {
-            var cast = request;
-            if (cast == null || cast.Player != caster || cast.Weapon != weapon) return null;
-            var source = weapon.m_shared.m_attack;
-            // For chained or random animations the name gets a 0 suffix, so "swing" becomes
-            // "swing0".
-            var animation = source.m_attackChainLevels > 1 || source.m_attackRandomAnimations > 1 ? source.m_attackAnimation + "0" : source.m_attackAnimation;
-            var attack = new Attack {
-                m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = animation,
-                m_attackOriginJoint = source.m_attackOriginJoint, m_attackHeight = source.m_attackHeight, m_attackOffset = source.m_attackOffset,
-                m_attackRange = cast.Supports.AreaRadius(source.m_attackRange), m_attackRayWidth = source.m_attackRayWidth, m_attackAngle = SweepAngle,
-                m_multiHit = true, m_lowerDamagePerHit = false,
-                m_attackStamina = Stamina, m_damageMultiplier = SocketGemKinds.Cleave.At(cast.Rank)
-            };
-            // Weakly keyed: the entry lives only as long as the Attack, so no removal is needed.
-            // Because each call creates a new Attack, Add never meets a duplicate key.
-            Live.Add(attack, cast);
-            AttackSupportDamage.Track(attack, PrefabId, cast.Rank, weapon, cast.Supports, false);
-            return attack; }
-        /// <summary>
-        /// While a request is pending, any other attack this player starts is refused and reported
-        /// as false. Only the registered cast proceeds, and other characters are unaffected.
-        /// </summary>
-        static bool OnlyRequestedAttack(Attack __instance, Humanoid __0, ref bool __result) {
-            if (request == null || request.Player != __0 || IsCast(__instance)) return true;
-            __result = false;
-            return false; }
-        /// <summary>
-        /// Only the first trigger of a cast runs. Later triggers skip the original, so the sweep
-        /// releases once. Entered records that Area was pushed.
-        /// </summary>
-        static bool FirstRelease(Attack __instance, out ReleaseScope __state) {
-            __state = default;
-            if (!Live.TryGetValue(__instance, out var cast)) return true;
-            if (cast.Triggered) return false;
-            cast.Triggered = true;
-            __state.Previous = enterArea();
-            __state.Entered = true;
-            return true; }
-        /// <summary>
-        /// A finalizer runs even when the original throws, so a pushed Area tag is always popped.
-        /// When nothing was pushed, Entered is false and nothing is popped.
-        /// </summary>
-        static void RestoreReleaseContext(ReleaseScope __state) { if (__state.Entered) leaveArea(__state.Previous); }
-    }
-    internal sealed class CleaveSweep : MonoBehaviour {
-        const float Lifetime = .28f;
-        const int Segments = 28;
-        const int Across = 5;
-        static readonly float[] Bands = { 0, .48f, .78f, .93f, 1 };
-        static readonly float[] Opacities = { 0, .14f, .29f, .63f, 0 };
-        delegate void MeleeDirection(Attack attack, out Transform origin, out Vector3 forward);
-        static MeleeDirection direction; static ManualLogSource log; static bool warned;
-        Mesh mesh; Color32[] colors; byte[] initialOpacity; float started;
-        internal static void Initialize(ManualLogSource logger) {
-            log = logger;
-            Plugin.Install(log, "cleave-sweep", "Cleave sweep visual", harmony => {
-                var shot = AccessTools.DeclaredMethod(typeof(Attack), "DoMeleeAttack", Type.EmptyTypes);
-                var getDirection = AccessTools.DeclaredMethod(typeof(Attack), "GetMeleeAttackDir", new[] { typeof(Transform).MakeByRefType(), typeof(Vector3).MakeByRefType() });
-                if (shot?.ReturnType != typeof(void) || getDirection?.ReturnType != typeof(void)) throw new MissingMethodException("Attack.DoMeleeAttack or Attack.GetMeleeAttackDir");
-                direction = AccessTools.MethodDelegate<MeleeDirection>(getDirection);
-                // Runs after the other prefixes on DoMeleeAttack.
-                var before = new HarmonyMethod(typeof(CleaveSweep), nameof(BeforeSwing)) { priority = Priority.Last };
-                harmony.Patch(shot, prefix: before); }); }
-        static void BeforeSwing(Attack __instance) {
-            if (!CleaveAttack.BeginSweepVisual(__instance, out var player)) return;
-            GameObject visual = null;
-            try {
-                var material = Graphic.defaultGraphicMaterial;
-                // An unusable shader throws into the catch, which logs and builds nothing further.
-                if (material == null || material.shader == null || !material.shader.isSupported || material.shader.name == "Hidden/InternalErrorShader")
-                    throw new InvalidOperationException("The native transparent UI material is unavailable.");
-                direction(__instance, out var origin, out var forward);
-                var center = origin.position + Vector3.up * __instance.m_attackHeight + player.transform.right * __instance.m_attackOffset;
-                visual = new GameObject("VWG Cleave sweep");
-                visual.transform.SetPositionAndRotation(center, Quaternion.LookRotation(forward, Vector3.up));
-                visual.AddComponent<CleaveSweep>().Build(material, __instance.m_attackRange, __instance.m_attackAngle);
-                // Timed to match the fade in Update, which reaches zero at Lifetime.
-                Destroy(visual, Lifetime);
-            } catch (Exception e) {
-                // Removes a partly built object so no invisible leftovers remain.
-                if (visual != null) Destroy(visual);
-                // Only the first failure is logged, so a failure on every swing does not flood the
-                // log.
-                if (!warned) { warned = true; log.LogWarning($"VWG Cleave sweep visual unavailable: {e.GetBaseException().Message}"); }
-            } }
-        void Build(Material material, float reach, float arc) {
-            // With 28 segments and 5 bands this gives 29*5 = 145 vertices and 28*4*6 = 672
-            // triangle indices, two triangles per quad.
-            var vertices = new Vector3[(Segments + 1) * Across]; var uvs = new Vector2[vertices.Length]; var triangles = new int[Segments * (Across - 1) * 6];
-            colors = new Color32[vertices.Length]; initialOpacity = new byte[vertices.Length];
-            for (var s = 0; s <= Segments; s++) {
-                // ribbon is 0 at both tips and 1 at the middle. With a 180 degree arc, angle runs
-                // from -90 to +90 degrees around forward.
-                var along = s / (float)Segments; var ribbon = Mathf.Sin(along * Mathf.PI);
-                var angle = (along - .5f) * arc * Mathf.Deg2Rad; var horizontal = new Vector3(Mathf.Sin(angle), 0, Mathf.Cos(angle));
-                // The outer edge sits at 0.82 reach at the tips and at full reach in the middle.
-                var radius = reach * (.82f + .18f * ribbon);
-                for (int a = 0; a < Across; a++) {
-                    int v = s * Across + a; float across = Bands[a];
-                    // Inner bands are pulled in by reach*Lifetime*ribbon, so Lifetime also sets
-                    // the crescent's thickness. With reach 2, the middle inner edge is at 2 - 0.56
-                    // = 1.44. Bands rise by up to 0.11 toward the outer edge.
-                    vertices[v] = horizontal * (radius - reach * Lifetime * ribbon * (1 - across)) + Vector3.up * (.11f * across * ribbon);
-                    uvs[v] = new Vector2(.5f, .5f);
-                    // Opacity peaks in band 3 and is zero on both edge bands and at the tips. In
-                    // the middle of band 3 it is 255*0.63 = 161.
-                    var opacity = (byte)Mathf.RoundToInt(255 * Opacities[a] * Mathf.Sqrt(Mathf.Max(0, ribbon)));
-                    initialOpacity[v] = opacity;
-                    // Bands 3 and 4 (across 0.93 and 1) use the lighter colour.
-                    colors[v] = across >= .9f ? new Color32(241, 244, 245, opacity) : new Color32(184, 194, 200, opacity); } }
-            for (int s = 0; s < Segments; s++) for (int a = 0; a < Across - 1; a++) {
-                int base0 = s * Across + a, t = (s * (Across - 1) + a) * 6;
-                triangles[t] = base0; triangles[t+1] = base0 + 1; triangles[t+2] = base0 + Across;
-                triangles[t+3] = base0 + 1; triangles[t+4] = base0 + Across + 1; triangles[t+5] = base0 + Across; }
-            // Marked dynamic because the colours are rewritten every frame.
-            mesh = new Mesh { name = "VWG Cleave crescent" }; mesh.MarkDynamic();
-            mesh.vertices = vertices; mesh.uv = uvs; mesh.colors32 = colors; mesh.triangles = triangles;
-            gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer = gameObject.AddComponent<MeshRenderer>(); renderer.sharedMaterial = material;
-            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false;
-            started = Time.time; }
-        void Update() {
-            // Quadratic fade: halfway through the lifetime, alpha is 0.25.
-            var remaining = 1 - Mathf.Clamp01((Time.time - started) / Lifetime);
-            var alpha = remaining * remaining;
-            // Scales from initialOpacity each frame, so the fade does not compound.
-            for (int i = 0; i < colors.Length; i++) colors[i].a = (byte)Mathf.RoundToInt(initialOpacity[i] * alpha);
-            mesh.colors32 = colors; }
-        /// <summary>
-        /// A mesh created in code is not freed with its GameObject, so it is destroyed here.
-        /// </summary>
-        void OnDestroy() { if (mesh != null) Destroy(mesh); }
-    }
-    internal static class CombatHitObservation {
-        /// <summary>
-        /// Only the interface method IDestructible.Damage(HitData) counts as the native dispatch,
-        /// not an implementation of it.
-        /// </summary>
-        static bool Native(MethodInfo m)=>m!=null&&m.DeclaringType==typeof(IDestructible)&&m.Name=="Damage"&&m.ReturnType==typeof(void)&&m.GetParameters().Select(p=>p.ParameterType).SequenceEqual(new[]{typeof(HitData)});
-        static bool Protected(MethodInfo m)=>m!=null&&m.IsStatic&&m.DeclaringType?.FullName=="Beyond.Plugin.World.MirrorSceneryProtection"&&m.Name=="Dispatch"&&m.ReturnType==typeof(void)&&m.GetParameters().Select(p=>p.ParameterType).SequenceEqual(new[]{typeof(IDestructible),typeof(HitData),typeof(object)});
-        /// <summary>
-        /// Exactly one matching dispatch is required. Zero or several throws before any code is
-        /// emitted.
-        /// </summary>
-        static int Site(System.Collections.Generic.IList<CodeInstruction> code){var sites=Enumerable.Range(0,code.Count).Where(i=>(code[i].opcode==System.Reflection.Emit.OpCodes.Call||code[i].opcode==System.Reflection.Emit.OpCodes.Callvirt)&&code[i].operand is MethodInfo m&&(Native(m)||Protected(m))).ToArray();if(sites.Length!=1)throw new InvalidOperationException($"Damage observation preflight: expected one native or protected dispatch, found {sites.Length}; no transformation emitted.");return sites[0];}
-        /// <summary>
-        /// Dry run: checks quarantine and locates the site on the current instructions without
-        /// patching anything.
-        /// </summary>
-        internal static void Prevalidate(MethodBase target){CombatPatchSafety.RequireHealthy(target);Site(CombatPatchSafety.Instructions(target));}
-        /// <summary>
-        /// Works on copies, so the caller's instruction list is untouched. At the dispatch the
-        /// stack holds target, hit and, for the protected form, a carrier. They are popped into
-        /// locals in reverse push order, passed to before together with this, and then reloaded
-        /// unchanged for the real call.
-        /// </summary>
-        internal static IEnumerable<CodeInstruction> Inject(IEnumerable<CodeInstruction> input,ILGenerator generator,MethodInfo before,MethodInfo after){var code=input.Select(c=>new CodeInstruction(c)).ToList();int site=Site(code);var expected=(MethodInfo)code[site].operand;var target=generator.DeclareLocal(typeof(IDestructible));var hit=generator.DeclareLocal(typeof(HitData));var carrier=Protected(expected)?generator.DeclareLocal(typeof(object)):null;var result=before.ReturnType==typeof(void)?null:generator.DeclareLocal(before.ReturnType);var prefix=new List<CodeInstruction>();if(carrier!=null)prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Stloc,carrier));prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Stloc,hit));
- prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Stloc,target));prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc,target));prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc,hit));prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0));prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Call,before));if(result!=null)prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Stloc,result));prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc,target));prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc,hit));
- // Labels and exception blocks move to the first prefix instruction, so jumps that landed on the
- // call now run the prefix first. The postfix is inserted before the prefix so that site still
- // points at the call. The final scan must find the single dispatch shifted by exactly
- // prefix.Count, with the same method.
- if(carrier!=null)prefix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc,carrier));code[site].MoveLabelsTo(prefix[0]);code[site].MoveBlocksTo(prefix[0]);var postfix=new List<CodeInstruction>{new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc,target),new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc,hit),new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0)};if(result!=null)postfix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc,result));postfix.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Call,after));code.InsertRange(site+1,postfix);code.InsertRange(site,prefix);if(Site(code)!=site+prefix.Count||!Equals(code[site+prefix.Count].operand,expected))throw new InvalidOperationException("Damage dispatch was not preserved.");return code;}}
-    internal static class CombatPatchSafety {
-        /// <summary>
-        /// Picks the three-parameter GetCurrentInstructions overload whose second parameter is the
-        /// int limit. Instructions passes int.MaxValue so every current transpiler is included.
-        /// </summary>
-        static readonly MethodInfo ProjectileHit=typeof(Projectile).GetMethod("OnHit",BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Instance),ProjectileSetup=typeof(Projectile).GetMethod("Setup",BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Instance),MeleeHit=typeof(Attack).GetMethod("DoMeleeAttack",BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Instance),Current=typeof(PatchProcessor).GetMethods().Single(m=>m.Name=="GetCurrentInstructions"&&m.GetParameters().Length==3&&m.GetParameters()[1].ParameterType==typeof(int));
-        /// <summary>
-        /// Blocked is never cleared, so a quarantined method stays unpatchable until restart.
-        /// Touched is keyed by Harmony id.
-        /// </summary>
-        static readonly HashSet<MethodBase> Blocked=new HashSet<MethodBase>();static readonly Dictionary<string,HashSet<MethodBase>> Touched=new Dictionary<string,HashSet<MethodBase>>();
-        internal static bool ProjectileHealthy=>Healthy(ProjectileHit);
-        internal static bool MeleeHealthy=>Healthy(MeleeHit);
-        /// <summary>
-        /// True only when both projectile methods are unquarantined and both named postfixes are
-        /// present.
-        /// </summary>
-        internal static bool NativeContinuationPath=>ProjectileHealthy&&Healthy(ProjectileSetup)&&HasPostfix(ProjectileSetup,"PassiveTree.ProjectileMods+Projectile_Setup")&&HasPostfix(ProjectileHit,"PassiveTree.ProjectileMods+Projectile_OnHit");
-        static bool HasPostfix(MethodBase target,string owner){var info=Harmony.GetPatchInfo(target);return info!=null&&info.Postfixes.Any(p=>p.PatchMethod.DeclaringType?.FullName==owner&&p.PatchMethod.Name=="Postfix");}
-        internal static List<CodeInstruction> Instructions(MethodBase method)=>(List<CodeInstruction>)Current.Invoke(null,new object[]{method,int.MaxValue,null});
-        internal static bool Healthy(MethodBase method)=>method!=null&&!Blocked.Contains(method);
-        internal static void RequireHealthy(MethodBase method){if(!Healthy(method))throw new InvalidOperationException($"Unsafe patch destination {method}; further VWG modifications blocked until restart.");}
-        /// <summary>
-        /// The target is recorded before h.Patch runs, so a patch that throws part way is still
-        /// covered by Rollback.
-        /// </summary>
-        internal static void Patch(Harmony h,MethodBase target,HarmonyMethod prefix=null,HarmonyMethod postfix=null,HarmonyMethod transpiler=null,HarmonyMethod finalizer=null){RequireHealthy(target);if(!Touched.TryGetValue(h.Id,out var methods))Touched[h.Id]=methods=new HashSet<MethodBase>();methods.Add(target);h.Patch(target,prefix,postfix,transpiler,finalizer);}
-        internal static void Rollback(Harmony h,ManualLogSource log){
- // Combines what Harmony reports for this owner with what Patch recorded, so targets whose patch
- // failed before metadata appeared are included.
- var affected=new HashSet<MethodBase>(Harmony.GetAllPatchedMethods().Where(m=>Harmony.GetPatchInfo(m)?.Owners.Contains(h.Id)==true));
- if(Touched.TryGetValue(h.Id,out var known))affected.UnionWith(known);
- foreach(var m in affected){try{
- // Transpilers are removed first, then every remaining patch under this owner.
- h.Unpatch(m,HarmonyPatchType.Transpiler,h.Id);h.Unpatch(m,HarmonyPatchType.All,h.Id);
- if(Harmony.GetPatchInfo(m)?.Owners.Contains(h.Id)==true)throw new InvalidOperationException("Owner metadata remains after cleanup.");
- // Rebuilding the current instructions is the revalidation step. Any throw in this block
- // quarantines the method.
- Instructions(m);log.LogInfo($"VWG cleanup verified: {m.DeclaringType?.FullName}.{m.Name}; independent adapters may continue.");
- }catch(Exception e){Blocked.Add(m);log.LogError($"VWG patch destination quarantined: {m.DeclaringType?.FullName}.{m.Name}. Cleanup/revalidation failed: {e.GetBaseException().Message}. No further guarded VWG patches on this method; restart required.");}}}
-    }
+internal sealed class ProjectileSpellProfile {
+		internal readonly SpellElement Element;
+		internal readonly string PrefabId;
+		internal readonly string VisualStaff;
+		internal readonly string FallbackStaff;
+		internal readonly UnityEngine.Color FallbackColor;
+		internal readonly float ImpactScale;
+		internal readonly string CastClipPrefix;
+		internal readonly string ImpactClipPrefix;
+		internal readonly string CastEffectFallback;
+		internal readonly string ImpactEffectFallback;
+		internal readonly string ExplicitProjectile;
+		internal readonly string ImpactVisualFallback;
+
+		internal ProjectileSpellProfile(SpellElement element, string prefabId, string visualStaff, UnityEngine.Color fallbackColor, string fallbackStaff = null, float impactScale = 0f, string castClipPrefix = null, string impactClipPrefix = null, string castEffectFallback = null, string impactEffectFallback = null, string explicitProjectile = null, string impactVisualFallback = null) {
+			Element = element;
+			PrefabId = prefabId;
+			VisualStaff = visualStaff;
+			FallbackColor = fallbackColor;
+			FallbackStaff = fallbackStaff;
+			ImpactScale = impactScale;
+			CastClipPrefix = castClipPrefix;
+			ImpactClipPrefix = impactClipPrefix;
+			CastEffectFallback = castEffectFallback;
+			ImpactEffectFallback = impactEffectFallback;
+			ExplicitProjectile = explicitProjectile;
+			ImpactVisualFallback = impactVisualFallback;
+		}
+
+		/// <summary>
+		/// Elements without a case get all-zero damage.
+		/// </summary>
+		internal HitData.DamageTypes Damage(float value) {
+			switch (Element) {
+			case SpellElement.Fire:
+				return new HitData.DamageTypes { m_fire = value };
+			case SpellElement.Cold:
+				return new HitData.DamageTypes { m_frost = value };
+			case SpellElement.Lightning:
+				return new HitData.DamageTypes { m_lightning = value };
+			default:
+				return default(HitData.DamageTypes);
+			}
+		}
+	}
+internal static class PunctureAttack {
+		internal const string PrefabId = "VWG_GemActivePuncture";
+		private static Draw draw;
+		private static Draw scope;
+		private static bool ready;
+		private static BepInEx.Logging.ManualLogSource log;
+		private static HarmonyLib.AccessTools.FieldRef<Character, bool> primary;
+		private static HarmonyLib.AccessTools.FieldRef<Character, bool> held;
+		private static HarmonyLib.AccessTools.FieldRef<Character, bool> secondary;
+		private static HarmonyLib.AccessTools.FieldRef<Character, bool> secondaryHeld;
+		private static HarmonyLib.AccessTools.FieldRef<Player, float> queue;
+		private static HarmonyLib.AccessTools.FieldRef<Player, float> secondQueue;
+		private static HarmonyLib.AccessTools.FieldRef<Humanoid, float> drawTime;
+		private static HarmonyLib.AccessTools.FieldRef<Character, ZSyncAnimation> animation;
+		private static System.Func<Player, bool> takeInput;
+
+		internal static bool SupportsWeapon(ItemDrop.ItemData weapon) {
+			return WeaponFamilies.IsBow(weapon) && WeaponSockets.Compatible(weapon) && Donor(weapon) != null;
+		}
+
+		/// <summary>
+		/// Only a plain bow shot can serve as a template: bow draw, projectile, not looping, not
+		/// consuming the item, positive velocity, an attack animation and an ammo type. The !(v
+		/// &gt; 0f) form also rejects NaN.
+		/// </summary>
+		private static Attack Donor(ItemDrop.ItemData weapon) {
+			Attack attack = weapon != null ? weapon.m_shared?.m_attack : null;
+			if (attack == null || !attack.m_bowDraw || attack.m_attackType != Attack.AttackType.Projectile || attack.m_loopingAttack || attack.m_consumeItem || !(attack.m_projectileVel > 0f) || string.IsNullOrEmpty(attack.m_attackAnimation) || string.IsNullOrEmpty(weapon.m_shared.m_ammoType)) {
+				return null;
+			}
+			return attack;
+		}
+
+		internal static bool CanRoute(ItemDrop.ItemData weapon, int rank) {
+			// Every dependent subsystem must have installed. Rank must be within 1..15.
+			return ready && PunctureBleeding.Ready && AttackBleedingChance.Ready && AttackSupportDamage.Ready && StaffBasicAttack.AttackSelectionReady && FireballSpell.ProjectilePipelineReady && SpellVolleyResources.Ready && rank >= 1 && rank <= 15 && SupportsWeapon(weapon);
+		}
+
+		internal static PunctureAttack.Rank Stats(int rank) {
+			return SocketGemKinds.Puncture.At(rank);
+		}
+
+		internal static string Describe(int level) {
+			Rank stats = Stats(level);
+			// P0 renders ratios as whole percentages, e.g. an effectiveness of 1.5 shows as
+			// "150%".
+			return string.Format("Active Skill Gem · Attack · Bow · Projectile · Physical · Duration\n\nSkill Level: {0}\n", level)
+				+ string.Format("Weapon Damage: {0:P0}\n{1:P0} More Bleeding Damage\n", stats.Effectiveness, stats.MoreBleeding)
+				+ string.Format("Base Stamina Cost: {0} per release · Eitr: 0\n70% Native Draw Speed\n", stats.Stamina)
+				+ "Guaranteed base Bleeding chance before native modifiers and defenses.\nUses your bow and ammunition. Native Bleeding duration applies.";
+		}
+
+		internal static bool Accepts(SocketGemKinds.Definition support) {
+			return SpearLanceAttack.AcceptsSupport(support);
+		}
+
+		internal static void Initialize(BepInEx.Logging.ManualLogSource logger) {
+			log = logger;
+			PunctureBleeding.Initialize(logger);
+			ready = Plugin.Install(log, "puncture-bow", "Puncture native bow input and draw", harmony => {
+				primary = HarmonyLib.AccessTools.FieldRefAccess<Character, bool>("m_attack");
+				held = HarmonyLib.AccessTools.FieldRefAccess<Character, bool>("m_attackHold");
+				secondary = HarmonyLib.AccessTools.FieldRefAccess<Character, bool>("m_secondaryAttack");
+				secondaryHeld = HarmonyLib.AccessTools.FieldRefAccess<Character, bool>("m_secondaryAttackHold");
+				queue = HarmonyLib.AccessTools.FieldRefAccess<Player, float>("m_queuedAttackTimer");
+				secondQueue = HarmonyLib.AccessTools.FieldRefAccess<Player, float>("m_queuedSecondAttackTimer");
+				drawTime = HarmonyLib.AccessTools.FieldRefAccess<Humanoid, float>("m_attackDrawTime");
+				animation = HarmonyLib.AccessTools.FieldRefAccess<Character, ZSyncAnimation>("m_zanim");
+				takeInput = HarmonyLib.AccessTools.MethodDelegate<System.Func<Player, bool>>(HarmonyLib.AccessTools.DeclaredMethod(typeof(Player), "TakeInput"), null, true);
+				// Priority 900 places this prefix ahead of default-priority prefixes on
+				// PlayerAttackInput.
+				HarmonyLib.HarmonyMethod route = new HarmonyLib.HarmonyMethod(typeof(PunctureAttack), "Route") { priority = 900 };
+				harmony.Patch(HarmonyLib.AccessTools.DeclaredMethod(typeof(Player), "PlayerAttackInput"), prefix: route, finalizer: new HarmonyLib.HarmonyMethod(typeof(PunctureAttack), "Restore"));
+				harmony.Patch(HarmonyLib.AccessTools.DeclaredMethod(typeof(ItemDrop.ItemData), "GetDrawStaminaDrain"), postfix: new HarmonyLib.HarmonyMethod(typeof(PunctureAttack), "DrawDrain") { priority = -100 });
+				harmony.Patch(HarmonyLib.AccessTools.DeclaredMethod(typeof(ItemDrop.ItemData), "GetDrawEitrDrain"), postfix: new HarmonyLib.HarmonyMethod(typeof(PunctureAttack), "DrawDrain") { priority = -100 });
+				harmony.Patch(HarmonyLib.AccessTools.DeclaredMethod(typeof(Humanoid), "GetAttackDrawPercentage"), transpiler: new HarmonyLib.HarmonyMethod(typeof(PunctureAttack), "DrawDuration"));
+			});
+		}
+
+		/// <summary>
+		/// Returns 0 for a missing or unreadable record, a non-active gem, or a gem that isn't one
+		/// of the routed bow skills. Rank 0 fails every CanRoute range check.
+		/// </summary>
+		private static int Resolve(ItemDrop.ItemData weapon, string record) {
+			if (record == null || !SocketGemKinds.TryRead(record, out SocketGemKind kind, out string gemId) || kind != SocketGemKind.ActiveSkill
+				|| gemId != PrefabId && gemId != "VWG_GemActiveIceShot" && gemId != "VWG_GemActiveLightningArrow" && gemId != "VWG_GemActiveTornadoShot" && gemId != "VWG_GemActiveToxicRain") {
+				return 0;
+			}
+			try {
+				ItemDrop.ItemData gem = WeaponSocketWindow.RestoreGem(record);
+				return gem == null ? 0 : GemProgression.Resolve(gem.m_quality).EffectiveRank;
+			} catch (System.Exception e) {
+				log.LogWarning("VWG Puncture socket could not be read: " + e.GetBaseException().Message);
+				return 0;
+			}
+		}
+
+		/// <summary>
+		/// Resets the draw timer, clears the draw animation bool, clears queued attacks and
+		/// unlatches the button. A null player is a no-op.
+		/// </summary>
+		private static void Cancel(Draw state) {
+			if (state.Player == null) {
+				return;
+			}
+			drawTime(state.Player) = -1f;
+			string drawState = state.Weapon?.m_shared?.m_attack?.m_drawAnimationState;
+			ZSyncAnimation zanim = animation(state.Player);
+			if (!string.IsNullOrEmpty(drawState) && zanim != null) {
+				zanim.SetBool(drawState, false);
+			}
+			queue(state.Player) = secondQueue(state.Player) = 0f;
+			state.Button = 0;
+		}
+
+		/// <summary>
+		/// Prefix on PlayerAttackInput, local player only. It latches the first pressed bow button
+		/// for one draw. Button 1 (primary) requests the socketed skill. Button 2 (secondary) is
+		/// replayed as the native primary attack. The raw flags are saved in __state so Restore can
+		/// put them back.
+		/// </summary>
+		private static void Route(Player __instance, out InputState __state) {
+			__state = default(InputState);
+			scope = null;
+			if (__instance != Player.m_localPlayer) {
+				return;
+			}
+			ItemDrop.ItemData weapon = __instance.GetCurrentWeapon();
+			if (!WeaponFamilies.IsBow(weapon)) {
+				if (draw != null) {
+					Cancel(draw);
+					draw = null;
+				}
+				return;
+			}
+			string record = WeaponSockets.ActiveGem(weapon);
+			SocketGemKinds.TryRead(record, out SocketGemKind kind, out string skill);
+			// While the player, weapon and socket record stay the same, the cached rank is reused,
+			// so the gem is not restored from the record every frame. Any change cancels the
+			// current draw.
+			bool sameDraw = draw != null && draw.Player == __instance && draw.Weapon == weapon && draw.Record == record;
+			int rank = sameDraw ? draw.Rank : Resolve(weapon, record);
+			if (draw != null && !sameDraw) {
+				Cancel(draw);
+				draw = null;
+			}
+			bool routed;
+			if (skill == PrefabId) {
+				routed = CanRoute(weapon, rank);
+			} else if (!ready) {
+				routed = false;
+			} else if (skill == "VWG_GemActiveIceShot" && IceShotAttack.CanRoute(weapon, rank)) {
+				routed = true;
+			} else if (skill == "VWG_GemActiveLightningArrow" && LightningArrowAttack.CanRoute(weapon, rank)) {
+				routed = true;
+			} else if (skill == "VWG_GemActiveTornadoShot" && TornadoShotAttack.CanRoute(weapon, rank)) {
+				routed = true;
+			} else if (skill == "VWG_GemActiveToxicRain") {
+				routed = ToxicRainAttack.CanRoute(weapon, rank);
+			} else {
+				routed = false;
+			}
+			if (!routed) {
+				if (draw != null) {
+					Cancel(draw);
+					draw = null;
+				}
+				return;
+			}
+			// A new draw starts cancelled and waiting. A button already held when the skill became
+			// active must be released before it can start a draw.
+			if (draw == null) {
+				draw = new Draw { Player = __instance, Weapon = weapon, Record = record, Rank = rank, Skill = skill, Wait = true };
+				Cancel(draw);
+			}
+			__state = new InputState {
+				Restore = true,
+				Primary = primary(__instance),
+				Held = held(__instance),
+				Secondary = secondary(__instance),
+				SecondaryHeld = secondaryHeld(__instance)
+			};
+			bool primaryDown = __state.Primary || __state.Held;
+			bool secondaryDown = __state.Secondary || __state.SecondaryHeld;
+			// Blocked input, the inventory, place mode or death aborts the draw. The player must
+			// then release both buttons before drawing again.
+			if (!takeInput(__instance) || InventoryGui.IsVisible() || __instance.InPlaceMode() || __instance.IsDead()) {
+				Cancel(draw);
+				draw.Wait = true;
+			}
+			// While waiting, both buttons are hidden from native input. Waiting ends only once
+			// both are up and input is available again.
+			if (draw.Wait) {
+				primary(__instance) = held(__instance) = false;
+				secondary(__instance) = secondaryHeld(__instance) = false;
+				if (!primaryDown && !secondaryDown && takeInput(__instance) && !InventoryGui.IsVisible()) {
+					draw.Wait = false;
+				}
+				return;
+			}
+			// Primary wins when both buttons go down in the same frame. The latch holds until
+			// Restore sees that button released.
+			if (draw.Button == 0 && (primaryDown || secondaryDown)) {
+				draw.Button = primaryDown ? 1 : 2;
+				log.LogDebug(string.Format("VWG bow draw: {0}, {1}, rank {2}.", weapon.m_dropPrefab.name, draw.Button == 1 ? draw.Skill : "native primary", rank));
+			}
+			bool skillButton = draw.Button == 1;
+			// The latched button always drives the native primary flags, and secondary is always
+			// cleared. Queued attack timers are zeroed so a buffered press cannot fire outside the
+			// latched draw.
+			primary(__instance) = skillButton ? __state.Primary : __state.Secondary;
+			held(__instance) = skillButton ? __state.Held : __state.SecondaryHeld;
+			secondary(__instance) = secondaryHeld(__instance) = false;
+			queue(__instance) = secondQueue(__instance) = 0f;
+			// scope is set only for the skill button. DrawDrain and GetRequestedAttack read it
+			// during this one PlayerAttackInput call, and Restore clears it.
+			if (skillButton) {
+				scope = draw;
+			}
+		}
+
+		/// <summary>
+		/// Finalizer, so it runs even if PlayerAttackInput throws. This keeps scope from leaking
+		/// and restores the raw button flags.
+		/// </summary>
+		private static void Restore(Player __instance, InputState __state) {
+			scope = null;
+			if (!__state.Restore) {
+				return;
+			}
+			if (draw != null && draw.Player == __instance && draw.Button != 0) {
+				// When the latched button is released, the draw ends. If the other button is still
+				// down, it must be released before it can latch.
+				bool stillHeld = draw.Button == 1 ? __state.Primary || __state.Held : __state.Secondary || __state.SecondaryHeld;
+				if (!stillHeld) {
+					draw.Wait = draw.Button == 1 ? __state.Secondary || __state.SecondaryHeld : __state.Primary || __state.Held;
+					draw.Button = 0;
+				}
+			}
+			primary(__instance) = __state.Primary;
+			held(__instance) = __state.Held;
+			secondary(__instance) = __state.Secondary;
+			secondaryHeld(__instance) = __state.SecondaryHeld;
+		}
+
+		/// <summary>
+		/// Runs at priority -100, after other postfixes, so the zero overrides them. A skill draw
+		/// costs nothing while held, and its cost is charged per release through m_attackStamina.
+		/// </summary>
+		private static void DrawDrain(ItemDrop.ItemData __instance, ref float __result) {
+			if (scope != null && scope.Weapon == __instance) {
+				__result = 0f;
+			}
+		}
+
+		private static float SlowDraw(float duration, Humanoid character) {
+			if (draw == null || draw.Button != 1 || draw.Player != character || character.GetCurrentWeapon() != draw.Weapon) {
+				return duration;
+			}
+			// Dividing lengthens the draw. A 1 s minimum becomes about 1.43 s for Puncture (0.7)
+			// and 1.25 s for Tornado Shot (0.8). Other routed skills keep the native duration.
+			return duration / (draw.Skill == PrefabId ? 0.7f : draw.Skill == "VWG_GemActiveTornadoShot" ? 0.8f : 1f);
+		}
+
+		/// <summary>
+		/// Right after each load of Attack.m_drawDurationMin, this pushes the Humanoid (arg 0) and
+		/// calls SlowDraw(duration, character). The result replaces the loaded value. Anything
+		/// other than exactly two loads throws when Harmony enumerates the transpiler, and Install
+		/// then rolls back the whole "puncture-bow" patch set.
+		/// </summary>
+		private static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> DrawDuration(System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> instructions) {
+			System.Reflection.FieldInfo durationField = HarmonyLib.AccessTools.DeclaredField(typeof(Attack), "m_drawDurationMin");
+			int count = 0;
+			foreach (HarmonyLib.CodeInstruction instruction in instructions) {
+				yield return instruction;
+				if (HarmonyLib.CodeInstructionExtensions.LoadsField(instruction, durationField, false)) {
+					count++;
+					yield return new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0);
+					yield return HarmonyLib.CodeInstruction.Call(typeof(PunctureAttack), "SlowDraw");
+				}
+			}
+			if (count != 2) {
+				throw new System.InvalidOperationException("Puncture native bow draw-duration pattern changed.");
+			}
+		}
+
+		/// <summary>
+		/// Returns null unless a skill draw is in scope for this player and weapon. Each routed
+		/// skill re-checks CanRoute, so one that becomes unavailable mid-draw falls through.
+		/// </summary>
+		internal static Attack GetRequestedAttack(Humanoid player, ItemDrop.ItemData weapon) {
+			Draw current = scope;
+			if (current == null || current.Player != player || current.Weapon != weapon) {
+				return null;
+			}
+			if (current.Skill == "VWG_GemActiveToxicRain" && ToxicRainAttack.CanRoute(weapon, current.Rank)) {
+				return ToxicRainAttack.Create(current.Player, weapon, current.Rank, Donor(weapon));
+			}
+			if (current.Skill == "VWG_GemActiveTornadoShot" && TornadoShotAttack.CanRoute(weapon, current.Rank)) {
+				return TornadoShotAttack.Create(current.Player, weapon, current.Rank, Donor(weapon));
+			}
+			if (current.Skill == "VWG_GemActiveLightningArrow" && LightningArrowAttack.CanRoute(weapon, current.Rank)) {
+				return LightningArrowAttack.Create(current.Player, weapon, current.Rank, Donor(weapon));
+			}
+			if (current.Skill == "VWG_GemActiveIceShot" && IceShotAttack.CanRoute(weapon, current.Rank)) {
+				return IceShotAttack.Create(current.Player, weapon, current.Rank, Donor(weapon));
+			}
+			if (current.Skill != PrefabId || !CanRoute(weapon, current.Rank)) {
+				return null;
+			}
+			Rank stats = Stats(current.Rank);
+			// Puncture fires one projectile in one burst. It costs its flat stamina per release
+			// and no eitr, and its damage is scaled by the rank's effectiveness.
+			Attack attack = Donor(weapon).Clone();
+			attack.m_projectiles = 1;
+			attack.m_projectileBursts = 1;
+			attack.m_perBurstResourceUsage = false;
+			attack.m_attackStamina = stats.Stamina;
+			attack.m_attackEitr = attack.m_attackEitrAdd = 0f;
+			attack.m_damageMultiplier = stats.Effectiveness;
+			ResolvedSupports supports = ResolvedSupports.Resolve(weapon, PrefabId, Accepts);
+			SpearLanceAttack.TrackSecondary(attack, current.Player, weapon, PrefabId, current.Rank, supports);
+			AttackSupportDamage.Track(attack, PrefabId, current.Rank, weapon, supports, true);
+			// 1f gives a guaranteed base Bleeding chance, matching Describe.
+			AttackBleedingChance.Track(attack, 1f);
+			PunctureBleeding.Track(attack, current.Rank);
+			return attack;
+		}
+
+		internal readonly struct Rank {
+			internal readonly float Effectiveness;
+			internal readonly float MoreBleeding;
+			internal readonly int Stamina;
+
+			internal Rank(float effectiveness, float moreBleeding, int stamina) {
+				Effectiveness = effectiveness;
+				MoreBleeding = moreBleeding;
+				Stamina = stamina;
+			}
+		}
+
+		/// <summary>
+		/// Button holds 0 for none, 1 for the skill draw and 2 for the native shot. Wait blocks new
+		/// draws until both buttons are released.
+		/// </summary>
+		private sealed class Draw {
+			internal Player Player;
+			internal ItemDrop.ItemData Weapon;
+			internal string Record;
+			internal string Skill;
+			internal int Rank;
+			internal int Button;
+			internal bool Wait;
+		}
+
+		/// <summary>
+		/// Restore stays false when the prefix returned before capturing. In that case the
+		/// finalizer leaves the flags untouched.
+		/// </summary>
+		private struct InputState {
+			internal bool Restore;
+			internal bool Primary;
+			internal bool Held;
+			internal bool Secondary;
+			internal bool SecondaryHeld;
+		}
+	}
 }
