@@ -151,7 +151,7 @@ internal static class SpellCombatDiagnostics
             {
                 throw new MissingMethodException(id);
             }
-            CombatPatchSafety.Patch(h, target, hc(pre, 1400), hc(post, -600), finalizer: hc(end, -600));
+            CombatPatchSafety.Patch(h, target, ChainFlightHook(pre, 1400), ChainFlightHook(post, -600), finalizer: ChainFlightHook(end, -600));
         }));
         // Runs after every Bind, so the listing includes this trace's own patches.
         DumpPatches();
@@ -168,16 +168,16 @@ internal static class SpellCombatDiagnostics
             }
             // Prefixes at 1300 run ahead of default-priority patches. Postfixes and finalizers at
             // -500 run after them, so the trace sees state around other mods' patches.
-            CombatPatchSafety.Patch(h, target, hd(prefix, 1300), hd(postfix, -500), finalizer: hd(finalizer, -500));
+            CombatPatchSafety.Patch(h, target, TraceHook(prefix, 1300), TraceHook(postfix, -500), finalizer: TraceHook(finalizer, -500));
         });
     }
 
     /// <summary>
     /// A null name yields a null HarmonyMethod, meaning no patch of that kind.
     /// </summary>
-    internal static HarmonyMethod hc(string name, int priority) =>
+    internal static HarmonyMethod ChainFlightHook(string name, int priority) =>
         name == null ? null : new HarmonyMethod(typeof(ChainFlightDiagnostics), name) { priority = priority };
-    internal static HarmonyMethod hd(string name, int priority) =>
+    internal static HarmonyMethod TraceHook(string name, int priority) =>
         name == null ? null : new HarmonyMethod(typeof(SpellCombatDiagnostics), name) { priority = priority };
 
     /// <summary>
