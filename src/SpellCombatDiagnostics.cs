@@ -260,7 +260,7 @@ internal static class SpellCombatDiagnostics
         string Field(string name) => pm == null ? "absent" : Convert.ToString(mods.GetField(name, Instance).GetValue(pm));
         ZNetView net = view.GetValue(p) as ZNetView;
         return $"P{p.GetInstanceID()} {p.name}, ownerLocal={ReferenceEquals(owner.GetValue(p), Player.m_localPlayer)}, " +
-            $"netValid={(bool)net && net.IsValid()}, netOwner={(bool)net && net.IsValid() && net.IsOwner()}, " +
+            $"netValid={net && net.IsValid()}, netOwner={net && net.IsValid() && net.IsOwner()}, " +
             $"ProjMods={pm != null}, " + "CH=" + Field("Chain") + " PI=" + Field("Pierce") + " BO=" + Field("Bounce") +
             " volley=" + Field("Volley") + " handled=" + Field("Handled") + " continuation=" + Field("Continuation");
     }
@@ -320,7 +320,7 @@ internal static class SpellCombatDiagnostics
             // it.
             frame.Before = (bool)didHit.GetValue(__instance);
             Character hit = __0 ? Projectile.FindHitObject(__0)?.GetComponentInParent<Character>() : null;
-            Write(t, $"OnHit enter {Info(__instance)} water={__2}, surface={(hit ? "Character" : (bool)__0 ? "terrain/scenery" : "null")}, didHit={frame.Before}");
+            Write(t, $"OnHit enter {Info(__instance)} water={__2}, surface={(hit ? "Character" : __0 ? "terrain/scenery" : "null")}, didHit={frame.Before}");
         });
     }
     private static void HitDone(Projectile __instance, bool __runOriginal, HitFrame __state) => Safe(() =>
@@ -329,7 +329,7 @@ internal static class SpellCombatDiagnostics
         {
             // The projectile may be destroyed during OnHit. Unity's bool conversion guards the
             // field read.
-            Write(__state.Trace, $"OnHit exit P{__state.Projectile}, originalRan={__runOriginal}, alive={__instance}, didHit={((bool)__instance ? didHit.GetValue(__instance) : null)}");
+            Write(__state.Trace, $"OnHit exit P{__state.Projectile}, originalRan={__runOriginal}, alive={__instance}, didHit={(__instance ? didHit.GetValue(__instance) : null)}");
         }
     });
     private static void HitEnd(Exception __exception, HitFrame __state) => Safe(() =>
