@@ -238,9 +238,8 @@ internal static class SpellCombatDiagnostics
 
     private static string Stats()
     {
-        // This local shadows the thread-static field.
-        object current = progress.Invoke(null, null);
-        object stats = current == null ? null : progressStats.GetValue(current);
+        object currentProgress = progress.Invoke(null, null);
+        object stats = currentProgress == null ? null : progressStats.GetValue(currentProgress);
         if (stats == null)
         {
             return "native stats absent";
