@@ -306,7 +306,6 @@ internal static class SpellCombatDiagnostics
     private static void Hit(Projectile __instance, Collider __0, bool __2, out HitFrame __state)
     {
         __state = null;
-        Safe(() => { });
         if (!Active || !Shots.TryGetValue(__instance, out Trace t))
         {
             return;
