@@ -68,7 +68,7 @@ internal static class WeaponCatalogueDiagnostics
             string source = genuineWarfare.Contains(prefab) ? "Warfare ItemManager registration (same object)" :
                 vanilla.Contains(id) ? "Valheim weapon asset manifest ID" : id == "PT_SceptrePious" ? "PoV registration IL" :
                 id == "VWG_StaffMountain" || id == "VWG_StaffPlains" || id == "VWG_StaffAshlands" ? "VWG prefab registration" : "Unknown";
-            string lived = id == "SledgeIron_TW" ? "Confirmed previously: Ground Slam" : "No per-prefab verification recorded";
+            string liveTested = id == "SledgeIron_TW" ? "Confirmed previously: Ground Slam" : "No per-prefab verification recorded";
             string primary = AttackDetails(s.m_attack), secondary = AttackDetails(s.m_secondaryAttack);
             string special = SpecialDetails(item);
             (string Gem, bool Compatible, string Donor, bool Ready, string Reason)[] gems = Gems(item, id).ToArray();
@@ -86,7 +86,7 @@ internal static class WeaponCatalogueDiagnostics
             text.AppendLine(string.Format("  {0}, {1} ({2}); {3}; {4}", s.m_itemType, s.m_skillType, (int)s.m_skillType,
                 key, profile.Evidence));
             text.AppendLine(string.Format("  Current sockets={0}; universal prefab check={1}; {2}; ammo={3}; {4}",
-                current, universal, lived, s.m_ammoType, special));
+                current, universal, liveTested, s.m_ammoType, special));
             text.AppendLine("  Primary: " + primary);
             text.AppendLine("  Secondary: " + secondary);
             foreach (var gem in gems)
@@ -95,7 +95,7 @@ internal static class WeaponCatalogueDiagnostics
                 // One CSV row is written per yielded gem. Each weapon therefore repeats its weapon
                 // columns: four fixed gems plus one row per spell definition.
                 string[] values = {id, source, display, s.m_itemType.ToString(), s.m_skillType.ToString(), ((int)s.m_skillType).ToString(CultureInfo.InvariantCulture),
-                    profile.Grip.ToString(), profile.Family.ToString(), profile.Evidence, current.ToString(), universal.ToString(), lived, s.m_ammoType,
+                    profile.Grip.ToString(), profile.Family.ToString(), profile.Evidence, current.ToString(), universal.ToString(), liveTested, s.m_ammoType,
                     primary, secondary, special, gem.Gem, gem.Compatible.ToString(), gem.Donor, gem.Ready.ToString(), gem.Reason};
                 csv.AppendLine(string.Join(",", values.Select(Csv)));
             }
