@@ -47,7 +47,7 @@ internal static class WeaponCatalogueDiagnostics
         text.AppendLine("VWG live weapon catalogue (observation only)");
         // The export needs this plugin loaded. Otherwise the indexer throws, the command logs a
         // failure, and no file is written.
-        text.AppendLine(string.Format("PoV {0}", Chainloader.PluginInfos["treextr.pathofvalheiman"].Metadata.Version));
+        text.AppendLine(string.Format("PoV {0}", Chainloader.PluginInfos[Plugin.PovGuid].Metadata.Version));
         text.AppendLine("Observed fields are registered ObjectDB item data. Grip/family and proposed sockets are classifier results.");
         text.AppendLine("Route ready models a compatible gem at rank 1 on the registered definition. It is not a cast test.");
         text.AppendLine("Live tested records prior confirmed coverage only. Exact source is unknown unless backed by registration evidence.");
