@@ -12,7 +12,7 @@ internal static class IceShotAttack
     /// Routing needs a rank from 1 to 15 and every shared subsystem ready, including the full-cold
     /// conversion and the cone. If any check fails, this gem does not route.
     /// </summary>
-    internal static bool CanRoute(ItemDrop.ItemData? weapon, int rank) => rank is >= 1 and <= 15 &&
+    internal static bool CanRoute(ItemDrop.ItemData? weapon, int rank) => rank is >= 1 and <= GemProgression.EffectiveMax &&
         IceShotCone.Ready && FrostBladesConversion.FullColdReady && AttackSupportDamage.Ready &&
         StaffBasicAttack.AttackSelectionReady && FireballSpell.ProjectilePipelineReady &&
         SpellVolleyResources.Ready && PunctureAttack.SupportsWeapon(weapon);

@@ -379,7 +379,7 @@ internal static class IceShotCone
         // consumed but adds no mark.
         if (trailer is not (Trailer or LightningTrailer)) { __0.SetPos(start); return; }
         byte version = __0.ReadByte(), rank = __0.ReadByte();
-        if (version == 1 && rank is >= 1 and <= 15)
+        if (version == 1 && rank is >= 1 and <= GemProgression.EffectiveMax)
             Marks.Add(__instance, new Mark { Rank = rank, Lightning = trailer == LightningTrailer });
     }
     /// <summary>

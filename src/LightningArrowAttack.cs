@@ -7,7 +7,7 @@ namespace ValheimWeaponGems { internal static class LightningArrowAttack { inter
  /// <summary>
  /// Ranks outside 1–15, any unready subsystem or an unsupported weapon keep the skill from routing.
  /// </summary>
- internal static bool CanRoute(ItemDrop.ItemData weapon,int rank)=>rank>=1&&rank<=15&&IceShotCone.LightningReady&&FrostBladesConversion.LightningReady&&AttackSupportDamage.Ready&&StaffBasicAttack.AttackSelectionReady&&FireballSpell.ProjectilePipelineReady&&SpellVolleyResources.Ready&&PunctureAttack.SupportsWeapon(weapon);
+ internal static bool CanRoute(ItemDrop.ItemData weapon,int rank)=>rank>=1&&rank<=GemProgression.EffectiveMax&&IceShotCone.LightningReady&&FrostBladesConversion.LightningReady&&AttackSupportDamage.Ready&&StaffBasicAttack.AttackSelectionReady&&FireballSpell.ProjectilePipelineReady&&SpellVolleyResources.Ready&&PunctureAttack.SupportsWeapon(weapon);
  internal static bool Accepts(SocketGemKinds.Definition support)=>SpearLanceAttack.AcceptsSupport(support)||support==SocketGemKinds.IncreasedArea;
  /// <summary>
  /// The "3" and "1.8m" lines are literals and must track AdditionalTargets and BaseRadius. For

@@ -255,7 +255,7 @@ namespace ValheimWeaponGems
             }
             byte capture = __0.ReadByte(), rank = __0.ReadByte();
             // An unexpected flag or a rank outside 1..15 is consumed but dropped.
-            if (capture == 1 && rank >= 1 && rank <= 15)
+            if (capture == 1 && rank >= 1 && rank <= GemProgression.EffectiveMax)
                 Hits.Add(__instance, new Mark { Rank = rank, Captured = true });
         }
     }

@@ -135,7 +135,7 @@ namespace ValheimWeaponGems
             && FireballSpell.ProjectilePipelineReady && SpellVolleyResources.Ready && request == null
             && (IsLance(skill) ? RapidAssaultAttack.SupportsWeapon(weapon)
                 : skill == KnivesId && knivesMotionReady && EtherealKnivesAttack.SupportsWeapon(weapon))
-            && level >= 1 && level <= 15 && string.IsNullOrWhiteSpace(weapon.m_shared.m_ammoType)
+            && level >= 1 && level <= GemProgression.EffectiveMax && string.IsNullOrWhiteSpace(weapon.m_shared.m_ammoType)
             && Donor(weapon, skill) != null && ProjectileFor(skill) != null;
 
         /// <summary>

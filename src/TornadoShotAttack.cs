@@ -19,7 +19,7 @@ internal static class TornadoShotAttack {
   /// <summary>
   /// Valid ranks are 1 to 15, and every dependent pipeline must be ready.
   /// </summary>
-  internal static bool CanRoute(ItemDrop.ItemData weapon, int rank) => rank>=1 && rank<=15 && TornadoShotProjectiles.Ready && AttackSupportDamage.Ready && StaffBasicAttack.AttackSelectionReady && FireballSpell.ProjectilePipelineReady && SpellVolleyResources.Ready && PunctureAttack.SupportsWeapon(weapon);
+  internal static bool CanRoute(ItemDrop.ItemData weapon, int rank) => rank>=1 && rank<=GemProgression.EffectiveMax && TornadoShotProjectiles.Ready && AttackSupportDamage.Ready && StaffBasicAttack.AttackSelectionReady && FireballSpell.ProjectilePipelineReady && SpellVolleyResources.Ready && PunctureAttack.SupportsWeapon(weapon);
   /// <summary>
   /// ColdToFire is accepted only while FrostBladesConversion is ready. All other supports follow
   /// SpearLanceAttack's rules.

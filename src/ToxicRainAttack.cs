@@ -37,7 +37,7 @@ namespace ValheimWeaponGems
         /// The 1..15 rank test short-circuits before any readiness check is read.
         /// </summary>
         internal static bool CanRoute(ItemDrop.ItemData weapon,int rank) =>
-            rank>=1&&rank<=15&&ToxicRainPods.Ready&&ToxicRainPods.PodPrefab&&FrostBladesConversion.PoisonReady&&AttackSupportDamage.Ready&&
+            rank>=1&&rank<=GemProgression.EffectiveMax&&ToxicRainPods.Ready&&ToxicRainPods.PodPrefab&&FrostBladesConversion.PoisonReady&&AttackSupportDamage.Ready&&
             StaffBasicAttack.AttackSelectionReady&&FireballSpell.ProjectilePipelineReady&&SpellVolleyResources.Ready&&PunctureAttack.SupportsWeapon(weapon);
         internal static void Initialize(ConfigFile config,ManualLogSource log)
         {
