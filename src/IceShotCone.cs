@@ -436,7 +436,7 @@ internal static class IceShotCone
     {
         Cast cast = impact.Cast;
         if (!cast.Owner || cast.Owner != Player.m_localPlayer) return;
-        float radius = 1.8f * Mathf.Sqrt(Mathf.Max(0.01f, lightningArea(cast.Weapon, cast.Supports.IncreasedArea)));
+        float radius = LightningArrowAttack.BaseRadius * Mathf.Sqrt(Mathf.Max(0.01f, lightningArea(cast.Weapon, cast.Supports.IncreasedArea)));
         List<Character> targets = []; HashSet<Character> seen = [];
         List<Character> nearbyEnemies = [];
         nearby(impact.Center, radius, nearbyEnemies);
