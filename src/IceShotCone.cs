@@ -255,7 +255,7 @@ internal static class IceShotCone
                 BindingFlags.Static | BindingFlags.DeclaredOnly, null, arguments, null) ?? throw new MissingMethodException(type.FullName, name);
     internal static void Track(Attack attack, Player owner, ItemDrop.ItemData weapon, int rank, ResolvedSupports supports)
     {
-        TrackSkill(attack, owner, weapon, rank, supports, "VWG_GemActiveIceShot");
+        TrackSkill(attack, owner, weapon, rank, supports, IceShotAttack.PrefabId);
     }
     /// <summary>
     /// Each attack can be tracked once; a second Add for the same attack throws.
@@ -283,7 +283,7 @@ internal static class IceShotCone
     private static void Stamp(Attack __instance, HitData __0)
     {
         if (__0 is null || !Attacks.TryGetValue(__instance, out Cast cast)) return;
-        Packets.Remove(__0); Packets.Add(__0, cast); MarkSkillHit(__0, cast.Rank, cast.Skill == "VWG_GemActiveLightningArrow");
+        Packets.Remove(__0); Packets.Add(__0, cast); MarkSkillHit(__0, cast.Rank, cast.Skill == LightningArrowAttack.PrefabId);
     }
     private static void MarkHit(HitData hit, int rank) => MarkSkillHit(hit, rank, false);
     /// <summary>
@@ -316,7 +316,7 @@ internal static class IceShotCone
             // Builds a fresh Cast rather than scaling the shared one. Other packets of this
             // projectile keep their factor, and nested continuations multiply: a step of 0.5
             // inside a step of 0.5 gives 0.25.
-            if (origin.Skill == "VWG_GemActiveLightningArrow" && continuation is not null && ReferenceEquals(continuation.Parent, __0))
+            if (origin.Skill == LightningArrowAttack.PrefabId && continuation is not null && ReferenceEquals(continuation.Parent, __0))
                 origin = new Cast { Attack = origin.Attack, Owner = origin.Owner, Weapon = origin.Weapon, Rank = origin.Rank, Supports = origin.Supports, Raw = origin.Raw, Factor = origin.Factor, Action = origin.Action, Skill = origin.Skill, ContinuationFactor = origin.ContinuationFactor * continuation.Factor };
             Packets.Remove(__1); Packets.Add(__1, origin);
         }
@@ -324,7 +324,7 @@ internal static class IceShotCone
     private static void BeginContinuation(Projectile __0, float __8, out Continuation __state)
     {
         __state = continuation;
-        continuation = __0 is not null && Projectiles.TryGetValue(__0, out Cast origin) && origin.Skill == "VWG_GemActiveLightningArrow"
+        continuation = __0 is not null && Projectiles.TryGetValue(__0, out Cast origin) && origin.Skill == LightningArrowAttack.PrefabId
             ? new Continuation { Parent = __0, Factor = __8 } : null;
     }
     private static void EndContinuation(Continuation __state) => continuation = __state;
@@ -395,7 +395,7 @@ internal static class IceShotCone
         Vector3 forward = Vector3.ProjectOnPlane(incoming, Vector3.up);
         if (forward.sqrMagnitude < 0.0001f) forward = Vector3.ProjectOnPlane(hit.m_dir, Vector3.up);
         if (forward.sqrMagnitude < 0.0001f) return;
-        MarkSkillHit(hit, cast.Rank, cast.Skill == "VWG_GemActiveLightningArrow");
+        MarkSkillHit(hit, cast.Rank, cast.Skill == LightningArrowAttack.PrefabId);
         // Only one impact is queued per hit.
         if (!Pending.TryGetValue(hit, out _))
             Pending.Add(hit, new Impact
@@ -410,7 +410,7 @@ internal static class IceShotCone
         if (!Pending.TryGetValue(hit, out Impact impact)) return;
         // The pending entry is consumed before launching, so each queued impact fires once.
         Pending.Remove(hit);
-        if (impact.Cast.Skill == "VWG_GemActiveLightningArrow") LaunchLightning(impact);
+        if (impact.Cast.Skill == LightningArrowAttack.PrefabId) LaunchLightning(impact);
         else Launch(impact);
     }
     /// <summary>
@@ -454,7 +454,7 @@ internal static class IceShotCone
         Attack origin = cast.Attack.Clone();
         origin.m_attackStamina = origin.m_attackEitr = origin.m_attackHealth = 0f;
         origin.m_perBurstResourceUsage = false;
-        AttackSupportDamage.Track(origin, "VWG_GemActiveLightningArrow", cast.Rank, cast.Weapon, cast.Supports, false);
+        AttackSupportDamage.Track(origin, LightningArrowAttack.PrefabId, cast.Rank, cast.Weapon, cast.Supports, false);
         FrostBladesConversion.Track(origin, new FrostBladesConversion.Context { Supports = cast.Supports, PhysicalToLightning = true });
         int previous = replaceNone();
         object shotToken = clearShot();
@@ -504,7 +504,7 @@ internal static class IceShotCone
         origin.m_attackType = Attack.AttackType.Area;
         origin.m_attackStamina = origin.m_attackEitr = origin.m_attackHealth = 0f;
         origin.m_perBurstResourceUsage = false;
-        AttackSupportDamage.Track(origin, "VWG_GemActiveIceShot", cast.Rank, cast.Weapon,
+        AttackSupportDamage.Track(origin, IceShotAttack.PrefabId, cast.Rank, cast.Weapon,
             cast.Supports, false);
         FrostBladesConversion.Track(origin, new FrostBladesConversion.Context
             { Supports = cast.Supports, FullPhysicalToCold = true });

@@ -106,7 +106,7 @@ namespace ValheimWeaponGems
         /// <summary>
         /// Any skill other than knives or lightning maps to the glacial projectile.
         /// </summary>
-        private static string ProjectileId(string skill) => skill == KnivesId ? "VWG_EtherealKnifeProjectile" : skill == LightningId ? "VWG_LightningLanceProjectile" : "VWG_GlacialLanceProjectile";
+        private static string ProjectileId(string skill) => skill == KnivesId ? EtherealKnivesAttack.ProjectileId : skill == LightningId ? "VWG_LightningLanceProjectile" : "VWG_GlacialLanceProjectile";
         /// <summary>
         /// The cached prefab counts only while the scene still maps its name to that same object. A
         /// stale cache gives null, and CanStart then refuses the skill.
