@@ -71,7 +71,7 @@ internal static class EtherealKnivesAttack
             for (int i = 0; i < materials.Length; i++)
             {
                 var original = materials[i];
-                if (!(bool)original || !(bool)original.shader || !original.shader.isSupported ||
+                if (!original || !original.shader || !original.shader.isSupported ||
                     original.shader.name == "Hidden/InternalErrorShader")
                     throw new InvalidOperationException("KnifeFlint has an unusable material.");
                 // Copies each material so the shared KnifeFlint materials stay untouched.

@@ -26,7 +26,7 @@ internal static class IceShotVisual
             h.Patch(
                 AccessTools.DeclaredMethod(typeof(ZNetScene), nameof(ZNetScene.Awake))!,
                 postfix: new HarmonyMethod(typeof(IceShotVisual), nameof(Register)));
-            if ((bool)ZNetScene.instance) Register(ZNetScene.instance);
+            if (ZNetScene.instance) Register(ZNetScene.instance);
         });
     }
 

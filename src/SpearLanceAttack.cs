@@ -217,7 +217,7 @@ namespace ValheimWeaponGems
         private static bool StationaryKnives(Character __instance)
         {
             if (__instance is not Player p) return true;
-            Attack attack = currentAttack((Humanoid)p);
+            Attack attack = currentAttack(p);
             return attack == null || !Casts.TryGetValue(attack, out var cast) || cast.Skill != KnivesId;
         }
         /// <summary>

@@ -133,7 +133,7 @@ internal static class TornadoShotProjectiles {
   /// with their primary. Remove comes before Add because ConditionalWeakTable.Add throws on an
   /// existing key.
   /// </summary>
-  private static void Setup(Projectile __instance,Vector3 __1,HitData __3){if(__3==null||!Packets.TryGetValue(__3,out var p))return;var f=NewFlight(p,__1);Flights.Remove(__instance);Flights.Add(__instance,f);if(spawning!=null){spawning.Flight.Continued=true;if(spawning.Wall&&!f.Secondary){f.Root.WallBounceUsed=true;log.LogDebug("VWG Tornado Shot: native wall ricochet installed a continuation; no intermediate secondary burst.");}}if(!(bool)__instance.GetComponent(modsType))__instance.gameObject.AddComponent(modsType);}
+  private static void Setup(Projectile __instance,Vector3 __1,HitData __3){if(__3==null||!Packets.TryGetValue(__3,out var p))return;var f=NewFlight(p,__1);Flights.Remove(__instance);Flights.Add(__instance,f);if(spawning!=null){spawning.Flight.Continued=true;if(spawning.Wall&&!f.Secondary){f.Root.WallBounceUsed=true;log.LogDebug("VWG Tornado Shot: native wall ricochet installed a continuation; no intermediate secondary burst.");}}if(!__instance.GetComponent(modsType))__instance.gameObject.AddComponent(modsType);}
   private static Flight NewFlight(Pending pending,Vector3 direction)=>new Flight{Cast=pending.Cast,Root=pending.Root??new Root(),Secondary=pending.Secondary,Forward=direction.normalized};
   /// <summary>
   /// The previous scope is kept in __state and restored by EndSpawn, so nested spawns unwind
