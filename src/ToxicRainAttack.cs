@@ -26,7 +26,7 @@ namespace ValheimWeaponGems
         /// PoeDps 20 and the default 0.1 this gives 2/s. DotScale is null until Initialize runs, so
         /// Describe throws before then.
         /// </summary>
-        internal static float BaseDps(int rank){float dps=DotScale.Value; return ScaledDps(rank,dps);}
+        internal static float BaseDps(int rank){return ScaledDps(rank,DotScale.Value);}
         /// <summary>
         /// Only these six support kinds pass the filter handed to ResolvedSupports.Resolve.
         /// </summary>
