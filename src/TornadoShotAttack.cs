@@ -26,9 +26,9 @@ internal static class TornadoShotAttack {
   /// </summary>
   internal static bool Accepts(SocketGemKinds.Definition support) => ReferenceEquals(support, SocketGemKinds.ColdToFire) ? FrostBladesConversion.Ready : SpearLanceAttack.AcceptsSupport(support);
   internal static string Describe(int rank) {
-    Rank v=Stats(rank);
+    Rank stats=Stats(rank);
     return $"Active Skill Gem · Attack · Bow · Projectile\n\nSkill Level: {rank}\n"+
-      $"Weapon Damage: {v.Effectiveness*100f:0.0}%\nBase Stamina Cost: {v.Stamina} per release · Eitr: 0\n80% Native Draw Speed\n"+
+      $"Weapon Damage: {stats.Effectiveness*100f:0.0}%\nBase Stamina Cost: {stats.Stamina} per release · Eitr: 0\n80% Native Draw Speed\n"+
       "1 base primary arrow · 3 secondary arrows per eligible final termination\n"+
       "Additional Projectiles affect primaries only. Secondary arrows aim once toward distinct nearby enemies, then fly normally.\n"+
       "Native bounces take precedence. After wall bounces are exhausted, an enemy termination is required. No intrinsic conversion or ailment.";
@@ -105,27 +105,27 @@ internal static class TornadoShotProjectiles {
   private static System.Reflection.MethodInfo Method(Type type,string name)=>type.GetMethod(name,System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static|System.Reflection.BindingFlags.DeclaredOnly)??throw new MissingMethodException(type.FullName,name);
 
   internal static void BindNative(System.Reflection.Assembly pov){
-    modsType=pov.GetType("PassiveTree.ProjMods",true); var p=pov.GetType("PassiveTree.ProjectileMods",true);
-    var m=Method(pov.GetType("PassiveTree.ProjectileMods+Projectile_OnHit",true),"Spawn"); var ps=typeof(SpawnDelegate).GetMethod("Invoke").GetParameters();
-    var args=new System.Linq.Expressions.ParameterExpression[ps.Length]; var values=new System.Linq.Expressions.Expression[ps.Length];
+    modsType=pov.GetType("PassiveTree.ProjMods",true); var projectileMods=pov.GetType("PassiveTree.ProjectileMods",true);
+    var spawnMethod=Method(pov.GetType("PassiveTree.ProjectileMods+Projectile_OnHit",true),"Spawn"); var delegateParameters=typeof(SpawnDelegate).GetMethod("Invoke").GetParameters();
+    var args=new System.Linq.Expressions.ParameterExpression[delegateParameters.Length]; var values=new System.Linq.Expressions.Expression[delegateParameters.Length];
     // Throw rather than bind a continuation whose shape no longer matches SpawnDelegate.
-    var mp=m.GetParameters(); if(mp.Length!=12||m.ReturnType!=modsType||mp[8].Name!="step")throw new MissingMethodException("Native continuation Spawn contract changed.");
+    var nativeParameters=spawnMethod.GetParameters(); if(nativeParameters.Length!=12||spawnMethod.ReturnType!=modsType||nativeParameters[8].Name!="step")throw new MissingMethodException("Native continuation Spawn contract changed.");
     // Argument 1 is converted from Component to the native modifier type. All other arguments must
     // match exactly.
-    for(int i=0;i<ps.Length;i++){args[i]=System.Linq.Expressions.Expression.Parameter(ps[i].ParameterType);values[i]=i==1?System.Linq.Expressions.Expression.Convert(args[i],modsType):args[i];if(i!=1&&mp[i].ParameterType!=ps[i].ParameterType)throw new MissingMethodException("Native continuation argument changed at "+i);}
-    spawn=System.Linq.Expressions.Expression.Lambda<SpawnDelegate>(System.Linq.Expressions.Expression.Convert(System.Linq.Expressions.Expression.Call(m,values),typeof(Component)),args).Compile();
-    nextVolley=(Func<int>)Method(p,"NextVolley").CreateDelegate(typeof(Func<int>));
+    for(int i=0;i<delegateParameters.Length;i++){args[i]=System.Linq.Expressions.Expression.Parameter(delegateParameters[i].ParameterType);values[i]=i==1?System.Linq.Expressions.Expression.Convert(args[i],modsType):args[i];if(i!=1&&nativeParameters[i].ParameterType!=delegateParameters[i].ParameterType)throw new MissingMethodException("Native continuation argument changed at "+i);}
+    spawn=System.Linq.Expressions.Expression.Lambda<SpawnDelegate>(System.Linq.Expressions.Expression.Convert(System.Linq.Expressions.Expression.Call(spawnMethod,values),typeof(Component)),args).Compile();
+    nextVolley=(Func<int>)Method(projectileMods,"NextVolley").CreateDelegate(typeof(Func<int>));
     var hit=pov.GetType("PassiveTree.HitBuilder",true); hostile=(Func<Character,Character,bool>)Method(hit,"Hostile").CreateDelegate(typeof(Func<Character,Character,bool>));
     var area=pov.GetType("PassiveTree.AreaReach",true); nearby=(Action<Vector3,float,List<Character>>)Method(area,"InRange").CreateDelegate(typeof(Action<Vector3,float,List<Character>>));
-    aimPoint=(Func<Vector3,Vector3,float,float,Vector3,Vector3>)Method(p,"AimPoint").CreateDelegate(typeof(Func<Vector3,Vector3,float,float,Vector3,Vector3>));
+    aimPoint=(Func<Vector3,Vector3,float,float,Vector3,Vector3>)Method(projectileMods,"AimPoint").CreateDelegate(typeof(Func<Vector3,Vector3,float,float,Vector3,Vector3>));
     pierces=ReadInt("Pierce");chains=ReadInt("Chain");bounces=ReadInt("Bounce");volley=ReadInt("Volley");
-    var obj=System.Linq.Expressions.Expression.Parameter(typeof(Component)); var value=System.Linq.Expressions.Expression.Parameter(typeof(int));
-    setVolley=System.Linq.Expressions.Expression.Lambda<Action<Component,int>>(System.Linq.Expressions.Expression.Assign(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(obj,modsType),modsType.GetField("Volley")),value),obj,value).Compile();
-    createdTargets=System.Linq.Expressions.Expression.Lambda<Func<Component,HashSet<GameObject>>>(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(obj,modsType),modsType.GetField("Created")),obj).Compile();
+    var mods=System.Linq.Expressions.Expression.Parameter(typeof(Component)); var value=System.Linq.Expressions.Expression.Parameter(typeof(int));
+    setVolley=System.Linq.Expressions.Expression.Lambda<Action<Component,int>>(System.Linq.Expressions.Expression.Assign(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(mods,modsType),modsType.GetField("Volley")),value),mods,value).Compile();
+    createdTargets=System.Linq.Expressions.Expression.Lambda<Func<Component,HashSet<GameObject>>>(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(mods,modsType),modsType.GetField("Created")),mods).Compile();
     // Binding fails if these stat IDs no longer carry the bounce stat names.
     if(Enum.GetName(pov.GetType("PassiveTree.Stat",true),474)!="ProjectileBounce"||Enum.GetName(pov.GetType("PassiveTree.Stat",true),968)!="ProjectileBounceChance")throw new InvalidOperationException("Native bounce stat IDs changed.");
   }
-  private static Func<Component,int> ReadInt(string name){var obj=System.Linq.Expressions.Expression.Parameter(typeof(Component));return System.Linq.Expressions.Expression.Lambda<Func<Component,int>>(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(obj,modsType),modsType.GetField(name)),obj).Compile();}
+  private static Func<Component,int> ReadInt(string name){var mods=System.Linq.Expressions.Expression.Parameter(typeof(Component));return System.Linq.Expressions.Expression.Lambda<Func<Component,int>>(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(mods,modsType),modsType.GetField(name)),mods).Compile();}
   internal static void Track(Attack attack,Player player)=>Attacks.Add(attack,new Cast{Owner=player});
   private static void Mark(Attack __instance,HitData __0){if(__0==null||!Attacks.TryGetValue(__instance,out var c))return;Packets.Remove(__0);Packets.Add(__0,new Pending{Cast=c});}
   /// <summary>
