@@ -245,12 +245,12 @@ namespace ValheimWeaponGems
             // Removing first means a reused HitData loses a stale mark when the package carries
             // none.
             Hits.Remove(__instance);
-            int mark = __0.GetPos();
+            int start = __0.GetPos();
             // A trailer needs six bytes, a four-byte int plus two bytes.
-            if (__0.Size() - mark < 6) return;
+            if (__0.Size() - start < 6) return;
             if (__0.ReadInt() != Trailer)
             {
-                __0.SetPos(mark);
+                __0.SetPos(start);
                 return;
             }
             byte capture = __0.ReadByte(), rank = __0.ReadByte();
