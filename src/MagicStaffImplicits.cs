@@ -65,7 +65,7 @@ internal static class MagicStaffImplicits
         System.Collections.IDictionary bases = (System.Collections.IDictionary)Type("Implicits").GetField("bases", Members).GetValue(null);
         System.Reflection.MethodInfo register = Type("Implicits").GetMethod("Register", Members, null, [typeof(string), defType, typeof(int), typeof(int)], null);
         System.Reflection.FieldInfo idField = defType.GetField("Id", Members), grantsField = defType.GetField("Grants", Members), textField = defType.GetField("Text", Members);
-        System.Reflection.FieldInfo item1 = tupleType.GetField("Item1"), minField = tupleType.GetField("Item2"), maxField = tupleType.GetField("Item3");
+        System.Reflection.FieldInfo defField = tupleType.GetField("Item1"), minField = tupleType.GetField("Item2"), maxField = tupleType.GetField("Item3");
         // The reflected contract is checked before anything is changed.
         if (register?.ReturnType != typeof(void) || grantsField?.FieldType != typeof(Func<,>).MakeGenericType(typeof(int), modType) || idField == null || textField == null) throw new MissingMemberException("Unexpected native implicit definition/registration contract");
         // Forces these static constructors to run now, before bases is read and snapshotted below.
@@ -88,7 +88,7 @@ internal static class MagicStaffImplicits
             // New bases must be empty. Existing ones may hold only "base-" records or
             // "staff-shotgun". All entries are checked before any registration, so a rejection
             // changes nothing.
-            if (active?.Count > 0 && (!entry.Existing || active.Cast<object>().Any(r => !((string)idField.GetValue(item1.GetValue(r))).StartsWith("base-", StringComparison.Ordinal) && (string)idField.GetValue(item1.GetValue(r)) != "staff-shotgun"))) throw new InvalidOperationException($"{entry.Id} contains an unexpected third-party implicit; left unchanged");
+            if (active?.Count > 0 && (!entry.Existing || active.Cast<object>().Any(r => !((string)idField.GetValue(defField.GetValue(r))).StartsWith("base-", StringComparison.Ordinal) && (string)idField.GetValue(defField.GetValue(r)) != "staff-shotgun"))) throw new InvalidOperationException($"{entry.Id} contains an unexpected third-party implicit; left unchanged");
         }
         // Any failure, including a later entry's bad range, restores every snapshotted list in its
         // original order and rethrows so the family is not marked done.
@@ -102,9 +102,9 @@ internal static class MagicStaffImplicits
                 System.Collections.IList active = (System.Collections.IList)bases[entry.Id]; object[] replaced = originals[entry.Id] ?? Array.Empty<object>();
                 // Register must append exactly one matching (def, Min, Max) record and keep all
                 // the originals.
-                if (active.Count != replaced.Length + 1 || active.Cast<object>().Count(r => item1.GetValue(r) == def && Equals(minField.GetValue(r), entry.Min) && Equals(maxField.GetValue(r), entry.Max)) != 1 || replaced.Any(r => !active.Contains(r))) throw new InvalidOperationException("Replacement not verified alongside original registrations");
+                if (active.Count != replaced.Length + 1 || active.Cast<object>().Count(r => defField.GetValue(r) == def && Equals(minField.GetValue(r), entry.Min) && Equals(maxField.GetValue(r), entry.Max)) != 1 || replaced.Any(r => !active.Contains(r))) throw new InvalidOperationException("Replacement not verified alongside original registrations");
                 // The originals are then removed, leaving the new record as the only one.
-                foreach (object replaced0 in replaced) active.Remove(replaced0); if (active.Count != 1 || active[0] is var finalEntry && (item1.GetValue(finalEntry) != def || !Equals(minField.GetValue(finalEntry), entry.Min) || !Equals(maxField.GetValue(finalEntry), entry.Max))) throw new InvalidOperationException("Final native registration mismatch");
+                foreach (object original in replaced) active.Remove(original); if (active.Count != 1 || active[0] is var finalEntry && (defField.GetValue(finalEntry) != def || !Equals(minField.GetValue(finalEntry), entry.Min) || !Equals(maxField.GetValue(finalEntry), entry.Max))) throw new InvalidOperationException("Final native registration mismatch");
             }
         }
         catch { foreach (KeyValuePair<string, object[]?> restore in originals) if (restore.Value is null) bases.Remove(restore.Key); else { System.Collections.IList active = (System.Collections.IList)bases[restore.Key]; active.Clear(); foreach (object replaced in restore.Value) active.Add(replaced); } throw; }
@@ -117,10 +117,10 @@ internal static class MeleeGemWeapons
     {
         // Weapons that use ammo or consume the item are excluded.
         if (!WeaponSockets.Compatible(item) || !string.IsNullOrWhiteSpace(item.m_shared.m_ammoType) || (item.m_shared.m_attack?.m_consumeItem ?? false)) return false;
-        WeaponFamilies.Family f = WeaponFamilies.Classify(item, item.m_dropPrefab.name, null).Family;
-        if (f == WeaponFamilies.Family.Sword || f == WeaponFamilies.Family.Axe || f == WeaponFamilies.Family.Club || f == WeaponFamilies.Family.Sledge || f == WeaponFamilies.Family.HeavyClub || f == WeaponFamilies.Family.Polearm) return true;
+        WeaponFamilies.Family family = WeaponFamilies.Classify(item, item.m_dropPrefab.name, null).Family;
+        if (family == WeaponFamilies.Family.Sword || family == WeaponFamilies.Family.Axe || family == WeaponFamilies.Family.Club || family == WeaponFamilies.Family.Sledge || family == WeaponFamilies.Family.HeavyClub || family == WeaponFamilies.Family.Polearm) return true;
         // Special weapons qualify only through their Swords or Axes skill.
-        if (f != WeaponFamilies.Family.Special) return false;
+        if (family != WeaponFamilies.Family.Special) return false;
         Skills.SkillType skill = item.m_shared.m_skillType;
         return skill == Skills.SkillType.Swords || skill == Skills.SkillType.Axes;
     }
