@@ -229,8 +229,8 @@ namespace ValheimWeaponGems
                     !SocketGemKinds.TryGet(gem?.m_dropPrefab?.name, out actualKind) ||
                     dragAmount(gui) != 1 || gem.m_stack != 1 || !inventory.ContainsItem(gem))
                 { Say("Drag one compatible skill gem from your inventory."); return; }
-                string[] records; int revision; SocketColor[] colors;
-                if (!WeaponSockets.TryRead(weapon, out records, out revision, out colors) ||
+                string[] records; int links; SocketColor[] colors;
+                if (!WeaponSockets.TryRead(weapon, out records, out links, out colors) ||
                     socketIndex < 0 || socketIndex >= records.Length) return;
                 // The five listed prefabs are the bow gems. They need a weapon PunctureAttack
                 // accepts, and a bow refuses every other Active gem.
@@ -256,10 +256,10 @@ namespace ValheimWeaponGems
                 { Say("Slams require a compatible two-handed sledge or heavy blunt hammer."); return; }
                 if (actualKind == SocketGemKind.ActiveSkill)
                 {
-                    var specificWeapon = weapon.m_dropPrefab?.name;
+                    var weaponPrefab = weapon.m_dropPrefab?.name;
                     // Weapons GroundSlamAttack marks as socket-capable accept only Cyclone and the
                     // two slams as their Active gem.
-                    if (GroundSlamAttack.SupportsSockets(specificWeapon) &&
+                    if (GroundSlamAttack.SupportsSockets(weaponPrefab) &&
                         gem.m_dropPrefab.name != "VWG_GemActiveGroundSlam" &&
                         gem.m_dropPrefab.name != "VWG_GemActiveJumpSlam" &&
                         gem.m_dropPrefab.name != "VWG_GemActiveCyclone")
@@ -274,11 +274,11 @@ namespace ValheimWeaponGems
                 // record blocks insertion outright.
                 foreach (string stored in records) if (stored != null)
                 {
-                    SocketGemKind kind; string definition;
-                    if (!SocketGemKinds.TryRead(stored, out kind, out definition))
+                    SocketGemKind kind; string storedPrefab;
+                    if (!SocketGemKinds.TryRead(stored, out kind, out storedPrefab))
                     { Say("A stored socket gem could not be identified."); return; }
                     if (actualKind == SocketGemKind.ActiveSkill && kind == SocketGemKind.ActiveSkill) { Say("Only one Active Skill Gem can be socketed in a weapon."); return; }
-                    if (actualKind == SocketGemKind.Support && definition == gem.m_dropPrefab.name)
+                    if (actualKind == SocketGemKind.Support && storedPrefab == gem.m_dropPrefab.name)
                     { Say("You cannot socket two copies of the same Support Gem in one weapon."); return; }
                 }
                 var allItems = inventory.GetAllItems();
@@ -303,7 +303,7 @@ namespace ValheimWeaponGems
                     // if the gem reads back at the same quality.
                     if (RestoreGem(record)?.m_quality != gem.m_quality) throw new InvalidOperationException("The socket gem could not be read back.");
                     records[socketIndex] = record;
-                    WeaponSockets.Write(weapon, records, revision);
+                    WeaponSockets.Write(weapon, records, links);
                     // Removing by the index found earlier is safe here because nothing has touched
                     // the list since IndexOf.
                     allItems.RemoveAt(slot); NotifyChanged(); RefreshSocket();
@@ -324,8 +324,8 @@ namespace ValheimWeaponGems
             if (!HasSelection(gui)) return;
             try
             {
-                string[] records; int revision;
-                if (!WeaponSockets.TryRead(weapon, out records, out revision) ||
+                string[] records; int links;
+                if (!WeaponSockets.TryRead(weapon, out records, out links) ||
                     socketIndex < 0 || socketIndex >= records.Length) return;
                 string record = records[socketIndex];
                 if (record == null) return;
@@ -340,7 +340,7 @@ namespace ValheimWeaponGems
                             gem.m_gridPos = new Vector2i(x, y);
                             inventory.GetAllItems().Add(gem);
                             records[socketIndex] = null;
-                            WeaponSockets.Write(weapon, records, revision);
+                            WeaponSockets.Write(weapon, records, links);
                             NotifyChanged(); RefreshSocket(); return;
                         }
                 var player = Player.m_localPlayer;
@@ -351,7 +351,7 @@ namespace ValheimWeaponGems
                 if (ItemDrop.DropItem(gem, 1, spawn, Quaternion.identity) == null)
                 { Say("The gem could not be dropped. It remains socketed."); return; }
                 records[socketIndex] = null;
-                WeaponSockets.Write(weapon, records, revision);
+                WeaponSockets.Write(weapon, records, links);
                 NotifyChanged(); RefreshSocket();
                 Say("Inventory full. The gem was dropped at your feet.");
             }
@@ -403,7 +403,7 @@ namespace ValheimWeaponGems
         {
             FireballSkillPreview.UnbindSocket(); FireballSkillPreview.UnbindSupport();
             // Bit n of the second value decides whether sockets n and n+1 are linked.
-            bool valid = WeaponSockets.TryRead(weapon, out string[] records, out int capacityFlags, out SocketColor[] colours);
+            bool valid = WeaponSockets.TryRead(weapon, out string[] records, out int links, out SocketColor[] colours);
             int count = valid ? records.Length : 0;
             string activeRecord = valid ? WeaponSockets.ActiveGem(weapon) : null;
             socketCount.text = !valid ? "Socket data unavailable" :
@@ -414,7 +414,7 @@ namespace ValheimWeaponGems
                 Image plate = linksBehindSockets[link];
                 // A link needs both of its sockets present and its bit set. With count 3, only
                 // links 0 and 1 can show.
-                bool show = link + 1 < count && (capacityFlags & (1 << link)) != 0;
+                bool show = link + 1 < count && (links & (1 << link)) != 0;
                 plate.gameObject.SetActive(show);
                 if (!show) continue;
                 Vector2 from = SocketPosition(link, count), to = SocketPosition(link + 1, count), span = to - from;
