@@ -148,7 +148,7 @@ internal static class SocketChisel
         if (Array.Exists(sockets, socket => socket != null)) return "Remove all socketed gems before using a " + label + ".";
         if (link && sockets.Length < 2) return "This weapon needs at least two sockets to create links.";
         if (link && links == WeaponSockets.FullLinks(sockets.Length)) return "This weapon already has the maximum number of links.";
-        if (!link && !chromatic && sockets.Length == 6) return "This weapon already has the maximum number of sockets.";
+        if (!link && !chromatic && sockets.Length == WeaponSockets.Maximum) return "This weapon already has the maximum number of sockets.";
         var items = bag.GetAllItems();
         string chiselId = chromatic ? ChromaticPrefabId : link ? LinkPrefabId : PrefabId;
         int chisel = items.FindIndex(item => item.m_dropPrefab?.name == chiselId && item.m_stack > 0);

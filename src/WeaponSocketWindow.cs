@@ -29,13 +29,13 @@ namespace ValheimWeaponGems
         private static TextMeshProUGUI heading;
         private static Image weaponIcon;
         private static Sprite linkSprite;
-        private static readonly Image[] sockets = new Image[6];
+        private static readonly Image[] sockets = new Image[WeaponSockets.Maximum];
         private static readonly Image[] linksBehindSockets =
             new Image[5];
         private static readonly Image[] gemIcons =
-            new Image[6];
+            new Image[WeaponSockets.Maximum];
         private static readonly TextMeshProUGUI[] gemLevels =
-            new TextMeshProUGUI[6];
+            new TextMeshProUGUI[WeaponSockets.Maximum];
         private static TextMeshProUGUI socketCount;
         private static Inventory inventory;
         private static ItemDrop.ItemData weapon;
@@ -131,7 +131,7 @@ namespace ValheimWeaponGems
                 heading.text = Localization.instance.Localize(item.m_shared.m_name); weaponIcon.sprite = item.GetIcon(); weaponIcon.enabled = weaponIcon.sprite != null;
                 panel.SetAsLastSibling(); panel.gameObject.SetActive(true);
                 RefreshSocket();
-                if (GroundSlamAttack.SupportsSockets(weapon.m_dropPrefab?.name)) log.LogDebug("VWG opened " + weapon.m_dropPrefab.name + " sockets (" + records.Length + "/" + 6 + ").");
+                if (GroundSlamAttack.SupportsSockets(weapon.m_dropPrefab?.name)) log.LogDebug("VWG opened " + weapon.m_dropPrefab.name + " sockets (" + records.Length + "/" + WeaponSockets.Maximum + ").");
             }
             catch (Exception exception)
             {
@@ -407,8 +407,8 @@ namespace ValheimWeaponGems
             int count = valid ? records.Length : 0;
             string activeRecord = valid ? WeaponSockets.ActiveGem(weapon) : null;
             socketCount.text = !valid ? "Socket data unavailable" :
-                "Sockets: " + count + "/" + 6 +
-                (count == 6 ? " (MAX)" : "");
+                "Sockets: " + count + "/" + WeaponSockets.Maximum +
+                (count == WeaponSockets.Maximum ? " (MAX)" : "");
             for (int link = 0; link < linksBehindSockets.Length; link++)
             {
                 Image plate = linksBehindSockets[link];
