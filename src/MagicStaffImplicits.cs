@@ -151,7 +151,7 @@ internal static class MultipleProjectiles
     {
         // Nothing is registered unless the native blank exists.
         if (db == null) return; GameObject blank = db.GetItemPrefab(NativeBlank); if (blank == null) return;
-        GemItemFactory.Register(db, scene, blank, BlankId, "Uncut Support Gem", "Cut this blank into a rank-matched Support Gem.", 8, 20, null);
+        GemItemFactory.Register(db, scene, blank, BlankId, "Uncut Support Gem", "Cut this blank into a rank-matched Support Gem.", GemProgression.NaturalMax, 20, null);
     }
     internal static ItemDrop.ItemData ReplaceReward(ItemDrop.ItemData reward)
     {

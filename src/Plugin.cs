@@ -284,7 +284,7 @@ internal static class PunctureAttack {
 
 		internal static bool CanRoute(ItemDrop.ItemData weapon, int rank) {
 			// Every dependent subsystem must have installed. Rank must be within 1..15.
-			return ready && PunctureBleeding.Ready && AttackBleedingChance.Ready && AttackSupportDamage.Ready && StaffBasicAttack.AttackSelectionReady && FireballSpell.ProjectilePipelineReady && SpellVolleyResources.Ready && rank >= 1 && rank <= 15 && SupportsWeapon(weapon);
+			return ready && PunctureBleeding.Ready && AttackBleedingChance.Ready && AttackSupportDamage.Ready && StaffBasicAttack.AttackSelectionReady && FireballSpell.ProjectilePipelineReady && SpellVolleyResources.Ready && rank >= 1 && rank <= GemProgression.EffectiveMax && SupportsWeapon(weapon);
 		}
 
 		internal static PunctureAttack.Rank Stats(int rank) {

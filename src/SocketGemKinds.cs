@@ -59,7 +59,7 @@ internal static class SocketGemKinds
 		/// Clamps into 1..15, matching the fifteen entries Add requires. For example, 0 becomes 1
 		/// and 20 becomes 15.
 		/// </summary>
-		internal int ClampLevel(int level) { return Math.Max(1, Math.Min(level, 15)); }
+		internal int ClampLevel(int level) { return Math.Max(1, Math.Min(level, GemProgression.EffectiveMax)); }
 		internal abstract bool HasSupportEffect { get; }
 		internal abstract void ApplySupport(int level, ref ResolvedSupports effects);
 		internal abstract string DescribeSupport(int level);
@@ -70,7 +70,7 @@ internal static class SocketGemKinds
 		/// set.
 		/// </summary>
 		protected Definition(string prefabId, SocketGemKind kind, WeaponAttributes attribute, SkillTags tags, string nativeChoice, string name, GemVisualFamily visualFamily, int maxLevel, string itemName, string description, string donor, string fallbackDonor, string nameKey, string descriptionKey, ProjectileSpellProfile spell, string supportHeading)
-		{ PrefabId = prefabId; Kind = kind; Attribute = attribute; Tags = tags; NativeChoice = nativeChoice; Name = name; VisualFamily = visualFamily; if (maxLevel != 8) throw new ArgumentOutOfRangeException(nameof(maxLevel)); MaxLevel = maxLevel; ItemName = itemName ?? name; Description = description; Donor = donor; FallbackDonor = fallbackDonor; NameKey = nameKey; DescriptionKey = descriptionKey; Spell = spell; SupportHeading = supportHeading; }
+		{ PrefabId = prefabId; Kind = kind; Attribute = attribute; Tags = tags; NativeChoice = nativeChoice; Name = name; VisualFamily = visualFamily; if (maxLevel != GemProgression.NaturalMax) throw new ArgumentOutOfRangeException(nameof(maxLevel)); MaxLevel = maxLevel; ItemName = itemName ?? name; Description = description; Donor = donor; FallbackDonor = fallbackDonor; NameKey = nameKey; DescriptionKey = descriptionKey; Spell = spell; SupportHeading = supportHeading; }
 	}
 	/// <summary>
 	/// Rank values are stored after GemProgression.Expand has run on the supplied array. Add only
