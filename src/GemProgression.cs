@@ -34,8 +34,8 @@ namespace ValheimWeaponGems
         /// </summary>
         internal static int RankForContentLevel(int level)
         {
-            for (int track = Thresholds.Length - 1; track > 0; track--)
-                if (level >= Thresholds[track]) return track + 1;
+            for (int index = Thresholds.Length - 1; index > 0; index--)
+                if (level >= Thresholds[index]) return index + 1;
             return 1;
         }
 
@@ -114,7 +114,7 @@ namespace ValheimWeaponGems
             1.1f, 1.2f, 1.3f, 1.35f, 1.4f, 1.45f, 1.5f, 1.55f, 1.6f, 1.65f
         };
 
-        internal static readonly (int Level, int Track)[] SpellRanks =
+        internal static readonly (int Damage, int Cost)[] SpellRanks =
         {
             (20, 8), (40, 12), (65, 16), (95, 21),
             (140, 27), (210, 31), (300, 35), (420, 40),
