@@ -13,7 +13,7 @@ internal static class WeaponSockets
     private const string Key = "com.valheimweapongems.prototype.sockets";
     private const string LegacyKey = "com.valheimweapongems.prototype.socket";
     private static int spawnTimeKey;
-    private static MethodInfoDelegate saveDrop;
+    private static ItemDropSave saveDrop;
     private static ItemDrop.ItemData upgradeSource;
     private static int existingDropDepth;
     private static readonly Random Random = new();
@@ -125,9 +125,9 @@ internal static class WeaponSockets
         if (colors == null && TryRead(item, out var previous, out _, out var previousColors) && previous.Length == sockets.Length)
             colors = previousColors;
         colors ??= RollColors(item, sockets);
-        var data = Array.ConvertAll(colors, color => "RGBW"[(int)color]);
+        var letters = Array.ConvertAll(colors, color => "RGBW"[(int)color]);
         string value = "3|" + sockets.Length.ToString(CultureInfo.InvariantCulture) + "|" +
-            links.ToString(CultureInfo.InvariantCulture) + "|" + new string(data) + "|" + string.Join("|", sockets);
+            links.ToString(CultureInfo.InvariantCulture) + "|" + new string(letters) + "|" + string.Join("|", sockets);
         var custom = item.m_customData ?? [];
         custom[Key] = value;
         // This keeps TryRead from rejecting an item that holds both keys.
@@ -149,8 +149,8 @@ internal static class WeaponSockets
     {
         var profile = SocketColours.Profile(item.m_dropPrefab.name);
         return Array.ConvertAll(sockets, record =>
-            record != null && SocketGemKinds.TryRead(record, out var kind, out var material) ?
-            SocketColours.Required(material) :
+            record != null && SocketGemKinds.TryRead(record, out var kind, out var gemPrefab) ?
+            SocketColours.Required(gemPrefab) :
             SocketColours.Roll(profile, Random));
     }
 
@@ -232,7 +232,7 @@ internal static class WeaponSockets
             if (awake == null || save == null || spawnTime?.FieldType != typeof(int) || dropItem?.ReturnType != typeof(ItemDrop))
                 throw new MissingMemberException("Valheim ItemDrop.Awake, Save, DropItem, or ZDOVars.s_spawnTime");
             spawnTimeKey = (int)spawnTime.GetValue(null);
-            saveDrop = (MethodInfoDelegate)Delegate.CreateDelegate(typeof(MethodInfoDelegate), save);
+            saveDrop = (ItemDropSave)Delegate.CreateDelegate(typeof(ItemDropSave), save);
             harmony.Patch(dropItem, prefix: Hook(nameof(BeginExistingDrop)), finalizer: Hook(nameof(EndExistingDrop)));
             harmony.Patch(awake, prefix: Hook(nameof(DetectNewDrop)), postfix: Hook(nameof(NewWorldDrop)));
         });
@@ -322,5 +322,5 @@ internal static class WeaponSockets
             saveDrop(__instance);
     }
 
-    private delegate void MethodInfoDelegate(ItemDrop drop);
+    private delegate void ItemDropSave(ItemDrop drop);
 }
