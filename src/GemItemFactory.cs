@@ -20,14 +20,14 @@ namespace ValheimWeaponGems
         private static readonly MethodInfo UpdateRegisters =
             AccessTools.DeclaredMethod(typeof(ObjectDB), "UpdateRegisters");
         private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<int, GameObject>>
-            Prefabs = AccessTools.FieldRefAccess<ZNetScene, Dictionary<int, GameObject>>("m_namedPrefabs");
+            NamedPrefabs = AccessTools.FieldRefAccess<ZNetScene, Dictionary<int, GameObject>>("m_namedPrefabs");
 
         internal static void Register(ObjectDB db, ZNetScene scene, SocketGemKinds.Definition definition)
         {
-            GameObject fallbackTemplate = definition.FallbackDonor == null
+            GameObject fallbackDonor = definition.FallbackDonor == null
                 ? null : db.GetItemPrefab(definition.FallbackDonor);
             // The fallback donor is used only when the primary donor is not found.
-            GameObject donor = db.GetItemPrefab(definition.Donor) ?? fallbackTemplate;
+            GameObject donor = db.GetItemPrefab(definition.Donor) ?? fallbackDonor;
             if (donor == null)
                 throw new InvalidOperationException($"Gem donor {definition.Donor} is unavailable.");
             Register(db, scene, donor, definition.PrefabId, definition.ItemName,
@@ -67,7 +67,7 @@ namespace ValheimWeaponGems
             // Any item or scene prefab already holding this hash must be
             // this factory's own template.
             Dictionary<int, GameObject> scenePrefabs =
-                scene != null ? Prefabs(scene) : null;
+                scene != null ? NamedPrefabs(scene) : null;
             GameObject currentItem = db.GetItemPrefab(hash);
             // Throws rather than overwriting another prefab's hash entry.
             if ((currentItem != null && currentItem != template)
@@ -78,14 +78,14 @@ namespace ValheimWeaponGems
             if (template == null)
             {
                 // The inactive parent keeps the clone asleep while it is configured.
-                GameObject materialStore = new(id + " template");
-                materialStore.SetActive(false);
+                GameObject templateParent = new(id + " template");
+                templateParent.SetActive(false);
                 // The parent survives scene loads, keeping the template alive.
-                UnityEngine.Object.DontDestroyOnLoad(materialStore);
+                UnityEngine.Object.DontDestroyOnLoad(templateParent);
                 try
                 {
                     template = UnityEngine.Object.Instantiate(
-                        donor, materialStore.transform, worldPositionStays: false);
+                        donor, templateParent.transform, worldPositionStays: false);
                     template.name = id;
                     ItemDrop drop = template.GetComponent<ItemDrop>();
                     ItemDrop.ItemData data = drop.m_itemData.Clone();
@@ -109,7 +109,7 @@ namespace ValheimWeaponGems
                 }
                 catch
                 {
-                    UnityEngine.Object.Destroy(materialStore);
+                    UnityEngine.Object.Destroy(templateParent);
                     throw;
                 }
             }
