@@ -7,8 +7,6 @@ namespace ValheimWeaponGems {
         private static BepInEx.Logging.ManualLogSource log;
         private static bool loggedFirstResolution;
 
-        public Plugin() {}
-
         /// <summary>
         /// This indexer throws when PoV is absent. The hard dependency keeps BepInEx from loading
         /// this plugin in that case.

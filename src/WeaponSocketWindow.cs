@@ -434,7 +434,7 @@ namespace ValheimWeaponGems
                 // Ring sprites are built once per colour and cached, indexed by the colour's
                 // numeric value, so SocketColor values must stay within 0 to 3.
                 socket.sprite = SocketFrames[(int)intendedColour] ??=
-                    (SocketFrames[(int)intendedColour] = MakeRing(intendedColour));
+                    MakeRing(intendedColour);
                 ItemDrop.ItemData gem = null;
                 if (records[index] != null) try { gem = RestoreGem(records[index]); }
                     catch (Exception exception) { log.LogWarning("Could not read socket " + (index + 1) + ". " + exception.GetBaseException().Message); }
