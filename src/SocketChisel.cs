@@ -59,19 +59,19 @@ internal static class SocketChisel
                 throw new InvalidOperationException(id + " prefab hash collision.");
             if (prefab == null)
             {
-                var template = new GameObject(id + " template");
+                var templateParent = new GameObject(id + " template");
                 // The inactive parent keeps the copied donor inactive in the hierarchy, and
                 // DontDestroyOnLoad keeps it across scene loads.
-                template.SetActive(false);
-                UnityEngine.Object.DontDestroyOnLoad(template);
-                var instance = UnityEngine.Object.Instantiate(donor, template.transform, false);
+                templateParent.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(templateParent);
+                var instance = UnityEngine.Object.Instantiate(donor, templateParent.transform, false);
                 instance.name = id;
                 var itemDrop = instance.GetComponent<ItemDrop>();
                 var item = itemDrop.m_itemData.Clone();
                 // A separate SharedData object means the name and description below are written
                 // only to this copy.
-                var clone = AccessTools.DeclaredMethod(typeof(object), "MemberwiseClone");
-                item.m_shared = (ItemDrop.ItemData.SharedData)clone.Invoke(item.m_shared, null)!;
+                var memberwiseClone = AccessTools.DeclaredMethod(typeof(object), "MemberwiseClone");
+                item.m_shared = (ItemDrop.ItemData.SharedData)memberwiseClone.Invoke(item.m_shared, null)!;
                 item.m_shared.m_name = name;
                 item.m_shared.m_description = kind switch
             {
