@@ -208,7 +208,7 @@ internal static class SocketGemKinds
 	/// Support", the description "Adds cold damage …", and rank 1 reads "+3 Cold Damage".
 	/// </summary>
 	private static Definition<(SpellElement Element, int Amount)> AddedElement(string id, SpellElement element, GemVisualFamily visual)
-	{ return Add(new Definition<(SpellElement, int)>(id, SocketGemKind.Support, WeaponAttributes.Intelligence, SkillTags.Hit, null, $"Added {element} Damage Support", visual, 8, Array.ConvertAll(FlatElementRanks, amount => (element, amount)), "Adds " + element.ToString().ToLowerInvariant() + " damage to linked skills that hit.", "PT_GemUncutSupport", null, null, null, null, null, new SupportEffect<(SpellElement, int)>(SupportEffects.FlatElement), rank => $"+{rank.Item2} {rank.Item1} Damage", $"Intelligence · Hit, {element}"));
+	{ return Add(new Definition<(SpellElement Element, int Amount)>(id, SocketGemKind.Support, WeaponAttributes.Intelligence, SkillTags.Hit, null, $"Added {element} Damage Support", visual, 8, Array.ConvertAll(FlatElementRanks, amount => (element, amount)), "Adds " + element.ToString().ToLowerInvariant() + " damage to linked skills that hit.", "PT_GemUncutSupport", null, null, null, null, null, new SupportEffect<(SpellElement Element, int Amount)>(SupportEffects.FlatElement), rank => $"+{rank.Amount} {rank.Element} Damage", $"Intelligence · Hit, {element}"));
 	}
 	internal static readonly Definition<(SpellElement Element, int Amount)> AddedCold = AddedElement("VWG_GemSupportAddedColdDamage", SpellElement.Cold, GemVisualFamily.Cold);
 	internal static readonly Definition<(SpellElement Element, int Amount)> AddedLightning = AddedElement("VWG_GemSupportAddedLightningDamage", SpellElement.Lightning, GemVisualFamily.Lightning);
