@@ -161,7 +161,7 @@ internal static class CycloneMelee
         Attack attack = NewAction(player, weapon);
         attack.m_damageMultiplier = effectiveness;
         attack.m_attackRange = resolvedRadius;
-        AttackSupportDamage.Track(attack, "VWG_GemActiveCyclone", rank, weapon, supports, false);
+        AttackSupportDamage.Track(attack, CycloneChannel.PrefabId, rank, weapon, supports, false);
         // The previous override and the area token are saved, then restored in reverse order in
         // finally, so nested or failing releases leave the hit context as it was.
         int previous = actionOverride(), area = enterArea();

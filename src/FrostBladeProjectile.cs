@@ -241,8 +241,8 @@ namespace ValheimWeaponGems
             // found in Volleys.
             Volleys.Add(fan, volley);
             SpearLanceAttack.TrackSecondary(fan, player, weapon,
-                "VWG_GemActiveFrostBlades", rank, supports);
-            AttackSupportDamage.Track(fan, "VWG_GemActiveFrostBlades", rank,
+                FrostBladesAttack.PrefabId, rank, supports);
+            AttackSupportDamage.Track(fan, FrostBladesAttack.PrefabId, rank,
                 weapon, supports, false);
             FrostBladesConversion.Track(fan, conversion);
             // Replace(None) hands back the previous tag. restoreTags must always receive it, so it

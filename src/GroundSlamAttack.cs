@@ -205,7 +205,7 @@ namespace ValheimWeaponGems
                     Started = Time.time,
                     Donor = donor,
                     Jump = jump,
-                    Supports = ResolvedSupports.Resolve(weapon, jump ? "VWG_GemActiveJumpSlam" : PrefabId, SupportsGroundSlam)
+                    Supports = ResolvedSupports.Resolve(weapon, jump ? JumpSlamAttack.PrefabId : PrefabId, SupportsGroundSlam)
                 };
                 bool started = player.StartAttack(null, false);
                 if (jump) log.LogInfo("VWG Jump Slam dispatch: native StartAttack accepted=" + started + ", weapon=" + weapon.m_dropPrefab.name + ", rank=" + rank + ".");
@@ -257,7 +257,7 @@ namespace ValheimWeaponGems
             // Must happen before the native Start runs, because OnlyRequested rejects attacks
             // missing from Live. The clone is new on every call, so the key is never a duplicate.
             Live.Add(attack, cast);
-            AttackSupportDamage.Track(attack, cast.Jump ? "VWG_GemActiveJumpSlam" : PrefabId, cast.Rank,
+            AttackSupportDamage.Track(attack, cast.Jump ? JumpSlamAttack.PrefabId : PrefabId, cast.Rank,
                 weapon, cast.Supports, false);
             log.LogDebug("VWG Ground Slam native selection: " + weapon.m_dropPrefab.name +
                 ", " + attack.m_attackAnimation + ", " + attack.m_attackType + ".");
