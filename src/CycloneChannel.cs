@@ -16,7 +16,7 @@ namespace ValheimWeaponGems { internal sealed class CycloneChannel { internal co
 		/// <summary>
 		/// Only ranks 1 to 15 are routed.
 		/// </summary>
-		internal static bool CanRoute(int rank)=>ready&&rank>=1&&rank<=15;
+		internal static bool CanRoute(int rank)=>ready&&rank>=1&&rank<=GemProgression.EffectiveMax;
 		internal static string Describe(int rank)=>$"Active Skill Gem · Attack · Melee · Area · Channelling\n\nSkill Level: {rank}\n"+"Hold the primary attack button to channel a circular sweep while moving.";
 		/// <summary>
 		/// If a channel was running, a middle request stops it. Otherwise, it leaves a held button

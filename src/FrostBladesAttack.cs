@@ -45,7 +45,7 @@ internal static class FrostBladesAttack
   }
 
   internal static bool CanStart(ItemDrop.ItemData weapon, int rank) =>
-    ready && CombatPatchSafety.MeleeHealthy && request == null && rank is >= 1 and <= 15 && StaffBasicAttack.AttackSelectionReady && AttackSupportDamage.Ready && FrostBladesConversion.Ready && FrostBladeProjectile.Ready && FireballSpell.ProjectilePipelineReady && SpellVolleyResources.Ready && SupportsWeapon(weapon);
+    ready && CombatPatchSafety.MeleeHealthy && request == null && rank is >= 1 and <= GemProgression.EffectiveMax && StaffBasicAttack.AttackSelectionReady && AttackSupportDamage.Ready && FrostBladesConversion.Ready && FrostBladeProjectile.Ready && FireballSpell.ProjectilePipelineReady && SpellVolleyResources.Ready && SupportsWeapon(weapon);
 
   internal static string Describe(int rank) =>
     "Active Skill Gem · Attack · Melee · Projectile · Cold\n\n" +

@@ -102,7 +102,7 @@ namespace ValheimWeaponGems
                 return null;
             reason = "no usable Ground Slam rank";
             // Ranks outside 1 to 15 have no Ground Slam values.
-            if (rank < 1 || rank > 15)
+            if (rank < 1 || rank > GemProgression.EffectiveMax)
                 return null;
 
             if (UsableDonor(weapon.m_shared.m_attack))

@@ -91,7 +91,7 @@ internal static class JumpSlamAttack
         reason = !ready ? "landing hooks unavailable"
             : !GroundSlamAttack.Ready ? "native attack selection unavailable"
             : !MeleeGemWeapons.HeavyBlunt(weapon) ? "weapon is not compatible heavy blunt"
-            : rank is < 1 or > 15 ? "rank outside effective range 1–15" : null;
+            : rank is < 1 or > GemProgression.EffectiveMax ? "rank outside effective range 1–15" : null;
         if (reason is not null) { Trace(weapon, rank, reason); return null; }
         // Donors are tried in order, and the first with a single-area jump attack wins.
         foreach (string name in Donors)

@@ -118,7 +118,7 @@ namespace ValheimWeaponGems
             // Rank must lie in 1..15, and every collaborating adapter must report ready.
             bool result = ready && LacerateWave.Ready && AttackBleedingChance.Ready &&
                 AttackSupportDamage.Ready && StaffBasicAttack.AttackSelectionReady &&
-                rank >= 1 && rank <= 15 &&
+                rank >= 1 && rank <= GemProgression.EffectiveMax &&
                 Donor(weapon) != null;
             if (!result && SupportsWeapon(weapon))
             {

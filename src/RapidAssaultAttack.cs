@@ -113,7 +113,7 @@ namespace ValheimWeaponGems
         }
 
         internal static bool CanRoute(ItemDrop.ItemData weapon, int rank) =>
-            ready && StaffBasicAttack.AttackSelectionReady && rank >= 1 && rank <= 15 &&
+            ready && StaffBasicAttack.AttackSelectionReady && rank >= 1 && rank <= GemProgression.EffectiveMax &&
             Donor(weapon) != null;
 
         internal static bool Running => active != null;

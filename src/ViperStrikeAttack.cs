@@ -30,7 +30,7 @@ namespace ValheimWeaponGems
         /// Refuses while a request is pending, before Initialize succeeds, or while any dependent
         /// system is not ready.
         /// </summary>
-        internal static bool CanStart(ItemDrop.ItemData weapon,int rank) => ready&&request==null&&rank>=1&&rank<=15 && StaffBasicAttack.AttackSelectionReady&&AttackSupportDamage.Ready&&AttackPoisonChance.Ready&&FrostBladesConversion.PoisonReady&&SupportsWeapon(weapon);
+        internal static bool CanStart(ItemDrop.ItemData weapon,int rank) => ready&&request==null&&rank>=1&&rank<=GemProgression.EffectiveMax && StaffBasicAttack.AttackSelectionReady&&AttackSupportDamage.Ready&&AttackPoisonChance.Ready&&FrostBladesConversion.PoisonReady&&SupportsWeapon(weapon);
         internal static string Describe(int rank) => $"Active Skill Gem · Attack · Melee · Poison\n\nSkill Level: {rank}\nDaggers and equipped fists/claws, including paired fists.\nWeapon Damage: 100%\n60% Physical Damage converted to Poison\nBase Stamina Cost: 14 (once) · Eitr: 0\nBase Poison Chance: 60%\nStrike once using your weapon's native damage. Converted Poison makes physical-only weapons eligible. Native chance modifiers, defenses, damage, duration and stack limits apply.\nAll five ranks currently use the same values.";
         /// <summary>
         /// Dependencies are initialised first. If the patch install fails, ready stays false and
