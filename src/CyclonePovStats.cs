@@ -44,5 +44,5 @@ internal static class CyclonePovStats
       return Expression.Lambda<ReadStats>(body, player, weapon).Compile(); }
     private static MethodInfo Method(Type type, string name, params Type[] parameters) =>
         AccessTools.DeclaredMethod(type, name, parameters) ?? throw new MissingMethodException(type.FullName, name);
-    internal delegate (float swing, float area, float radius, float range) ReadStats(Player player, ItemDrop.ItemData weapon);
+    internal delegate (float swing, float area, float areaMultiplier, float range) ReadStats(Player player, ItemDrop.ItemData weapon);
 }
