@@ -93,7 +93,7 @@ mesh=new Mesh{name="VWG traveling Lacerate crescent"};mesh.MarkDynamic();mesh.ve
 /// the other side. For example, at t = 0.125 columns up to 0.5 are fully lit and column 0.625 is
 /// hidden. The 1-t² term then fades everything out.
 /// </summary>
-private void Update(){float t=Mathf.Clamp01((Time.time-began)/Duration);transform.position=origin+forward*(distance*t);if(mesh==null)return;for(int i=0;i<colors.Length;i++){float distanceFraction=(i/5)/28f;float edge=reverse?1f-distanceFraction:distanceFraction;float leading=Mathf.Clamp01((t*4f-edge)*8f+1f);colors[i].a=(byte)Mathf.RoundToInt(opacity[i]*(1f-t*t)*leading);}mesh.colors32=colors;}
+private void Update(){float t=Mathf.Clamp01((Time.time-began)/Duration);transform.position=origin+forward*(distance*t);if(mesh==null)return;for(int i=0;i<colors.Length;i++){float columnFraction=(i/5)/28f;float edge=reverse?1f-columnFraction:columnFraction;float leading=Mathf.Clamp01((t*4f-edge)*8f+1f);colors[i].a=(byte)Mathf.RoundToInt(opacity[i]*(1f-t*t)*leading);}mesh.colors32=colors;}
 private static void Warn(Exception error){if(!warned){warned=true;log.LogWarning("VWG Lacerate cosmetic wave unavailable: "+error.GetBaseException().Message);}}
 /// <summary>
 /// A mesh made in code is not freed with its GameObject.
