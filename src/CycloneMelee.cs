@@ -27,16 +27,16 @@ internal static class CycloneMelee
         if (lastMask == null || reload == null)
             throw new MissingFieldException("Valheim attack initialization masks or reload fields are missing.");
         // End right after the static mask store, before the reload check.
-        int update = body.FindIndex(instruction => instruction.opcode == OpCodes.Stsfld && Equals(instruction.operand, lastMask)) + 1;
-        // FindIndex gives -1 when the store is missing, which makes update 0 and fails here. The
+        int boundary = body.FindIndex(instruction => instruction.opcode == OpCodes.Stsfld && Equals(instruction.operand, lastMask)) + 1;
+        // FindIndex gives -1 when the store is missing, which makes boundary 0 and fails here. The
         // next two instructions must be exactly ldarg.0 and ldfld m_requiresReload, or the cut
         // point is treated as moved.
-        if (update <= 0 || update + 1 >= body.Count || body[update].opcode != OpCodes.Ldarg_0 || body[update + 1].opcode != OpCodes.Ldfld || !Equals(body[update + 1].operand, reload))
+        if (boundary <= 0 || boundary + 1 >= body.Count || body[boundary].opcode != OpCodes.Ldarg_0 || body[boundary + 1].opcode != OpCodes.Ldfld || !Equals(body[boundary + 1].operand, reload))
             throw new InvalidOperationException("Valheim attack initialization boundary changed.");
-        List<CodeInstruction> result = body.Take(update).ToList();
+        List<CodeInstruction> result = body.Take(boundary).ToList();
         // The copy keeps the labels of the replaced ldarg.0, so any branch that jumped to the
         // reload check now lands on this early return of true instead of on a removed instruction.
-        result.Add(new CodeInstruction(body[update]) { opcode = OpCodes.Ldc_I4_1, operand = null });
+        result.Add(new CodeInstruction(body[boundary]) { opcode = OpCodes.Ldc_I4_1, operand = null });
         result.Add(new CodeInstruction(OpCodes.Ret));
         return result;
     }
@@ -95,7 +95,7 @@ internal static class CycloneMelee
         // The first parameter of Prepare is the instance, so only the remaining types form the
         // Attack.Start signature.
         Type[] signature = prepare.GetParameters().Skip(1).Select(parameter => parameter.ParameterType).ToArray();
-        MethodInfo menu = Method(typeof(Attack), nameof(Attack.Start), signature);
+        MethodInfo start = Method(typeof(Attack), nameof(Attack.Start), signature);
         release = AccessTools.MethodDelegate<Action<Attack>>(Method(typeof(Attack), "OnAttackTrigger"), null, true);
         stamina = AccessTools.MethodDelegate<Func<Attack, float>>(Method(typeof(Attack), "GetAttackStamina"), null, true);
         Assembly pov = Plugin.PovAssembly;
@@ -107,7 +107,7 @@ internal static class CycloneMelee
         enterArea = Expression.Lambda<Func<int>>(Expression.Convert(Expression.Call(push, Expression.Constant(Enum.Parse(tag, "Area"), tag)), typeof(int))).Compile();
         leaveArea = Expression.Lambda<Action<int>>(Expression.Call(pop, Expression.Convert(token, tag)), token).Compile();
         actionOverride = AccessTools.StaticFieldRefAccess<int>(AccessTools.DeclaredField(hit, "ActionOverride") ?? throw new MissingFieldException(hit.FullName, "ActionOverride"));
-        Harmony.ReversePatch(menu, new HarmonyMethod(prepare), Method(typeof(CycloneMelee), nameof(InitializationOnly)));
+        Harmony.ReversePatch(start, new HarmonyMethod(prepare), Method(typeof(CycloneMelee), nameof(InitializationOnly)));
         Type cost = pov.GetType("PassiveTree.NextAttack+Cost", true);
         CombatPatchSafety.Patch(harmony, Method(cost, "Postfix", typeof(Attack), typeof(float).MakeByRefType()), Hook(nameof(SkipNextAttackCost)));
         Type charged = pov.GetType("PassiveTree.ChargedAttacks", true);
