@@ -49,9 +49,9 @@ namespace ValheimWeaponGems
             // Until this install succeeds, Ready is false and SelectDonor returns null.
             ready = Plugin.Install(logger, "ground-slam", "Ground Slam native attack", harmony =>
             {
-                var povType = Plugin.PovAssembly;
-                var povSlams = povType.GetType("PassiveTree.Slams", true);
-                var povAlt = povType.GetType("PassiveTree.SecondaryAttacks", true);
+                var pov = Plugin.PovAssembly;
+                var povSlams = pov.GetType("PassiveTree.Slams", true);
+                var povAlt = pov.GetType("PassiveTree.SecondaryAttacks", true);
                 isSlam = Bind(povSlams, "IsSlam");
                 isAlt = Bind(povAlt, "Secondary");
                 currentAttack = AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
