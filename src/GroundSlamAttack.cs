@@ -376,7 +376,7 @@ namespace ValheimWeaponGems
         private static Type lineType, rowType;
         private static MethodInfo fill, changed, profile, swingScope, areaFactor, cloneShared;
         private static FieldInfo lines, name, icon, rows;
-        private static FieldInfo stampNow, stampNext, statsField, characterField, weaponField;
+        private static FieldInfo staminaNow, staminaNext, statsField, characterField, weaponField;
         private static Func<Attack, float> stamina;
         private static Attack quote;
         private static object quoteStats;
@@ -396,8 +396,8 @@ namespace ValheimWeaponGems
                 name = Field(lineType, "Name");
                 icon = Field(lineType, "Icon");
                 rows = Field(lineType, "Rows");
-                stampNow = Field(lineType, "StamNow");
-                stampNext = Field(lineType, "StamNext");
+                staminaNow = Field(lineType, "StamNow");
+                staminaNext = Field(lineType, "StamNext");
                 // MemberwiseClone is protected, so it is reached through reflection to copy
                 // SharedData.
                 cloneShared = Method(typeof(object), "MemberwiseClone");
@@ -466,8 +466,8 @@ namespace ValheimWeaponGems
                 // weapon are assigned here before the costs are read.
                 characterField.SetValue(attack, player);
                 weaponField.SetValue(attack, __0);
-                stampNow.SetValue(line, ReadCost(attack, __3));
-                stampNext.SetValue(line, ReadCost(attack, __4));
+                staminaNow.SetValue(line, ReadCost(attack, __3));
+                staminaNext.SetValue(line, ReadCost(attack, __4));
                 object profileCurrent = profile.Invoke(null, new object[] { attack });
                 object scopeCurrent = swingScope.Invoke(null, new[] { profileCurrent, false, true });
                 float before = attack.m_attackRayWidth *
