@@ -344,11 +344,11 @@ namespace ValheimWeaponGems
             // With no parameter types the lookup matches by name alone.
             MethodInfo original = AccessTools.DeclaredMethod(type, method, parameters.Length == 0 ? null : parameters)
                 ?? throw new MissingMethodException(type.FullName, method);
-            var hold = new HarmonyMethod(typeof(GroundSlamAttack), hook);
+            var patch = new HarmonyMethod(typeof(GroundSlamAttack), hook);
             if (postfix)
-                harmony.Patch(original, postfix: hold);
+                harmony.Patch(original, postfix: patch);
             else
-                harmony.Patch(original, prefix: hold);
+                harmony.Patch(original, prefix: patch);
         }
 
         private sealed class Cast
