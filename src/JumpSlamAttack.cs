@@ -59,13 +59,13 @@ internal static class JumpSlamAttack
         {
             forceJump = AccessTools.MethodDelegate<Action<Character, Vector3, bool>>(
                 Method(typeof(Character), "ForceJump", typeof(Vector3), typeof(bool)), null, true);
-            MethodInfo close = Method(typeof(Humanoid), "OnAttackTrigger");
-            trigger = AccessTools.MethodDelegate<Action<Humanoid>>(close, null, true);
+            MethodInfo onAttackTrigger = Method(typeof(Humanoid), "OnAttackTrigger");
+            trigger = AccessTools.MethodDelegate<Action<Humanoid>>(onAttackTrigger, null, true);
             currentAttack = AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
             started = AccessTools.FieldRefAccess<Attack, bool>("m_wasInAttack");
             // This prefix holds the native hit until landing, and UpdateFlight later replays it
             // through trigger.
-            harmony.Patch(close, prefix: Hook(nameof(WaitForLanding)));
+            harmony.Patch(onAttackTrigger, prefix: Hook(nameof(WaitForLanding)));
             harmony.Patch(Method(typeof(Attack), nameof(Attack.Update), typeof(float)),
                               postfix: Hook(nameof(UpdateFlight)));
             // Discarding root motion during a tracked attack keeps the hop vertical.
