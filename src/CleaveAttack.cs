@@ -71,7 +71,7 @@ namespace ValheimWeaponGems {
             if (!CanStart(weapon)) return;
             try {
                 var supports = ResolvedSupports.Resolve(weapon, PrefabId, support =>
-                    (object)support == SocketGemKinds.AddedCold || (object)support == SocketGemKinds.AddedLightning || (object)support == SocketGemKinds.IncreasedArea);
+                    support == SocketGemKinds.AddedCold || support == SocketGemKinds.AddedLightning || support == SocketGemKinds.IncreasedArea);
                 request = new Cast { Player = player, Weapon = weapon, Rank = rank, Supports = supports };
                 // request must stay set across StartAttack so the Start prefix and
                 // GetRequestedAttack can see it. The finally clears it even on failure; otherwise

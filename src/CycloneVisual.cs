@@ -13,7 +13,7 @@ internal sealed class CycloneVisual : MonoBehaviour
     {
         var material = Graphic.defaultGraphicMaterial;
         // Fails construction instead of rendering with an error shader.
-        if (!(bool)material || !(bool)material.shader || !material.shader.isSupported ||
+        if (!material || !material.shader || !material.shader.isSupported ||
             material.shader.name == "Hidden/InternalErrorShader")
             throw new InvalidOperationException("The transparent native UI material is unavailable.");
         var host = new GameObject("VWG Cyclone ring");
@@ -77,5 +77,5 @@ internal sealed class CycloneVisual : MonoBehaviour
     /// <summary>
     /// The mesh is created in code, so it is destroyed along with the component.
     /// </summary>
-    private void OnDestroy() { if ((bool)mesh) Destroy(mesh); }
+    private void OnDestroy() { if (mesh) Destroy(mesh); }
 }

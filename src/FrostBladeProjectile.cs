@@ -341,8 +341,8 @@ namespace ValheimWeaponGems
         {
             if (!Volleys.TryGetValue(attack, out var volley) ||
                 !(projectile is Projectile native)) return;
-            var mods = ((Component)native).GetComponent(modsType) ??
-                       ((Component)native).gameObject.AddComponent(modsType);
+            var mods = native.GetComponent(modsType) ??
+                       native.gameObject.AddComponent(modsType);
             if (!(history.GetValue(mods) is HashSet<Character> set))
             {
                 history.SetValue(mods, set = new HashSet<Character>());

@@ -151,7 +151,7 @@ namespace ValheimWeaponGems
             // A sequence never starts over a running or unfinished attack, or while one is already
             // active.
             if (active != null || !CanRoute(weapon, rank) || player.InAttack() ||
-                currentAttack((Humanoid)player)?.IsDone() == false)
+                currentAttack(player)?.IsDone() == false)
                 return;
             active = new Sequence {
                 Player = player, Weapon = weapon, Rank = rank, Socket = WeaponSockets.ActiveGem(weapon),
