@@ -105,7 +105,7 @@ namespace ValheimWeaponGems
 
         private static void Mark(Attack __instance, HitData __0)
         {
-            VisualReceipt? receipt; if (__0 != null && Attacks.TryGetValue(__instance, out receipt) && !Hits.TryGetValue(__0, out _)) Hits.Add(__0, new Grant { Visual = receipt! });
+            if (__0 != null && Attacks.TryGetValue(__instance, out VisualReceipt? receipt) && !Hits.TryGetValue(__0, out _)) Hits.Add(__0, new Grant { Visual = receipt! });
         }
 
         private static void CopyPending(HitData __0, HitData __1)
@@ -118,7 +118,7 @@ namespace ValheimWeaponGems
 
         private static void AfterCapture(HitData __1)
         {
-            Grant? grant; if (__1 == null || !Hits.TryGetValue(__1, out grant) || grant.Written || grant.Forwarded) return;
+            if (__1 == null || !Hits.TryGetValue(__1, out Grant? grant) || grant.Written || grant.Forwarded) return;
             float[] payload = new float[payloadSize];
             // The tunable is read on every capture, so changes to it apply to the next hit.
             payload[slot] = BaseContribution(tuning!("ailment.poison.base-chance"));
@@ -129,10 +129,9 @@ namespace ValheimWeaponGems
 
         internal static bool TakeVisual(HitData? hit)
         {
-            Grant? grant;
             // Consumes the shared receipt, so only the first hit of an attack reports true.
             // HasVisual only checks without consuming.
-            if (hit == null || !Hits.TryGetValue(hit, out grant) || grant.Visual.Used) return false;
+            if (hit == null || !Hits.TryGetValue(hit, out Grant? grant) || grant.Visual.Used) return false;
             grant.Visual.Used = true; return true;
         }
         internal static bool HasVisual(HitData? hit) => hit != null && Hits.TryGetValue(hit, out Grant? grant) && !grant.Visual.Used;

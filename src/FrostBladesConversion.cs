@@ -209,9 +209,7 @@ namespace ValheimWeaponGems
         /// </summary>
         private static void Mark(Attack __instance, HitData __0)
         {
-            Context context;
-            Stamp stamp;
-            if (__0 != null && Attacks.TryGetValue(__instance, out context) && !Hits.TryGetValue(__0, out stamp))
+            if (__0 != null && Attacks.TryGetValue(__instance, out Context context) && !Hits.TryGetValue(__0, out _))
                 Hits.Add(__0, new Stamp { Context = context });
         }
 
@@ -221,9 +219,7 @@ namespace ValheimWeaponGems
         /// </summary>
         private static void Copy(HitData __0, HitData __1)
         {
-            Stamp source;
-            Stamp target;
-            if (__0 != null && __1 != null && Hits.TryGetValue(__0, out source) && !Hits.TryGetValue(__1, out target))
+            if (__0 != null && __1 != null && Hits.TryGetValue(__0, out Stamp source) && !Hits.TryGetValue(__1, out _))
                 Hits.Add(__1, new Stamp { Context = source.Context, Built = source.Built });
         }
 
@@ -236,8 +232,7 @@ namespace ValheimWeaponGems
         {
             __state = current;
             current = null;
-            Stamp stamp;
-            if (__2 != null && Hits.TryGetValue(__2, out stamp) && !stamp.Built)
+            if (__2 != null && Hits.TryGetValue(__2, out Stamp stamp) && !stamp.Built)
             {
                 current = stamp.Context;
                 stamp.Built = true;

@@ -303,7 +303,7 @@ namespace ValheimWeaponGems
             // still running, which keeps the slashes stationary.
             if (!(__instance is Player player) || player != Player.m_localPlayer || player.InDodge()) return true;
             Attack attack = currentAttack(player);
-            return attack == null || !Live.TryGetValue(attack, out Slash slash) || attack.IsDone();
+            return attack == null || !Live.TryGetValue(attack, out _) || attack.IsDone();
         }
         /// <summary>
         /// Tracked attacks skip Blasts.NearZone, because the travelling wave handles their area.

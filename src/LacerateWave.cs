@@ -34,7 +34,7 @@ private static void RegisterRpc(){var rpc=ZRoutedRpc.instance;if(rpc==null||rpc=
 internal static void Launch(Attack source,Player player,ItemDrop.ItemData item,ResolvedSupports supports,int index){
 // The square root makes the swept area (travel times width) scale with the multiplier. For
 // example, (1+0+0.44)*1 gives size 1.2, travel 6*1.2 = 7.2m and half-width 1.02m.
-var stat=stats(player,item);float area=supports.IncreasedArea;float size=Mathf.Sqrt(Mathf.Clamp((1f+stat.area+area)*stat.areaMultiplier,.01f,100f));float distance=Mathf.Clamp(BaseDistance*size*stat.range,.25f,60f);float width=BaseWidth*size;
+var stat=stats(player,item);float size=Mathf.Sqrt(Mathf.Clamp((1f+stat.area+supports.IncreasedArea)*stat.areaMultiplier,.01f,100f));float distance=Mathf.Clamp(BaseDistance*size*stat.range,.25f,60f);float width=BaseWidth*size;
 // Aiming nearly straight up or down falls back to the body's facing. Any solid hit within 0.65m of
 // the eye stops the launch, because ClearDistance then returns at most 0.61.
 Vector3 dir=player.GetLookDir();dir.y=0f;if(dir.sqrMagnitude<.01f)dir=player.transform.forward;dir.Normalize();Vector3 eye=player.transform.position+Vector3.up;if(ClearDistance(eye,dir,.65f)<.64f)return;Vector3 start=eye+dir*.65f;
