@@ -135,13 +135,13 @@ namespace ValheimWeaponGems {
         internal static void Initialize(ManualLogSource logger) {
             log = logger;
             Plugin.Install(log, "cleave-sweep", "Cleave sweep visual", harmony => {
-                var shot = AccessTools.DeclaredMethod(typeof(Attack), "DoMeleeAttack", Type.EmptyTypes);
+                var meleeAttack = AccessTools.DeclaredMethod(typeof(Attack), "DoMeleeAttack", Type.EmptyTypes);
                 var getDirection = AccessTools.DeclaredMethod(typeof(Attack), "GetMeleeAttackDir", new[] { typeof(Transform).MakeByRefType(), typeof(Vector3).MakeByRefType() });
-                if (shot?.ReturnType != typeof(void) || getDirection?.ReturnType != typeof(void)) throw new MissingMethodException("Attack.DoMeleeAttack or Attack.GetMeleeAttackDir");
+                if (meleeAttack?.ReturnType != typeof(void) || getDirection?.ReturnType != typeof(void)) throw new MissingMethodException("Attack.DoMeleeAttack or Attack.GetMeleeAttackDir");
                 direction = AccessTools.MethodDelegate<MeleeDirection>(getDirection);
                 // Runs after the other prefixes on DoMeleeAttack.
                 var before = new HarmonyMethod(typeof(CleaveSweep), nameof(BeforeSwing)) { priority = Priority.Last };
-                harmony.Patch(shot, prefix: before); }); }
+                harmony.Patch(meleeAttack, prefix: before); }); }
         static void BeforeSwing(Attack __instance) {
             if (!CleaveAttack.BeginSweepVisual(__instance, out var player)) return;
             GameObject visual = null;
