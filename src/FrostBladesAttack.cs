@@ -64,9 +64,9 @@ internal static class FrostBladesAttack
     ready = Plugin.Install(log, "frost-blades-melee", "Frost Blades native melee and hit-triggered volley", harmony =>
     {
       currentAttack = AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
-      var damage = AccessTools.DeclaredMethod(typeof(Attack), nameof(Attack.DoMeleeAttack));
-      CombatHitObservation.Prevalidate(damage);
-      CombatPatchSafety.Patch(harmony, damage, transpiler: new(typeof(FrostBladesAttack), nameof(ObserveHit)));
+      var meleeAttack = AccessTools.DeclaredMethod(typeof(Attack), nameof(Attack.DoMeleeAttack));
+      CombatHitObservation.Prevalidate(meleeAttack);
+      CombatPatchSafety.Patch(harmony, meleeAttack, transpiler: new(typeof(FrostBladesAttack), nameof(ObserveHit)));
       harmony.Patch(AccessTools.DeclaredMethod(typeof(Attack), nameof(Attack.OnAttackTrigger)), new(typeof(FrostBladesAttack), nameof(Release)), finalizer: new(typeof(FrostBladesAttack), nameof(EndRelease)));
       harmony.Patch(AccessTools.DeclaredMethod(typeof(Attack), nameof(Attack.Start)), prefix: new(typeof(FrostBladesAttack), nameof(OnlyRequested)));
       harmony.Patch(AccessTools.DeclaredMethod(typeof(Character), nameof(Character.AddRootMotion), new[] { typeof(Vector3) }), prefix: new(typeof(FrostBladesAttack), nameof(Stationary)));
