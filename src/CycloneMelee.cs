@@ -99,14 +99,14 @@ internal static class CycloneMelee
         release = AccessTools.MethodDelegate<Action<Attack>>(Method(typeof(Attack), "OnAttackTrigger"), null, true);
         stamina = AccessTools.MethodDelegate<Func<Attack, float>>(Method(typeof(Attack), "GetAttackStamina"), null, true);
         Assembly pov = Plugin.PovAssembly;
-        Type hit = pov.GetType("PassiveTree.HitContext", true), tag = pov.GetType("PassiveTree.HitTag", true);
-        MethodInfo push = Method(hit, "Push", tag), pop = Method(hit, "Pop", tag);
+        Type context = pov.GetType("PassiveTree.HitContext", true), tag = pov.GetType("PassiveTree.HitTag", true);
+        MethodInfo push = Method(context, "Push", tag), pop = Method(context, "Pop", tag);
         ParameterExpression token = Expression.Parameter(typeof(int));
         // Push takes the Area tag and returns a tag value. That value is converted to int so the
         // token can be held without the tag type being known at compile time.
         enterArea = Expression.Lambda<Func<int>>(Expression.Convert(Expression.Call(push, Expression.Constant(Enum.Parse(tag, "Area"), tag)), typeof(int))).Compile();
         leaveArea = Expression.Lambda<Action<int>>(Expression.Call(pop, Expression.Convert(token, tag)), token).Compile();
-        actionOverride = AccessTools.StaticFieldRefAccess<int>(AccessTools.DeclaredField(hit, "ActionOverride") ?? throw new MissingFieldException(hit.FullName, "ActionOverride"));
+        actionOverride = AccessTools.StaticFieldRefAccess<int>(AccessTools.DeclaredField(context, "ActionOverride") ?? throw new MissingFieldException(context.FullName, "ActionOverride"));
         Harmony.ReversePatch(start, new HarmonyMethod(prepare), Method(typeof(CycloneMelee), nameof(InitializationOnly)));
         Type cost = pov.GetType("PassiveTree.NextAttack+Cost", true);
         CombatPatchSafety.Patch(harmony, Method(cost, "Postfix", typeof(Attack), typeof(float).MakeByRefType()), Hook(nameof(SkipNextAttackCost)));
