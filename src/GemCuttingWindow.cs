@@ -100,7 +100,7 @@ internal sealed class GemCuttingWindow : MonoBehaviour
         if (!FireballGem.IsCustomCut(__0))
             return true;
 
-        GemCuttingWindow shell = null;
+        GemCuttingWindow view = null;
         try
         {
             var player = Player.m_localPlayer;
@@ -146,21 +146,21 @@ internal sealed class GemCuttingWindow : MonoBehaviour
             ((Canvas)shellCanvas.GetValue(__instance)).sortingOrder = Mathf.Max(600, rootCanvas != null ? rootCanvas.rootCanvas.sortingOrder : 600) + 30;
 
             var panel = Rect("VWG catalogue", body, Vector2.one * .5f, Vector2.one * .5f, Vector2.zero, new(620f, 466f));
-            shell = panel.gameObject.AddComponent<GemCuttingWindow>();
-            shell.Build(panel, item, FireballGem.CutKind(__0));
+            view = panel.gameObject.AddComponent<GemCuttingWindow>();
+            view.Build(panel, item, FireballGem.CutKind(__0));
             // Clears any earlier UI selection so it does not take Enter or arrow input meant for
             // this window.
             EventSystem.current?.SetSelectedGameObject(null);
-            activeView = shell;
+            activeView = view;
             root.SetActive(true);
-            if (shell.testing)
-                log.LogInfo($"VWG cutting test opened {shell.rows.Count} choices with {shell.pool.Count} row controls in {opening.Elapsed.TotalMilliseconds:0.#} ms (UI build).");
+            if (view.testing)
+                log.LogInfo($"VWG cutting test opened {view.rows.Count} choices with {view.pool.Count} row controls in {opening.Elapsed.TotalMilliseconds:0.#} ms (UI build).");
         }
         catch (Exception error)
         {
             // Hiding the window destroys it through OnDisable, so a half-built window does not
             // stay on screen.
-            if (shell != null) shell.gameObject.SetActive(false);
+            if (view != null) view.gameObject.SetActive(false);
             closeShell();
             log.LogWarning("VWG cutting view unavailable. " + error.GetBaseException().Message);
         }
