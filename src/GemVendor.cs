@@ -54,9 +54,9 @@ namespace ValheimWeaponGems
             catch (Exception error) { Prefab = null; Log.LogError("[VWG GemVendor] prefab registration failed; other integrations continue. " + error); }
         }
 
-        private static void Register(ZNetScene __instance, Dictionary<int, GameObject> ___m_namedPrefabs)
+        private static void Register(ZNetScene scene, Dictionary<int, GameObject> namedPrefabs)
         {
-            GameObject existing = __instance.GetPrefab(PrefabId);
+            GameObject existing = scene.GetPrefab(PrefabId);
             // If ZNetScene.Awake runs again, the template from the earlier run is reused. A prefab
             // under this ID without the identity component belongs to something else, so the
             // vendor stays disabled.
@@ -66,7 +66,7 @@ namespace ValheimWeaponGems
                 else Prefab = existing;
                 return;
             }
-            GameObject donor = __instance.GetPrefab("Haldor");
+            GameObject donor = scene.GetPrefab("Haldor");
             if (!donor || !donor.GetComponent<Trader>()) { Log.LogWarning("[VWG GemVendor] native Haldor Trader prefab unavailable."); return; }
             Trader original = donor.GetComponent<Trader>();
             // The snapshot must be taken before Instantiate, so that anything done while building
@@ -75,7 +75,7 @@ namespace ValheimWeaponGems
             GameObject holder = new GameObject("[VWG GemVendor] templates");
             // While the holder is inactive, the clone stays inactive in the hierarchy, so its
             // components' Awake methods do not run on the template.
-            holder.SetActive(false); holder.transform.SetParent(__instance.transform, false);
+            holder.SetActive(false); holder.transform.SetParent(scene.transform, false);
             GameObject clone = UnityEngine.Object.Instantiate(donor, holder.transform, false);
             clone.name = PrefabId;
             // The template is marked active on its own, so instances made from it start active
@@ -99,8 +99,8 @@ namespace ValheimWeaponGems
             Log.LogInfo("[VWG GemVendor] Haldor isolation verified before/after clone initialization: original merchandise/use lists, entry references, prices and progression fields unchanged; VWG collections are independent.");
             // Dictionary.Add throws on a duplicate hash. TryRegister catches that and leaves
             // Prefab null.
-            ___m_namedPrefabs.Add(PrefabId.GetStableHashCode(), clone);
-            __instance.m_prefabs.Add(clone);
+            namedPrefabs.Add(PrefabId.GetStableHashCode(), clone);
+            scene.m_prefabs.Add(clone);
             Prefab = clone;
             Log.LogInfo("[VWG GemVendor] Prefab registered: VWG_GemVendor, donor Haldor NPC only; native Trader/animation retained, no health/AI/camp/protection area; persistent Solid ZNetView. Native merchants unchanged.");
         }
