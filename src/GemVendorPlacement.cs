@@ -73,11 +73,11 @@ namespace ValheimWeaponGems
             // Any active vendor instance ends the attempt, whether or not it is the recorded one.
             foreach (var v in UnityEngine.Object.FindObjectsByType<GemVendorIdentity>(FindObjectsSortMode.None)) if (v.gameObject.activeInHierarchy) { Report("loaded", $"Existing vendor Unity instance loaded at {v.transform.position}; no spawn request."); return; }
             Report("search", $"Placement search initiated: circle boundary={circle:0.##}m, rings 3–6m outside; origin={center}.");
-            if (!TryPlacement(center, rotation, circle, out var p2)) { Report("blocked", "Placement failed: all candidates were unloaded, wet, uneven or obstructed. No terrain/objects changed; retry scheduled in 10s.", true); return; }
-            Report("candidate", $"Selected clear candidate {p2}; measured circle={circle:0.##}, role={(ZNet.instance.IsServer() ? "server/host" : "client proposal")}.");
+            if (!TryPlacement(center, rotation, circle, out var spot)) { Report("blocked", "Placement failed: all candidates were unloaded, wet, uneven or obstructed. No terrain/objects changed; retry scheduled in 10s.", true); return; }
+            Report("candidate", $"Selected clear candidate {spot}; measured circle={circle:0.##}, role={(ZNet.instance.IsServer() ? "server/host" : "client proposal")}.");
             // The host applies its own proposal directly under its own UID. Clients route theirs
             // to the server peer.
-            if (ZNet.instance.IsServer()) Receive(ZNet.GetUID(), p2, circle); else if (registeredRpc != null) registeredRpc.InvokeRoutedRPC(serverPeer(registeredRpc), ProposalRpc, p2, circle);
+            if (ZNet.instance.IsServer()) Receive(ZNet.GetUID(), spot, circle); else if (registeredRpc != null) registeredRpc.InvokeRoutedRPC(serverPeer(registeredRpc), ProposalRpc, spot, circle);
         }
         private static bool TryStart(out Vector3 center, out float radius)
         {
