@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Linq;
 using System.Linq.Expressions;
 using UnityEngine;
-using ValheimWeaponGems;
 namespace ValheimWeaponGems
 {
     internal static class GemVendorPlacement
@@ -100,7 +99,7 @@ namespace ValheimWeaponGems
             if (manager != ZDOMan.instance || scene != ZNetScene.instance || world != ZNet.instance.GetWorldUID()) { manager = ZDOMan.instance; scene = ZNetScene.instance; world = ZNet.instance.GetWorldUID(); scanIndex = 0; scanned = applied = false; known = ZDOID.None; matches.Clear(); requests.Clear(); Report("authority", $"Server authority active for world {world}; beginning complete persistent identity scan."); }
             // The iterative scan returns false until every record has been visited. scanIndex
             // carries progress across ticks, and nothing is created until the scan is complete.
-            if (!scanned) { if (!manager.GetAllZDOsWithPrefabIterative("VWG_GemVendor", matches as List<ZDO>, ref scanIndex)) return; scanned = true;
+            if (!scanned) { if (!manager.GetAllZDOsWithPrefabIterative("VWG_GemVendor", matches, ref scanIndex)) return; scanned = true;
                 // Hash-zero records are repaired only when the scan found nothing. The loop breaks
                 // after the first repair, so at most one record is touched.
                 if (matches.Count == 0) foreach (var z in allRecords(manager).Values) if (z.IsValid() && Recoverable(z.GetPrefab(), z.GetString("vwg.gemvendor.identity"))) { z.SetOwner(ZNet.GetUID()); z.SetPrefab("VWG_GemVendor".GetStableHashCode()); matches.Add(z); Report("repair", $"Repaired own legacy hash-zero record {z.m_uid} in place at {z.GetPosition()}; unrelated records untouched."); break; }
