@@ -90,7 +90,7 @@ namespace ValheimWeaponGems
             return radius > 0;
         }
 
-        internal static bool Recoverable(int prefab, string identity) => prefab == 0 && identity == "VWG_GemVendor";
+        internal static bool Recoverable(int prefab, string identity) => prefab == 0 && identity == GemVendor.PrefabId;
         private static void Server()
         {
             if (ZDOMan.instance == null || !ZoneSystem.instance.LocationsGenerated || !TryStart(out _, out _)) return;
@@ -99,10 +99,10 @@ namespace ValheimWeaponGems
             if (manager != ZDOMan.instance || scene != ZNetScene.instance || world != ZNet.instance.GetWorldUID()) { manager = ZDOMan.instance; scene = ZNetScene.instance; world = ZNet.instance.GetWorldUID(); scanIndex = 0; scanned = applied = false; known = ZDOID.None; matches.Clear(); requests.Clear(); Report("authority", $"Server authority active for world {world}; beginning complete persistent identity scan."); }
             // The iterative scan returns false until every record has been visited. scanIndex
             // carries progress across ticks, and nothing is created until the scan is complete.
-            if (!scanned) { if (!manager.GetAllZDOsWithPrefabIterative("VWG_GemVendor", matches, ref scanIndex)) return; scanned = true;
+            if (!scanned) { if (!manager.GetAllZDOsWithPrefabIterative(GemVendor.PrefabId, matches, ref scanIndex)) return; scanned = true;
                 // Hash-zero records are repaired only when the scan found nothing. The loop breaks
                 // after the first repair, so at most one record is touched.
-                if (matches.Count == 0) foreach (var z in allRecords(manager).Values) if (z.IsValid() && Recoverable(z.GetPrefab(), z.GetString("vwg.gemvendor.identity"))) { z.SetOwner(ZNet.GetUID()); z.SetPrefab("VWG_GemVendor".GetStableHashCode()); matches.Add(z); Report("repair", $"Repaired own legacy hash-zero record {z.m_uid} in place at {z.GetPosition()}; unrelated records untouched."); break; }
+                if (matches.Count == 0) foreach (var z in allRecords(manager).Values) if (z.IsValid() && Recoverable(z.GetPrefab(), z.GetString("vwg.gemvendor.identity"))) { z.SetOwner(ZNet.GetUID()); z.SetPrefab(GemVendor.PrefabId.GetStableHashCode()); matches.Add(z); Report("repair", $"Repaired own legacy hash-zero record {z.m_uid} in place at {z.GetPosition()}; unrelated records untouched."); break; }
                 if (matches.Count > 0) { known = matches[0].m_uid; GemVendor.Log.LogInfo($"[VWG GemVendor] Existing persistent vendor found: ZDO {known}, prefab={matches[0].GetPrefab()}, position={matches[0].GetPosition()}; reusing identity ({matches.Count} matches)."); if (matches.Count > 1) GemVendor.Log.LogWarning("[VWG GemVendor] pre-existing duplicates found; no additional vendor will be created. No persisted entity was deleted."); } else GemVendor.Log.LogInfo("[VWG GemVendor] complete persisted-world scan found no vendor; waiting for a safe loaded-area proposal."); }
             // If the recorded vendor disappears, state resets to a full rescan. A replacement is
             // never spawned while another copy might still exist.
@@ -113,7 +113,7 @@ namespace ValheimWeaponGems
         /// The price is clamped to at least 1. Ownership moves to this peer so its writes are
         /// authoritative.
         /// </summary>
-        private static void Policy(ZDO z) { z.SetOwner(ZNet.GetUID()); z.Set("vwg.gemvendor.price", Math.Max(1, GemVendor.Price.Value)); z.Set("vwg.gemvendor.enabled", GemVendor.Enabled.Value); z.Set("vwg.gemvendor.identity", "VWG_GemVendor"); }
+        private static void Policy(ZDO z) { z.SetOwner(ZNet.GetUID()); z.Set(GemVendor.PriceKey, Math.Max(1, GemVendor.Price.Value)); z.Set(GemVendor.EnabledKey, GemVendor.Enabled.Value); z.Set("vwg.gemvendor.identity", GemVendor.PrefabId); }
         private static void Receive(long sender, Vector3 candidate, float measuredRadius)
         {
             if (!ZNet.instance || !ZNet.instance.IsServer() || !GemVendor.Enabled.Value || !GemVendor.Prefab || !scanned || !known.IsNone() || manager == null || manager != ZDOMan.instance || scene != ZNetScene.instance || world != ZNet.instance.GetWorldUID() || !ZoneSystem.instance.LocationsGenerated || !TryStart(out var center, out float start)) { Report("request-wait", $"Spawn request deferred: not server/enabled/registered/scanned, or persistent identity already reserved. Retry scheduled on proposing peer."); return; }
@@ -134,10 +134,10 @@ namespace ValheimWeaponGems
             // far from the area. Its own ground hit must lie within 0.5 m of the candidate (0.25
             // squared).
             if (ZoneSystem.instance.IsZoneLoaded(candidate) && Heightmap.FindHeightmap(candidate)) { if (!GroundClear(candidate, out var ground) || (ground - candidate).sqrMagnitude > .25f) { Report("reject-clearance", "Server clearance recheck rejected candidate; retry scheduled.", true); return; } }
-            Report("attempt", $"Vendor spawn attempted by server: {candidate}, prefab={"VWG_GemVendor"}.");
+            Report("attempt", $"Vendor spawn attempted by server: {candidate}, prefab={GemVendor.PrefabId}.");
             // known is set straight after creation so that later proposals fail the reservation
             // check. The rotation turns the vendor horizontally to face the centre of the circle.
-            var created = manager.CreateNewZDO(candidate, "VWG_GemVendor".GetStableHashCode()); if (created == null) return; known = created.m_uid; created.SetPrefab("VWG_GemVendor".GetStableHashCode()); created.Persistent = true; created.Type = ZDO.ObjectType.Solid; created.SetRotation(Quaternion.LookRotation(new Vector3(center.x - candidate.x, 0, center.z - candidate.z), Vector3.up)); Policy(created); applied = true; GemVendor.Log.LogInfo($"[VWG GemVendor] Persistent vendor created: ZDO {known}, prefab={created.GetPrefab()}, position={candidate}; awaiting native Unity instantiation. Price={GemVendor.Price.Value}, two rank-1 blanks.");
+            var created = manager.CreateNewZDO(candidate, GemVendor.PrefabId.GetStableHashCode()); if (created == null) return; known = created.m_uid; created.SetPrefab(GemVendor.PrefabId.GetStableHashCode()); created.Persistent = true; created.Type = ZDO.ObjectType.Solid; created.SetRotation(Quaternion.LookRotation(new Vector3(center.x - candidate.x, 0, center.z - candidate.z), Vector3.up)); Policy(created); applied = true; GemVendor.Log.LogInfo($"[VWG GemVendor] Persistent vendor created: ZDO {known}, prefab={created.GetPrefab()}, position={candidate}; awaiting native Unity instantiation. Price={GemVendor.Price.Value}, two rank-1 blanks.");
         }
         internal static float RingRadius(float exterior, int ring) => exterior + 3 + ring;
         /// <summary>
