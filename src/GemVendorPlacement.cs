@@ -59,16 +59,16 @@ namespace ValheimWeaponGems
             // Proposals run at most every 10 s and only with a local player. A dedicated server
             // therefore only checks records and never searches.
             if (Time.realtimeSinceStartup < nextProposal || !Player.m_localPlayer) return; nextProposal = Time.realtimeSinceStartup + 10f;
-            if (!TryStart(out var center, out float start)) { Report("location-wait", "Starting location unresolved; retry scheduled in 10s.", true); return; }
-            Report("location", $"Starting stones resolved: key={startName(Game.instance)}, center={center}, native exterior radius={start:0.##}, server={ZNet.instance.IsServer()}.");
+            if (!TryStart(out var center, out float startRadius)) { Report("location-wait", "Starting location unresolved; retry scheduled in 10s.", true); return; }
+            Report("location", $"Starting stones resolved: key={startName(Game.instance)}, center={center}, native exterior radius={startRadius:0.##}, server={ZNet.instance.IsServer()}.");
             // 160 m squared is compared with sqrMagnitude. Placement needs the zone and scene
             // loaded around the centre so that raycasts hit real colliders.
             if ((Player.m_localPlayer.transform.position - center).sqrMagnitude > 160*160 || !ZoneSystem.instance.IsZoneLoaded(center) || !ZNetScene.instance.IsAreaReady(center)) { Report("area-wait", "Starting area is distant or not fully loaded; retry scheduled in 10s."); return; }
             // A live Location within 4 m (16 squared) supplies both rotation and radius. Otherwise
             // only a proxy's rotation is taken, and the native radius stays.
-            var location = Location.GetLocation(center); Quaternion rotation = Quaternion.identity; if (location && ((location.transform.position - center).sqrMagnitude <= 16)) { rotation = location.transform.rotation; start = location.m_exteriorRadius; }
+            var location = Location.GetLocation(center); Quaternion rotation = Quaternion.identity; if (location && ((location.transform.position - center).sqrMagnitude <= 16)) { rotation = location.transform.rotation; startRadius = location.m_exteriorRadius; }
             else { foreach (var p in UnityEngine.Object.FindObjectsByType<LocationProxy>(FindObjectsSortMode.None)) if ((p.transform.position - center).sqrMagnitude <= 16) { rotation = p.transform.rotation; break; } Report("transform-fallback", "Live starting Location unavailable; using native location position and loaded proxy rotation (identity only if proxy absent).", true); }
-            float circle = CircleRadius(center, start);
+            float circle = CircleRadius(center, startRadius);
             // Any active vendor instance ends the attempt, whether or not it is the recorded one.
             foreach (var v in UnityEngine.Object.FindObjectsByType<GemVendorIdentity>(FindObjectsSortMode.None)) if (v.gameObject.activeInHierarchy) { Report("loaded", $"Existing vendor Unity instance loaded at {v.transform.position}; no spawn request."); return; }
             Report("search", $"Placement search initiated: circle boundary={circle:0.##}m, rings 3–6m outside; origin={center}.");
@@ -116,7 +116,7 @@ namespace ValheimWeaponGems
         private static void Policy(ZDO z) { z.SetOwner(ZNet.GetUID()); z.Set(GemVendor.PriceKey, Math.Max(1, GemVendor.Price.Value)); z.Set(GemVendor.EnabledKey, GemVendor.Enabled.Value); z.Set("vwg.gemvendor.identity", GemVendor.PrefabId); }
         private static void Receive(long sender, Vector3 candidate, float measuredRadius)
         {
-            if (!ZNet.instance || !ZNet.instance.IsServer() || !GemVendor.Enabled.Value || !GemVendor.Prefab || !scanned || !known.IsNone() || manager == null || manager != ZDOMan.instance || scene != ZNetScene.instance || world != ZNet.instance.GetWorldUID() || !ZoneSystem.instance.LocationsGenerated || !TryStart(out var center, out float start)) { Report("request-wait", $"Spawn request deferred: not server/enabled/registered/scanned, or persistent identity already reserved. Retry scheduled on proposing peer."); return; }
+            if (!ZNet.instance || !ZNet.instance.IsServer() || !GemVendor.Enabled.Value || !GemVendor.Prefab || !scanned || !known.IsNone() || manager == null || manager != ZDOMan.instance || scene != ZNetScene.instance || world != ZNet.instance.GetWorldUID() || !ZoneSystem.instance.LocationsGenerated || !TryStart(out var center, out float startRadius)) { Report("request-wait", $"Spawn request deferred: not server/enabled/registered/scanned, or persistent identity already reserved. Retry scheduled on proposing peer."); return; }
             // Each sender is accepted at most once every 5 s. Calls inside that window are dropped
             // silently.
             if (requests.TryGetValue(sender, out float then) && Time.realtimeSinceStartup - then < 5) return; requests[sender] = Time.realtimeSinceStartup;
@@ -126,7 +126,7 @@ namespace ValheimWeaponGems
             if (sender != ZNet.GetUID()) { var peer = ZNet.instance.GetPeer(sender); if (peer == null || (peer.GetRefPos() - center).sqrMagnitude > 200 * 200) return; }
             // The lower limit 6 matches the floor CircleRadius returns. The upper limit allows a
             // measured circle up to 12 m past the larger of the native radius and 12.
-            if (!Finite(measuredRadius) || measuredRadius < 6 || measuredRadius > Math.Max(start, 12) + 12 || !WithinAnnulus(center, candidate, measuredRadius)) { Report("reject-bounds", "Candidate rejected: invalid measured circle/boundary offset; retry scheduled.", true); return; }
+            if (!Finite(measuredRadius) || measuredRadius < 6 || measuredRadius > Math.Max(startRadius, 12) + 12 || !WithinAnnulus(center, candidate, measuredRadius)) { Report("reject-bounds", "Candidate rejected: invalid measured circle/boundary offset; retry scheduled.", true); return; }
             // The candidate may sit at most 4 m from generated terrain height. It must also sit
             // more than 0.5 m above water, the same margin GroundClear uses.
             float terrain = WorldGenerator.instance.GetHeight(candidate); if (Math.Abs(candidate.y - terrain) > 4 || candidate.y <= water(ZoneSystem.instance) + .5f) { Report("reject-height", $"Candidate {candidate} rejected: native terrain={terrain:0.##}, water={water(ZoneSystem.instance):0.##}; retry scheduled.", true); return; }
