@@ -388,7 +388,7 @@ internal static class FireballSkillPreview
 	{
 		int gemRank = GemProgression.Resolve(gem.m_quality).EffectiveRank;
 		string gemPrefab = gem.m_dropPrefab!.name;
-		int baseEitr = SocketGemKinds.ActiveRank(gemPrefab, gemRank).Item2;
+		int baseEitr = SocketGemKinds.ActiveRank(gemPrefab, gemRank).Cost;
 		SpellElement element = SocketGemKinds.Find(gemPrefab).Spell.Element;
 		HitData.DamageTypes baseDamage = ExtraGems.BaseDamage(gemPrefab, gemRank, linked);
 		List<string> rows = new() { element == SpellElement.Fire ? SkillTags : $"{element} · Spell · Projectile", "" };

@@ -559,7 +559,7 @@ internal static class FireballSpell
     {
         if (!CanStart(skill)) return;
         var spark = SparkAttack();
-        var costs = SocketGemKinds.ActiveRank(skill, level);
+        var rank = SocketGemKinds.ActiveRank(skill, level);
         var supports = ResolvedSupports.Resolve(weapon, skill);
         request = new Cast { Player = player, Weapon = weapon, Level = level, Skill = skill, Supports = supports, Spark = spark };
         try
@@ -569,7 +569,7 @@ internal static class FireballSpell
             if (player.StartAttack(null, false) && request.AttackCreated)
             {
                 var payload = ExtraGems.BaseDamage(skill, level, supports);
-                log.LogInfo($"VWG {skill} level {level} cast accepted. Base Cold {payload.m_frost:0.##}, Fire {payload.m_fire:0.##}, Lightning {payload.m_lightning:0.##}, Eitr {costs.Item2}. Extra projectiles {supports.ExtraProjectiles}, chains {supports.Chains}.");
+                log.LogInfo($"VWG {skill} level {level} cast accepted. Base Cold {payload.m_frost:0.##}, Fire {payload.m_fire:0.##}, Lightning {payload.m_lightning:0.##}, Eitr {rank.Cost}. Extra projectiles {supports.ExtraProjectiles}, chains {supports.Chains}.");
             }
         }
         catch (Exception exception) { log.LogWarning("VWG Fireball could not start. " + exception.GetBaseException().Message); }
@@ -630,7 +630,7 @@ internal static class FireballSpell
             m_projectileAccuracyMin = 0,
             m_projectiles = 1,
             m_projectileBursts = 1,
-            m_attackEitr = SocketGemKinds.ActiveRank(skill, level).Item2,
+            m_attackEitr = SocketGemKinds.ActiveRank(skill, level).Cost,
             m_attackStamina = 0,
             m_perBurstResourceUsage = false,
             m_damageMultiplier = 1
