@@ -239,13 +239,13 @@ internal static class FireStaffFamily
         var requirements = new Piece.Requirement[tier.Materials.Length];
         for (int i = 0; i < requirements.Length; i++)
         {
-            var pair = tier.Materials[i];
-            GameObject ingredientObject = db.GetItemPrefab(pair.Item1);
+            var material = tier.Materials[i];
+            GameObject ingredientObject = db.GetItemPrefab(material.Item);
             ItemDrop ingredient = ingredientObject != null ? ingredientObject.GetComponent<ItemDrop>() : null;
             // The name check rejects a prefab that the lookup returned under a different name.
-            if (ingredient == null || ingredientObject.name != pair.Item1)
-                throw new InvalidOperationException("Missing ingredient " + pair.Item1 + " in ObjectDB.");
-            requirements[i] = new() { m_resItem = ingredient, m_amount = pair.Item2 };
+            if (ingredient == null || ingredientObject.name != material.Item)
+                throw new InvalidOperationException("Missing ingredient " + material.Item + " in ObjectDB.");
+            requirements[i] = new() { m_resItem = ingredient, m_amount = material.Amount };
         }
         ItemDrop weapon = staff.GetComponent<ItemDrop>();
         Recipe recipe = db.m_recipes.FirstOrDefault(entry => entry != null && entry.m_item == weapon);
@@ -270,7 +270,7 @@ internal static class FireStaffFamily
             log.LogInfo($"Registered {tier.Id} ({tier.Name}) from {donor.name}: {tier.Blunt} blunt, " +
                         $"+{shared.m_damagesPerLevel.m_blunt} per quality, max quality {shared.m_maxQuality}, " +
                         $"durability {shared.m_maxDurability} + {shared.m_durabilityPerLevel} per quality. " +
-                        tier.Station + " L1, " + string.Join(", ", tier.Materials.Select(x => $"{x.Item2} {x.Item1}")) + ".");
+                        tier.Station + " L1, " + string.Join(", ", tier.Materials.Select(x => $"{x.Amount} {x.Item}")) + ".");
         }
     }
 
