@@ -15,7 +15,7 @@ namespace ValheimWeaponGems;
 /// </summary>
 internal static class StaffBasicAttack
 {
-    const string Staff = "PT_StaffBloodSeal";
+    const string BloodSeal = "PT_StaffBloodSeal";
     const string Rotstaff = "PT_StaffRot";
     const string Spark = "PT_StaffSpark";
     const float BloodSealBaseBlunt = 6f;
@@ -103,16 +103,16 @@ internal static class StaffBasicAttack
     /// attack selection alone.
     /// </summary>
     static bool UsesBasicAttack(string prefab) =>
-        MagicStaffFamilies.IsStaff(prefab) && (prefab != Staff || wardReady);
+        MagicStaffFamilies.IsStaff(prefab) && (prefab != BloodSeal || wardReady);
     internal static bool StaffCombatReady(string id) =>
-        MagicStaffFamilies.IsStaff(id) && (id != Staff || wardReady);
+        MagicStaffFamilies.IsStaff(id) && (id != BloodSeal || wardReady);
     internal static bool DamageReplacementReady => ready;
     static bool wardReady;
 
     internal static void InitializeStaffDamage(ObjectDB db, ZNetScene scene)
     {
         if (!ready) return;
-        if (wardReady) SetNativeDamage(db, scene, Staff, BloodSealBaseBlunt);
+        if (wardReady) SetNativeDamage(db, scene, BloodSeal, BloodSealBaseBlunt);
         SetNativeDamage(db, scene, Rotstaff, 20f);
     }
 
@@ -249,7 +249,7 @@ internal static class StaffBasicAttack
         }
         // Each cast gets its own clone, so a running attack never changes the cached template.
         Attack basic = template.Clone();
-        if (weapon.m_dropPrefab.name != Staff)
+        if (weapon.m_dropPrefab.name != BloodSeal)
         {
             // Only Blood Seal uses the Spark costs; every other staff keeps its own costs.
             basic.m_attackEitr = original.m_attackEitr;
@@ -383,7 +383,7 @@ internal static class StaffBasicAttack
     {
         // Only Blood Seal's basic bolt and its fireball casts bypass the ward prefix; all other
         // attacks run it unchanged.
-        if ((!IsBasicAttack(__0) && !FireballSpell.IsCast(__0)) || attackWeapon(__0)?.m_dropPrefab?.name != Staff)
+        if ((!IsBasicAttack(__0) && !FireballSpell.IsCast(__0)) || attackWeapon(__0)?.m_dropPrefab?.name != BloodSeal)
             return true;
 
         // Returning false skips the ward prefix, with its ref flag set to false.
