@@ -64,7 +64,7 @@ internal static class FireballSpell
         // call retries them.
         if (ready) return;
         log = logger;
-        var adapter = new Harmony("com.valheimweapongems.prototype.fireball-spell");
+        var harmony = new Harmony("com.valheimweapongems.prototype.fireball-spell");
         try
         {
             var burst = AccessTools.DeclaredMethod(typeof(Attack), "FireProjectileBurst", Type.EmptyTypes);
@@ -73,8 +73,8 @@ internal static class FireballSpell
             // removes any patches this instance already applied.
             if (burst?.ReturnType != typeof(void) || start?.ReturnType != typeof(bool))
                 throw new MissingMethodException("Attack.FireProjectileBurst or Attack.Start");
-            adapter.Patch(burst, transpiler: Hook(nameof(UseGemDamage)), prefix: Hook(nameof(BeginBurst)));
-            adapter.Patch(start, prefix: Hook(nameof(AllowRequestedStart)));
+            harmony.Patch(burst, transpiler: Hook(nameof(UseGemDamage)), prefix: Hook(nameof(BeginBurst)));
+            harmony.Patch(start, prefix: Hook(nameof(AllowRequestedStart)));
             var stamina = AccessTools.DeclaredMethod(typeof(Attack), "GetAttackStamina", Type.EmptyTypes);
             if (stamina?.ReturnType != typeof(float))
                 throw new MissingMethodException("Attack.GetAttackStamina");
@@ -82,7 +82,7 @@ internal static class FireballSpell
             // Runs after other postfixes, so the zero set for tracked casts overrides any stamina
             // they computed.
             free.priority = Priority.Last;
-            adapter.Patch(stamina, postfix: free);
+            harmony.Patch(stamina, postfix: free);
             ready = true;
             log.LogInfo("VWG core spell hooks installed.");
         }
@@ -90,25 +90,25 @@ internal static class FireballSpell
         {
             ready = false;
             log.LogWarning("VWG core spells unavailable: " + exception.GetBaseException().Message);
-            try { adapter.UnpatchSelf(); }
+            try { harmony.UnpatchSelf(); }
             catch (Exception cleanup) { log.LogError($"VWG core spell cleanup failed: {cleanup}"); }
         }
 
         // Projectile registration is installed even when the core hooks failed. Everything after
         // the next early return depends on them.
-        Plugin.Install(log, "spell-projectiles", "spell projectile registration hook", adapter =>
+        Plugin.Install(log, "spell-projectiles", "spell projectile registration hook", harmony =>
         {
             var awake = AccessTools.DeclaredMethod(typeof(ZNetScene), "Awake", Type.EmptyTypes)
                 ?? throw new MissingMethodException(nameof(ZNetScene) + ".Awake()");
             var prefabs = AccessTools.FieldRefAccess<ZNetScene, Dictionary<int, GameObject>>("m_namedPrefabs");
-            adapter.Patch(awake, postfix: Hook(nameof(RegisterSceneProjectiles)));
+            harmony.Patch(awake, postfix: Hook(nameof(RegisterSceneProjectiles)));
             // If the scene already exists, its Awake has already run and the postfix will not fire
             // for it, so registration happens now.
             if (ZNetScene.instance != null) RegisterProjectile(ZNetScene.instance, prefabs(ZNetScene.instance));
         });
         if (!ready) return;
 
-        Plugin.Install(log, "spell-profile", "native spell profile diagnostics", adapter =>
+        Plugin.Install(log, "spell-profile", "native spell profile diagnostics", harmony =>
         {
             // These members feed only the one-time profile log in LogNativeProfile.
             var projectile = pov.GetType("PassiveTree.ProjectileMods", true);
@@ -122,10 +122,10 @@ internal static class FireballSpell
             if (isProjectileAttack?.ReturnType != typeof(bool) || weaponProfile?.ReturnType != profile || profileKind == null || profileGroups == null || profileCombat == null)
                 throw new MissingMemberException("PoV projectile or weapon profile classification.");
             var start = AccessTools.DeclaredMethod(typeof(Attack), nameof(Attack.Start));
-            adapter.Patch(start, postfix: Hook(nameof(LogNativeProfile)));
+            harmony.Patch(start, postfix: Hook(nameof(LogNativeProfile)));
         });
 
-        MultipleProjectilesReady = Plugin.Install(log, "spell-multiple-projectiles", "Multiple Projectiles Support", adapter =>
+        MultipleProjectilesReady = Plugin.Install(log, "spell-multiple-projectiles", "Multiple Projectiles Support", harmony =>
         {
             var projectiles = AccessTools.DeclaredMethod(pov.GetType("PassiveTree.ProjectileMods", true), "AdditionalFlat", [
                 pov.GetType("PassiveTree.WeaponKind", true),
@@ -133,16 +133,16 @@ internal static class FireballSpell
                 typeof(Attack)]);
             if (projectiles?.ReturnType != typeof(float))
                 throw new MissingMethodException("PoV ProjectileMods.AdditionalFlat");
-            adapter.Patch(projectiles, postfix: Hook(nameof(AddSupportShots)));
+            harmony.Patch(projectiles, postfix: Hook(nameof(AddSupportShots)));
         });
-        CastSpeedReady = Plugin.Install(log, "spell-cast-speed", "Faster Casting Support", adapter =>
+        CastSpeedReady = Plugin.Install(log, "spell-cast-speed", "Faster Casting Support", harmony =>
         {
             var swing = AccessTools.DeclaredMethod(pov.GetType("PassiveTree.Effects", true), "SwingFactor");
             if (swing?.ReturnType != typeof(float) || swing.GetParameters().Length < 3
                 || swing.GetParameters()[0].ParameterType != typeof(Player)
                 || swing.GetParameters()[2].ParameterType != typeof(ItemDrop.ItemData))
                 throw new MissingMethodException("PoV Effects.SwingFactor");
-            adapter.Patch(swing, transpiler: Hook(nameof(AddCastSpeed)));
+            harmony.Patch(swing, transpiler: Hook(nameof(AddCastSpeed)));
         });
         FrostboltAudio.Initialize(logger);
         SpellVolleyResources.Initialize(pov, logger);
@@ -161,18 +161,18 @@ internal static class FireballSpell
 
     private static void BindCastElement(Assembly pov)
     {
-        var adapter = new Harmony("com.valheimweapongems.prototype.spell-cast-element");
+        var harmony = new Harmony("com.valheimweapongems.prototype.spell-cast-element");
         try
         {
             var resolver = AccessTools.DeclaredMethod(pov.GetType("PassiveTree.ElementWeaver", true), "ElementOf", [typeof(Attack)]);
             if (resolver?.IsStatic != true || resolver.ReturnType != typeof(int))
                 throw new MissingMethodException("PoV ElementWeaver.ElementOf(Attack)");
-            adapter.Patch(resolver, transpiler: Hook(nameof(UseGemCastElement)));
+            harmony.Patch(resolver, transpiler: Hook(nameof(UseGemCastElement)));
             log.LogInfo("VWG live spell casts use PoV dominant-element detection with their resolved gem damage.");
         }
         catch (Exception exception)
         {
-            adapter.UnpatchSelf();
+            harmony.UnpatchSelf();
             log.LogWarning("VWG spell cast element integration unavailable. " + exception.GetBaseException().Message);
         }
     }
