@@ -49,14 +49,14 @@ namespace ValheimWeaponGems
                 "AddSpeed", "Faster Projectiles");
 
             Type Mods() => pov.GetType("PassiveTree.ProjectileMods", true);
-            bool Install(Func<MethodInfo> find, string adapter, string support)
-                => Plugin.Install(log, "spell-" + adapter, support + " Support", harmony =>
+            bool Install(Func<MethodInfo> find, string transpiler, string support)
+                => Plugin.Install(log, "spell-" + transpiler, support + " Support", harmony =>
                 {
                     MethodInfo target = find();
                     // The patched method must be static and return void.
                     if (target?.IsStatic != true || target.ReturnType != typeof(void))
                         throw new MissingMethodException("PoV projectile method for " + support);
-                    harmony.Patch(target, transpiler: new HarmonyMethod(typeof(SpellChains), adapter));
+                    harmony.Patch(target, transpiler: new HarmonyMethod(typeof(SpellChains), transpiler));
                 });
         }
         private static IEnumerable<CodeInstruction> AddChains(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
@@ -67,9 +67,9 @@ namespace ValheimWeaponGems
             MethodBase setup, int flatStat, int chanceStat, string adapter)
         {
             var code = instructions.ToList();
-            Type profile = setup.DeclaringType.DeclaringType;
-            FieldInfo field = AccessTools.DeclaredField(profile, "creatingProjectile");
-            MethodInfo rolled = AccessTools.DeclaredMethod(profile, "Rolled");
+            Type mods = setup.DeclaringType.DeclaringType;
+            FieldInfo field = AccessTools.DeclaredField(mods, "creatingProjectile");
+            MethodInfo rolled = AccessTools.DeclaredMethod(mods, "Rolled");
             if (field?.FieldType != typeof(Attack) || !field.IsStatic || rolled?.ReturnType != typeof(int))
                 throw new InvalidOperationException("Unexpected PoV continuation roll.");
             // Single throws unless exactly one call to Rolled has the stat pattern. That pattern
@@ -103,11 +103,11 @@ namespace ValheimWeaponGems
         private static IEnumerable<CodeInstruction> AddSpeed(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
         {
             var code = instructions.ToList();
-            Type rank = __originalMethod.DeclaringType;
-            Type statSet = rank.Assembly.GetType("PassiveTree.StatSet", true);
-            Type stat = rank.Assembly.GetType("PassiveTree.Stat", true);
-            Type kind = rank.Assembly.GetType("PassiveTree.WeaponKind", true);
-            MethodInfo of = AccessTools.DeclaredMethod(rank, "Of", new[] { statSet, stat, kind });
+            Type mods = __originalMethod.DeclaringType;
+            Type statSet = mods.Assembly.GetType("PassiveTree.StatSet", true);
+            Type stat = mods.Assembly.GetType("PassiveTree.Stat", true);
+            Type kind = mods.Assembly.GetType("PassiveTree.WeaponKind", true);
+            MethodInfo of = AccessTools.DeclaredMethod(mods, "Of", new[] { statSet, stat, kind });
             if (of?.ReturnType != typeof(float) || __originalMethod.GetParameters().FirstOrDefault()?.ParameterType != typeof(Attack))
                 throw new InvalidOperationException("Unexpected PoV projectile speed lookup.");
             // Index i+1 stays in range because i ends at Count-2. Speed is added to Of's float
