@@ -40,10 +40,10 @@ internal static class SpellVolleyResources {
 		IEnumerable<CodeInstruction> instructions) {
 		var code = instructions.ToList();
 		var count = AccessTools.DeclaredField(typeof(Attack), "m_projectiles");
-		var record = code.Single(instruction => instruction.StoresField(count));
+		var store = code.Single(instruction => instruction.StoresField(count));
 		// The add that updates m_projectiles starts four instructions before its store, at
 		// ldarg_0, and that is where the affordability block ends.
-		var record2 = code.IndexOf(record) - 4;
+		var firstEnd = code.IndexOf(store) - 4;
 		var first = code.FindIndex(instruction =>
 			instruction.opcode == OpCodes.Ldloc_3);
 		var burst = code.Single(instruction =>
@@ -53,13 +53,13 @@ internal static class SpellVolleyResources {
 		var end = code.Count - 1;
 		// Any change in the block layout throws, so Install fails, Ready stays false and the
 		// warning is logged.
-		if (first < 1 || first >= record2 || record2 + 4 >= second ||
+		if (first < 1 || first >= firstEnd || firstEnd + 4 >= second ||
 			second >= end || code[first - 1].opcode != OpCodes.Stloc_S ||
-			code[record2].opcode != OpCodes.Ldarg_0 ||
-			code[record2 + 3].opcode != OpCodes.Add ||
+			code[firstEnd].opcode != OpCodes.Ldarg_0 ||
+			code[firstEnd + 3].opcode != OpCodes.Add ||
 			code[second].opcode != OpCodes.Ldc_I4_0 ||
 			code[end].opcode != OpCodes.Ret ||
-			!Calls(first, record2, "GetEitr") || !Calls(first, record2, "GetStamina") ||
+			!Calls(first, firstEnd, "GetEitr") || !Calls(first, firstEnd, "GetStamina") ||
 			!Calls(second, end, "UseEitr") || !Calls(second, end, "UseStamina")) {
 			throw new InvalidOperationException(
 				"Unexpected PoV volley affordability or payment blocks.");
@@ -67,7 +67,7 @@ internal static class SpellVolleyResources {
 		// Patch the later block first, because inserting at first shifts every index after it,
 		// including second and end.
 		Skip(second, Exit(second, end));
-		Skip(first, Exit(first, record2));
+		Skip(first, Exit(first, firstEnd));
 		return code;
 
 		bool Calls(int start, int end, string name) =>
