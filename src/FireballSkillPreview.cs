@@ -155,8 +155,8 @@ internal static class FireballSkillPreview
 				previewLines = Field(preview, "Lines", typeof(List<>).MakeGenericType(lineType));
 				lineName = Field(lineType, "Name", typeof(string));
 				lineIcon = Field(lineType, "Icon", typeof(Sprite));
-				Type fallback = typeof(Func<,,>).MakeGenericType(item, typeof(bool), statSet);
-				Patch(Method(preview, "Build", typeof(void), statSet, statSet, fallback), nameof(AddTalentLines));
+				Type statsFor = typeof(Func<,,>).MakeGenericType(item, typeof(bool), statSet);
+				Patch(Method(preview, "Build", typeof(void), statSet, statSet, statsFor), nameof(AddTalentLines));
 				log.LogInfo("VWG Fireball socket tooltip and PoV talent comparison installed.");
 			}
 			catch (Exception error) { log.LogWarning("VWG native Fireball talent comparison unavailable. " + error.GetBaseException().Message); }
@@ -311,15 +311,15 @@ internal static class FireballSkillPreview
 	/// </summary>
 	private static void AddSocketDetails(ItemDrop.ItemData __0, object __result)
 	{
-		// nonSkillKind is set only when TryGet succeeds, and the && order keeps every later use
+		// gemKind is set only when TryGet succeeds, and the && order keeps every later use
 		// behind that check.
-		if (__result != null && SocketGemKinds.TryGet(__0?.m_dropPrefab?.name, out SocketGemKind nonSkillKind) && (nonSkillKind == SocketGemKind.Support || __0.m_dropPrefab!.name == "VWG_GemActiveCleave" || __0.m_dropPrefab!.name == "VWG_GemActiveCyclone" || __0.m_dropPrefab!.name == "VWG_GemActiveGroundSlam" || __0.m_dropPrefab!.name == "VWG_GemActiveJumpSlam" || __0.m_dropPrefab!.name == "VWG_GemActiveToxicRain" || __0.m_dropPrefab!.name == "VWG_GemActiveTornadoShot" || __0.m_dropPrefab!.name == "VWG_GemActiveLightningArrow" || __0.m_dropPrefab!.name == "VWG_GemActiveIceShot" || __0.m_dropPrefab!.name == "VWG_GemActivePuncture" || __0.m_dropPrefab!.name == "VWG_GemActiveViperStrike" || __0.m_dropPrefab!.name == "VWG_GemActiveFrostBlades" || __0.m_dropPrefab!.name == "VWG_GemActiveRapidAssault" || SpearLanceAttack.IsWeaponProjectile(__0.m_dropPrefab!.name) || __0.m_dropPrefab!.name == "VWG_GemActiveLacerate"))
+		if (__result != null && SocketGemKinds.TryGet(__0?.m_dropPrefab?.name, out SocketGemKind gemKind) && (gemKind == SocketGemKind.Support || __0.m_dropPrefab!.name == "VWG_GemActiveCleave" || __0.m_dropPrefab!.name == "VWG_GemActiveCyclone" || __0.m_dropPrefab!.name == "VWG_GemActiveGroundSlam" || __0.m_dropPrefab!.name == "VWG_GemActiveJumpSlam" || __0.m_dropPrefab!.name == "VWG_GemActiveToxicRain" || __0.m_dropPrefab!.name == "VWG_GemActiveTornadoShot" || __0.m_dropPrefab!.name == "VWG_GemActiveLightningArrow" || __0.m_dropPrefab!.name == "VWG_GemActiveIceShot" || __0.m_dropPrefab!.name == "VWG_GemActivePuncture" || __0.m_dropPrefab!.name == "VWG_GemActiveViperStrike" || __0.m_dropPrefab!.name == "VWG_GemActiveFrostBlades" || __0.m_dropPrefab!.name == "VWG_GemActiveRapidAssault" || SpearLanceAttack.IsWeaponProjectile(__0.m_dropPrefab!.name) || __0.m_dropPrefab!.name == "VWG_GemActiveLacerate"))
 		{
 			try
 			{
 				modelName.SetValue(__result, __0.m_shared.m_name);
 				modelPlus.SetValue(__result, $" +{__0.m_quality}");
-				modelType.SetValue(__result, nonSkillKind == SocketGemKind.Support ? "Support Gem" : "Active Skill Gem");
+				modelType.SetValue(__result, gemKind == SocketGemKind.Support ? "Support Gem" : "Active Skill Gem");
 				modelNoRarity.SetValue(__result, true);
 				modelTags.SetValue(__result, "");
 				((List<string>)modelAttackTags.GetValue(__result)).Clear();
