@@ -46,7 +46,7 @@ internal static class FireballGem
                 typeof(float),typeof(int),typeof(bool));
             // The postfix takes the item as __0, which matches only the static overload.
             if(!driver.IsStatic) throw new InvalidOperationException("Expected the native static ItemData tooltip formatter.");
-            harmony.Patch(driver,postfix:Hook(nameof(DescribeFireball)));
+            harmony.Patch(driver,postfix:Hook(nameof(DescribeGem)));
         });
         // installed is true only when the cutting patch applied. Ready, CanCut and the support
         // blank all depend on it.
@@ -139,7 +139,7 @@ internal static class FireballGem
     /// Replaces the tooltip only for VWG gem prefabs; other items keep the native text. The named
     /// actives are checked before the support lookup, and the generic spell format is the fallback.
     /// </summary>
-    private static void DescribeFireball(ItemDrop.ItemData? __0, ref string? __result)
+    private static void DescribeGem(ItemDrop.ItemData? __0, ref string? __result)
     {
         var prefab=__0?.m_dropPrefab?.name;
         if(prefab==Blank||prefab==SupportBlank)
@@ -192,11 +192,11 @@ internal static class FireballGem
         var blankPrefab = blank?.m_dropPrefab?.name;
         // Refuses a re-entrant cut while another exchange is running.
         if (cutting) return "A gem cut is already in progress.";
-        var supportChoice=SocketGemKinds.Find(id)?.Kind;
+        var choiceKind=SocketGemKinds.Find(id)?.Kind;
         // The PoV effect blank yields one skill gem; the VWG support blank yields
         // one support gem — never a mix.
         if (!IsCustomCut(blankPrefab) || !CanCut(blankPrefab) ||
-            supportChoice is not {} chosen || chosen != CutKind(blankPrefab!))
+            choiceKind is not {} chosen || chosen != CutKind(blankPrefab!))
             return "Gem cutting is unavailable.";
         cutting = true;
         try
