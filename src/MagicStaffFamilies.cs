@@ -89,7 +89,7 @@ internal static class MagicStaffFamilies
                 GameObject? prefab = spec.Existing ? db.GetItemPrefab(spec.Id) : null;
                 if (!spec.Existing)
                 {
-                    var materials = recipe.m_resources.Select(r => (((UnityEngine.Object)r.m_resItem).name, r.m_amount)).ToArray();
+                    var materials = recipe.m_resources.Select(r => (r.m_resItem.name, r.m_amount)).ToArray();
                     FireStaffFamily.Register(new(spec.Id, spec.Name, spec.Blunt, recipe.m_craftingStation.gameObject.name, materials), model, db, scene, prefabs, log!);
                     prefab = db.GetItemPrefab(spec.Id);
                 }
