@@ -104,7 +104,7 @@ internal static class FireballGem
           RegistrationErrors.Remove(kind.PrefabId); } catch (Exception e) { WarnRegistration(kind.PrefabId, e); } }
       RenameBlank(db); }
     private static void RenameBlank(ObjectDB db) { var shared = db?.GetItemPrefab(Blank)?.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
-      if (shared != null) { shared.m_name = "Uncut Skill Gem"; shared.m_maxQuality = 8; } }
+      if (shared != null) { shared.m_name = "Uncut Skill Gem"; shared.m_maxQuality = GemProgression.NaturalMax; } }
     private static void WarnRegistration(string id, Exception error)
     {
         var message = error.GetBaseException().Message;
