@@ -86,7 +86,7 @@ namespace ValheimWeaponGems
                 stage = "locating the loaded PoV assembly";
                 // The indexer throws if the plugin is not loaded; the catch below reports it with
                 // the current stage.
-                var info = Chainloader.PluginInfos["treextr.pathofvalheiman"];
+                var info = Chainloader.PluginInfos[Plugin.PovGuid];
                 RegisterWithPov(info.Instance.GetType().Assembly, ref stage);
                 registered = true;
                 if (diagnostics) {
