@@ -17,16 +17,16 @@ internal static class NeutralMagicProjectile
     /// otherwise null.
     /// </summary>
     internal static GameObject GetRegisteredPrefab(ZNetScene scene) => scene != null && registeredPrefab != null && scene.GetPrefab(PrefabName) == registeredPrefab ? registeredPrefab : null;
-    internal static void Register(ZNetScene __instance, Dictionary<int, GameObject> ___m_namedPrefabs, BepInEx.Logging.ManualLogSource log)
+    internal static void Register(ZNetScene scene, Dictionary<int, GameObject> namedPrefabs, BepInEx.Logging.ManualLogSource log)
     {
-        if (__instance.GetPrefab(PrefabName) != null) return;
+        if (scene.GetPrefab(PrefabName) != null) return;
         int hash = PrefabName.GetStableHashCode();
         // Both checks skip registration if the name is taken, so the Add below cannot hit a
         // duplicate key.
-        if (___m_namedPrefabs.ContainsKey(hash)) return;
+        if (namedPrefabs.ContainsKey(hash)) return;
         // Under an inactive parent the template's components never start. It is parented to the
         // scene so it shares its lifetime.
-        GameObject inactive = new("ValheimWeaponGems projectile templates"); inactive.SetActive(false); inactive.transform.SetParent(__instance.transform, false);
+        GameObject inactive = new("ValheimWeaponGems projectile templates"); inactive.SetActive(false); inactive.transform.SetParent(scene.transform, false);
         GameObject root = new(PrefabName); root.transform.SetParent(inactive.transform, false);
         // Non-persistent, straight flight without gravity or drag, and a three-second lifetime.
         root.AddComponent<ZNetView>().m_persistent = false; Projectile projectile = root.AddComponent<Projectile>(); projectile.m_gravity = 0; projectile.m_drag = 0; projectile.m_aoe = 0; projectile.m_rayRadius = .08f; projectile.m_ttl = 3; root.AddComponent<ZSyncTransform>();
@@ -36,11 +36,11 @@ internal static class NeutralMagicProjectile
         Collider collider = visual.GetComponent<Collider>(); collider.enabled = false; Object.Destroy(collider);
         MeshRenderer renderer = visual.GetComponent<MeshRenderer>(); renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false;
         // The material is cached and reused by later registrations.
-        if (whiteMaterial == null) whiteMaterial = FindVisualMaterial(__instance, log, Ivory, PrefabName);
+        if (whiteMaterial == null) whiteMaterial = FindVisualMaterial(scene, log, Ivory, PrefabName);
         // Without a material the sphere is not drawn at all.
         renderer.sharedMaterial = whiteMaterial; renderer.enabled = whiteMaterial != null;
         if (whiteMaterial == null) log.LogWarning("NeutralMagicProjectile found no suitable donor material. Sphere rendering disabled.");
-        ___m_namedPrefabs.Add(hash, root); registeredPrefab = root;
+        namedPrefabs.Add(hash, root); registeredPrefab = root;
     }
     internal static Material FindVisualMaterial(ZNetScene scene, BepInEx.Logging.ManualLogSource log, Color tint, string label)
     {
