@@ -81,17 +81,17 @@ internal static class StaffBasicAttack
         {
             characterAnimation = AccessTools.FieldRefAccess<Character, ZSyncAnimation>("m_zanim");
             var burst = AccessTools.DeclaredMethod(typeof(Attack), "FireProjectileBurst", Type.EmptyTypes);
-            var fire = AccessTools.DeclaredMethod(typeof(Attack), nameof(Attack.Start));
+            var start = AccessTools.DeclaredMethod(typeof(Attack), nameof(Attack.Start));
             var animation = AccessTools.DeclaredMethod(typeof(ZSyncAnimation), "RPC_SetTrigger",
                 new[] { typeof(long), typeof(string) });
-            var attack = AccessTools.DeclaredMethod(typeof(Attack), "OnAttackTrigger", Type.EmptyTypes);
+            var trigger = AccessTools.DeclaredMethod(typeof(Attack), "OnAttackTrigger", Type.EmptyTypes);
             var setup = AccessTools.DeclaredMethod(typeof(Projectile), nameof(Projectile.Setup),
                 new[] { typeof(Character), typeof(Vector3), typeof(float), typeof(HitData), typeof(ItemDrop.ItemData),
                         typeof(ItemDrop.ItemData) });
             harmony.Patch(burst, prefix: Hook(nameof(LogProjectileBurst)), transpiler: Hook(nameof(ObserveProjectileDamage)));
-            harmony.Patch(fire, postfix: Hook(nameof(LogAttackStart)));
+            harmony.Patch(start, postfix: Hook(nameof(LogAttackStart)));
             harmony.Patch(animation, postfix: Hook(nameof(LogAnimatorTrigger)));
-            harmony.Patch(attack, prefix: Hook(nameof(LogAttackEvent)));
+            harmony.Patch(trigger, prefix: Hook(nameof(LogAttackEvent)));
             harmony.Patch(setup, postfix: Hook(nameof(LogProjectileSetup)));
         });
     }
@@ -216,10 +216,10 @@ internal static class StaffBasicAttack
                 return Fallback(original);
             // This default Attack exists only so the log can contrast its chain and
             // random-animation values with Spark's.
-            var candidate = new Attack();
+            var defaults = new Attack();
             log.LogInfo("StaffBasicAttack compared with native Spark: chain levels " +
-                candidate.m_attackChainLevels + " -> " + sparkCast.m_attackChainLevels +
-                ", random variants " + candidate.m_attackRandomAnimations + " -> " +
+                defaults.m_attackChainLevels + " -> " + sparkCast.m_attackChainLevels +
+                ", random variants " + defaults.m_attackRandomAnimations + " -> " +
                 sparkCast.m_attackRandomAnimations + ". Spark looping=" + sparkCast.m_loopingAttack +
                 ", per-burst costs=" + sparkCast.m_perBurstResourceUsage +
                 ", burst interval=" + sparkCast.m_burstInterval.ToString("0.###") + " s.");
