@@ -64,8 +64,8 @@ internal static class FrostboltAudio
         // registration.
         SilentLists.Clear();
         WarnedPrefabs.Clear();
-        var weapon = scene.GetPrefab(profile.VisualStaff)?.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
-        var attack = weapon?.m_attack;
+        var staff = scene.GetPrefab(profile.VisualStaff)?.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
+        var attack = staff?.m_attack;
         var visual = FireballSpell.VisualProjectile(scene, profile)?.GetComponent<Projectile>();
 
         if (castHooksReady && profile.CastClipPrefix != null)
@@ -75,7 +75,7 @@ internal static class FrostboltAudio
                 // Release lists are searched before start lists. The fallback prefab is used only
                 // when none of them match.
                 var source = FindEmitter(profile.CastClipPrefix,
-                        weapon?.m_triggerEffect, attack?.m_triggerEffect, weapon?.m_startEffect, attack?.m_startEffect)
+                        staff?.m_triggerEffect, attack?.m_triggerEffect, staff?.m_startEffect, attack?.m_startEffect)
                     ?? (profile.CastEffectFallback == null
                         ? null
                         : EmitterIn(scene.GetPrefab(profile.CastEffectFallback), profile.CastClipPrefix));
