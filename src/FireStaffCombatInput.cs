@@ -53,12 +53,12 @@ namespace ValheimWeaponGems
                 primaryQueue = AccessTools.FieldRefAccess<Player, float>("m_queuedAttackTimer");
                 secondaryQueue = AccessTools.FieldRefAccess<Player, float>("m_queuedSecondAttackTimer");
                 MethodInfo take = AccessTools.DeclaredMethod(typeof(Player), "TakeInput", Type.EmptyTypes);
-                MethodInfo attack = AccessTools.DeclaredMethod(
+                MethodInfo attackInput = AccessTools.DeclaredMethod(
                     typeof(Player),
                     "PlayerAttackInput",
                     new[] { typeof(float) });
                 // Fail rather than invoking an unrelated method if this signature changes.
-                if (take?.ReturnType != typeof(bool) || attack?.ReturnType != typeof(void))
+                if (take?.ReturnType != typeof(bool) || attackInput?.ReturnType != typeof(void))
                 {
                     throw new MissingMethodException("Player.TakeInput or Player.PlayerAttackInput");
                 }
@@ -68,7 +68,7 @@ namespace ValheimWeaponGems
                 // Runs before other prefixes so they see the rewritten input.
                 prefix.priority = Priority.First;
                 harmony.Patch(
-                    attack,
+                    attackInput,
                     prefix: prefix,
                     finalizer: Hook("Restore"));
                 log.LogInfo("VWG Fire Staff and Cleave combat routing installed.");
